@@ -43,12 +43,12 @@ namespace VirgoRT.Device
         /// </summary>
         private void Hardware_OnDataChanged(string message)
         {
-            RouteManager.Instance.EFEM.PostMsg(EfemEntity.MSG.RecHwMsg, message);
+            Torrozo.Core.Util.Singleton<RouteManager>.Instance.EFEM.PostMsg(EfemEntity.MSG.RecHwMsg, message);
         }
 
         private void Hardware_OnErrorHappened(ErrorEventArgs args)
         {
-            RouteManager.Instance.EFEM.PostMsg(EfemEntity.MSG.Error);
+            Torrozo.Core.Util.Singleton<RouteManager>.Instance.EFEM.PostMsg(EfemEntity.MSG.Error);
         }
 
         public virtual void SendTo(string str)

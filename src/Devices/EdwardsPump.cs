@@ -1,6 +1,7 @@
 using System;
 using System.IO.Ports;
 using Torrozo.Core.RT.Device;
+using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.UI.ControlModel;

@@ -9,6 +9,7 @@ using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.RT.Tolerance;
 using Torrozo.Core.Util;
 using VirgoRT.Devices.IODevices;
+using DeviceData = Torrozo.Core.Common.DeviceData;
 
 namespace VirgoRT.Devices
 {

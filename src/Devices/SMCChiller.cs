@@ -10,12 +10,12 @@ using MECF.Framework.Common.Utilities;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.Device;
+using Torrozo.Core.RT.DataCenter;
 using MECF.Framework.Common.DeviceData;
 using VirgoCommon;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.Tolerance;
-using VirgoRT.Recipe;
 
 namespace VirgoRT.Devices
 {

@@ -5,6 +5,7 @@ using System.IO.Ports;
 using Torrozo.Core.Common;
 using Torrozo.Core.Common.DeviceData;
 using Torrozo.Core.RT.Device;
+using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.SCCore;

@@ -530,9 +530,9 @@ namespace VirgoRT.FAs
                 var format = e.Inputs.DataItem[0][1].Format;
                 var down = false;
 
-                // Only a TwoByteUInteger body is treated as raw bytes and decoded as UTF-8. Every
+                // Only a BinaryItem body is treated as raw bytes and decoded as UTF-8. Every
                 // other format is saved using its ToString text.
-                if (format == SECsFormat.TwoByteUInteger)
+                if (format == SECsFormat.BinaryItem)
                 {
                     down = DownLoadRecipeInByte(recipeName, (byte[])e.Inputs.DataItem[0][1].Value, out reason);
                 }

@@ -188,7 +188,7 @@ namespace VirgoRT.HostWrapper
                 reason = portId + " not valid";
                 return false;
             }
-            var port = RouteManager.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
+            var port = Singleton<RouteManager>.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
             if (port == null)
             {
                 reason = portId + " not valid";
@@ -217,7 +217,7 @@ namespace VirgoRT.HostWrapper
                 {
                     if (SC.GetValue<bool>("EFEM.CheckSideDoorOnEAPMap") == true)
                     {
-                        if (RouteManager.Instance.EFEM.EfemDevice.DoorSwitch != Torrozo.Sorter.Common.DoorSwitch.Closed)
+                        if (Singleton<RouteManager>.Instance.EFEM.EfemDevice.DoorSwitch != Torrozo.Sorter.Common.DoorSwitch.Closed)
                         {
                             reason = "EFEM side door not closed, can not map " + portId;
                             return false;
@@ -229,7 +229,7 @@ namespace VirgoRT.HostWrapper
                 {
                     if (SC.GetValue<bool>("EFEM.CheckCassetteDoorOnEAPMap") == true)
                     {
-                        if (RouteManager.Instance.EFEM.EfemDevice.CassetteDoor != Torrozo.Sorter.Common.CassetteDoor.Closed)
+                        if (Singleton<RouteManager>.Instance.EFEM.EfemDevice.CassetteDoor != Torrozo.Sorter.Common.CassetteDoor.Closed)
                         {
                             reason = "Cassette door not closed, can not map " + portId;
                             return false;
@@ -256,7 +256,7 @@ namespace VirgoRT.HostWrapper
                 return false;
             }
 
-            if (!RouteManager.Instance.IsAutoMode)
+            if (!Singleton<RouteManager>.Instance.IsAutoMode)
             {
                 reason = "System not in auto mode";
                 return false;
@@ -329,7 +329,7 @@ namespace VirgoRT.HostWrapper
                 reason = portId + " not valid";
                 return false;
             }
-            var port = RouteManager.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
+            var port = Singleton<RouteManager>.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
             if (port == null)
             {
                 reason = portId + " not valid";
@@ -358,7 +358,7 @@ namespace VirgoRT.HostWrapper
                 reason = portId + " not valid";
                 return false;
             }
-            var port = RouteManager.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
+            var port = Singleton<RouteManager>.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
             if (port == null)
             {
                 reason = portId + " not valid";
@@ -397,7 +397,7 @@ namespace VirgoRT.HostWrapper
                 reason = portId + " not valid";
                 return false;
             }
-            var port = RouteManager.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
+            var port = Singleton<RouteManager>.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
             if (port == null)
             {
                 reason = portId + " not valid";
@@ -426,7 +426,7 @@ namespace VirgoRT.HostWrapper
                 reason = portId + " not valid";
                 return false;
             }
-            var port = RouteManager.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
+            var port = Singleton<RouteManager>.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
             if (port == null)
             {
                 reason = portId + " not valid";
@@ -455,7 +455,7 @@ namespace VirgoRT.HostWrapper
                 reason = portId + " not valid";
                 return false;
             }
-            var port = RouteManager.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
+            var port = Singleton<RouteManager>.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
             if (port == null)
             {
                 reason = portId + " not valid";
@@ -483,7 +483,7 @@ namespace VirgoRT.HostWrapper
                 reason = portId + " not valid";
                 return false;
             }
-            var port = RouteManager.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
+            var port = Singleton<RouteManager>.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
             if (port == null)
             {
                 reason = portId + " not valid";
@@ -512,7 +512,7 @@ namespace VirgoRT.HostWrapper
                 reason = portId + " not valid";
                 return false;
             }
-            var port = RouteManager.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
+            var port = Singleton<RouteManager>.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
             if (port == null)
             {
                 reason = portId + " not valid";
@@ -541,7 +541,7 @@ namespace VirgoRT.HostWrapper
                 reason = portId + " not valid";
                 return false;
             }
-            var port = RouteManager.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
+            var port = Singleton<RouteManager>.Instance.EFEM.EfemDevice[_dicPortModule[portId]] as Loadport;
             if (port == null)
             {
                 reason = portId + " not valid";

@@ -16,7 +16,6 @@ using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.RT.Core.Applications;
 using MECF.Framework.RT.Core.Backend;
 using MECF.Framework.RT.Core.IoProviders;
-using VirgoRT.Backends;
 using VirgoRT.HostWrapper;
 using VirgoRT.Modules;
 using VirgoRT.Modules.PMs;

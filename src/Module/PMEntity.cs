@@ -962,7 +962,7 @@ namespace VirgoRT.Module
             if (_chamber.LiftPinPosition == _goalLiftPin)
             {
                 EV.PostInfoLog(Module.ToString(), string.Format("lift pin 当前位置 {0}", _chamber.LiftPinPosition));
-                Singleton<RouteManager>.Instance.EFEM.PostMsg(_goalLiftPin == MovementPosition.MVUp ? EfemEntity.MSG.PMPinUpComplete : EfemEntity.MSG.PMPinDownComplete, _ActivatedActionID);
+                Singleton<RouteManager>.Instance.EFEM.PostMsg(_goalLiftPin == MovementPosition.MVUp ? EfemEntity.MSG.PMLiftPinUp : EfemEntity.MSG.PMLiftPinDown, _ActivatedActionID);
                 // The goal and id go back to their defaults so a later move starts clean.
                 _goalLiftPin = MovementPosition.MVDown;
 

@@ -164,7 +164,7 @@ namespace VirgoRT.Modules
             });
             OP.Subscribe($"{ModuleName.EFEM}.Online", (cmd, args) =>
             {
-                PostMsg(MSG.Online);
+                PostMsg(MSG.Online, args?.Length > 0 ? args[0] : true);
 
                 return true;
             });
@@ -186,13 +186,13 @@ namespace VirgoRT.Modules
             });
             OP.Subscribe($"{ModuleName.RB1}.{EfemOperation.Extend}", (cmd, args) =>
             {
-                PostMsg(MSG.Extend, args[0], args[1], args[2]);
+                PostMsg(MSG.Extend, args);
 
                 return true;
             });
             OP.Subscribe($"{ModuleName.RB1}.{EfemOperation.Retract}", (cmd, args) =>
             {
-                PostMsg(MSG.Retract, args[0], args[1]);
+                PostMsg(MSG.Retract, args);
 
                 return true;
             });
@@ -566,7 +566,7 @@ namespace VirgoRT.Modules
                 if (fsm.ElapsedTime > timeout * 1000)
                 {
                     EV.PostAlarmLog(ModuleName.Aligner.ToString(), $"Align timeout");
-                    PostMsg(MSG.ActionDone, "alignment timeout");
+                    PostMsg(MSG.ActionDone, EfemOperation.EFEM_ALIGN);
                 }
             }
 
@@ -580,6 +580,7 @@ namespace VirgoRT.Modules
             bool v = (bool)param[0];
 
             _efem?.SetOnline(v);
+            IsOnline = v;
             return true;
         }
 
@@ -737,15 +738,15 @@ namespace VirgoRT.Modules
             byte slot = (byte)(int)param[1];
             Hand hand = Hand.Blade1;
             WaferSize size = (WaferSize)3;
-            if (WaferManager.Instance.CheckHasWafer(ModuleName.RB1, 0))
+            if (WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 0))
             {
                 hand = Hand.Blade1;
-                size = WaferManager.Instance.GetWafer(ModuleName.RB1, 0).Size;
+                size = WaferManager.Instance.GetWafer(ModuleName.Robot, 0).Size;
             }
-            else if (WaferManager.Instance.CheckHasWafer(ModuleName.RB1, 1))
+            else if (WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 1))
             {
                 hand = Hand.Blade2;
-                size = WaferManager.Instance.GetWafer(ModuleName.RB1, 1).Size;
+                size = WaferManager.Instance.GetWafer(ModuleName.Robot, 1).Size;
             }
 
             // Source and destination are the same position, so the robot moves there without
@@ -800,15 +801,15 @@ namespace VirgoRT.Modules
                 target = (ModuleName)param[0];
             else throw new ArgumentException("Argument error");
 
-            // The hand is parsed from param[2] as a string, and the same object is also cast to
-            // WaferSize below.
+            // The hand is parsed from param[2] as a string; the size is param[3] when given, else
+            // the size of the wafer on that blade.
             Hand hand = (Hand)Enum.Parse(typeof(Hand), (string)param[2]);
             ExtendParam extendPrm = new ExtendParam()
             {
                 Module = target,
                 Arm = hand,
                 Pos = (ExtendPos)Enum.Parse(typeof(ExtendPos), param[1] as string),
-                ws = (WaferSize)param[2]
+                ws = param.Length > 3 && Enum.TryParse(param[3]?.ToString(), out WaferSize w) ? w : (WaferManager.Instance.GetWafer(ModuleName.Robot, (int)hand)?.Size ?? (WaferSize)0)
             };
             if (!_efem.Extend(extendPrm))
                 return false;
@@ -824,7 +825,7 @@ namespace VirgoRT.Modules
                 target = (ModuleName)param[0];
             else throw new ArgumentException("Argument error");
 
-            Hand hand = (Hand)Enum.Parse(typeof(Hand), (string)param[2]);
+            Hand hand = param.Length > 2 ? (Hand)Enum.Parse(typeof(Hand), (string)param[2]) : Hand.Blade1;
             ExtendParam extendPrm = new ExtendParam()
             {
                 Module = target,

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using VirgoRT.Instances;
 using VirgoRT.HostWrapper;
-using VirgoRT.Job;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.Device;
 using Torrozo.Core.RT.Event;

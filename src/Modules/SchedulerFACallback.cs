@@ -14,7 +14,6 @@ using MECF.Framework.RT.EquipmentLibrary.LLModule;
 using Torrozo.Core.Common;
 using Torrozo.Core.Common.DeviceData;
 using MECF.Framework.Common.CommonData;
-using VirgoRT.Modules.Process;
 using VirgoCommon;
 using Torrozo.Core.RT.Device;
 

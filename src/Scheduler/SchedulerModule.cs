@@ -98,7 +98,7 @@ namespace VirgoRT.Scheduler
             EV.PostInfoLog("Scheduler", string.Format("Task start:{0}, {1}, {2}", _module, cmd, message), 2);
         }
 
-        protected void LogTaskDone(TaskType cmd, string message)
+        protected void LogTaskDone(TaskType cmd, string message = "")
         {
             EV.PostInfoLog("Scheduler", string.Format("Task done:{0}, {1}, {2}", _module, cmd, message), 2);
         }

@@ -386,7 +386,7 @@ namespace VirgoRT.Scheduler
         public bool IdlePurgeProcess(string recipeName)
         {
             _task = TaskType.IdlePurgeProcess;
-            _entityTaskToken = _entity.InvokeClean(recipeName, "");
+            _entityTaskToken = _entity.InvokeClean(recipeName, "", false);
             LogTaskStart(_task, $"recipe: {recipeName}, clean: {false}, with wafer: {false}");
 
             return _entityTaskToken != InvalidToken;
@@ -395,7 +395,7 @@ namespace VirgoRT.Scheduler
         public bool IdleCleanProcess(string recipeName)
         {
             _task = TaskType.IdleCleanProcess;
-            _entityTaskToken = _entity.InvokeClean(recipeName, "");
+            _entityTaskToken = _entity.InvokeClean(recipeName, "", false);
             LogTaskStart(_task, $"recipe: {recipeName}, clean: {true}, with wafer: {false}");
             return _entityTaskToken != InvalidToken;
         }
@@ -413,7 +413,7 @@ namespace VirgoRT.Scheduler
         public bool PreJobProcess(string recipeName)
         {
             _task = TaskType.PreJobProcess;
-            _entityTaskToken = _entity.InvokeClean(recipeName, "");
+            _entityTaskToken = _entity.InvokeClean(recipeName, "", false);
             LogTaskStart(_task, $"recipe: {recipeName}, clean: {true}, with wafer: {false}");
             return _entityTaskToken != InvalidToken;
         }
@@ -431,7 +431,7 @@ namespace VirgoRT.Scheduler
         public bool CompleteJobProcess(string recipeName)
         {
             _task = TaskType.CompleteJobProcess;
-            _entityTaskToken = _entity.InvokeClean(recipeName, "");
+            _entityTaskToken = _entity.InvokeClean(recipeName, "", false);
             LogTaskStart(_task, $"recipe: {recipeName}, clean: {true}, with wafer: {false}");
             return _entityTaskToken != InvalidToken;
         }

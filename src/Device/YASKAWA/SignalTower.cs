@@ -6,6 +6,7 @@ namespace VirgoRT.Device.YASKAWA
     using Torrozo.Core.Common.DeviceData;
     using Torrozo.Core.RT.DataCenter;
     using VirgoCommon;
+    using VirgoRT.Devices.EFEM;
 
     internal sealed class SignalTower
     {

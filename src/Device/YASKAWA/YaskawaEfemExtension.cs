@@ -74,6 +74,8 @@ namespace VirgoRT.Device.YASKAWA
                            {
                                case EfemOperation.CLP:
                                case EfemOperation.CLM: 
+                               case EfemOperation.Mapping:
+                               case EfemOperation.Track:
                                    message.Data.Add(headArray[3]);
                                    break;
 
@@ -81,9 +83,10 @@ namespace VirgoRT.Device.YASKAWA
                                    // The fixed prefix length assumes the reply starts with exactly
                                    // "INF:CSTID/P1/". For P2, "P2" has the same length as "P1", so
                                    // the offset still matches.
-                                   message.Data.Add(message.RawString.Substring("INF:CSTID/P1/".Length));
+                                   message.Data.Add(message.RawString.Substring("INF:CSTID/P1/".Length).TrimEnd(';'));
                                    break;
                                case EfemOperation.RSVSMPL:
+                               case EfemOperation.LPStatusChanged:
                                    // Index 2 is the module id field, so the module id is the first
                                    // data item.
                                    message.Data.Add(headArray[2]);
@@ -292,7 +295,26 @@ namespace VirgoRT.Device.YASKAWA
             { ModuleName.Aligner3, "ALIGN3" },
             { ModuleName.Aligner4, "ALIGN4" },
             { ModuleName.BM1, "ALIGN" },
-            { ModuleName.BM2, "ALIGN2" }
+            { ModuleName.BM2, "ALIGN2" },
+            { ModuleName.EFEM, ALL },
+            { ModuleName.RB1, "ROB" },
+            { ModuleName.EfemRobot, "ROB" },
+            { ModuleName.LoadPort1, "P1" },
+            { ModuleName.LoadPort2, "P2" },
+            { ModuleName.LPA, "P1" },
+            { ModuleName.LPB, "P2" },
+            { ModuleName.LP1, "P1" },
+            { ModuleName.LP2, "P2" },
+            { ModuleName.Aligner1, "ALIGN" },
+            { ModuleName.Aligner2, "ALIGN2" },
+            { ModuleName.AL1, "ALIGN" },
+            { ModuleName.AL2, "ALIGN2" },
+            { ModuleName.ALN3, "ALIGN3" },
+            { ModuleName.ALN4, "ALIGN4" },
+            { ModuleName.Cooling1, "COOL1" },
+            { ModuleName.Cooling2, "COOL2" },
+            { ModuleName.PMA, "PMA" },
+            { ModuleName.PMB, "PMB" },
         };
 
         /// <summary>
@@ -302,8 +324,8 @@ namespace VirgoRT.Device.YASKAWA
         {
             { ALL, ModuleName.System },
             { "System", ModuleName.System },
-            { "P1", ModuleName.PM1 },
-            { "P2", ModuleName.PM2 },
+            { "P1", ModuleName.LoadPort1 },
+            { "P2", ModuleName.LoadPort2 },
             { "LLA", ModuleName.LLA },
             { "LLB", ModuleName.LLB },
             { "ALIGN", ModuleName.BM1 },

@@ -16,7 +16,6 @@ using Torrozo.Sorter.Common;
 using MECF.Framework.Common.Equipment;
 using VirgoRT.Device;
 using VirgoRT.Devices.YASKAWA;
-using VirgoRT.RecipeDefine;
 
 namespace VirgoRT.Devices.EFEM
 {
@@ -167,7 +166,7 @@ namespace VirgoRT.Devices.EFEM
             }
         }
 
-        public void UpdateStatus(ushort Id, ActionStatus st)
+        public void UpdateStatus(ushort Id, ActionStatus st, string data = null)
         {
             lock (_lockerAction)
             {
@@ -185,7 +184,7 @@ namespace VirgoRT.Devices.EFEM
                 {
                     // Post-work runs before removal and inside the lock, so a handler that
                     // re-enters this queue on the same thread takes the same lock.
-                    act.OnPostWork(null);
+                    act.OnPostWork(data);
                     _actions.Remove(act);
                     LOG.Write(string.Format("efem action [{0}] [{1}] removed from queue", act.GetType().Name, act.ID), 2);
                 }

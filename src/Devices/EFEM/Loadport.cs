@@ -18,7 +18,7 @@ using VirgoRT.Device;
 using VirgoRT.Device.YASKAWA;
 using VirgoRT.Devices.YASKAWA;
 using VirgoRT.Modules;
-using VirgoRT.Modules.EfemEntity;
+using static VirgoRT.Modules.EfemEntity;
 
 namespace VirgoRT.Devices.EFEM
 {
@@ -176,13 +176,14 @@ namespace VirgoRT.Devices.EFEM
         public void Home()
         {
             // Home is rejected only while busy. Unlike the other commands it is allowed in the
-            // error state, because OnHomed is what clears IsError.
+            // error state: the error is cleared as the home starts (OnHomeFailed sets it again).
             if (IsBusy)
             {
                 EV.PostInfoLog(Module.ToString(), string.Format("{0} is busy can not home", Module));
                 return;
             }
 
+            IsError = false;
             IsBusy = true;
             _controller.Home(Module);
         }
@@ -459,12 +460,10 @@ namespace VirgoRT.Devices.EFEM
             _faCallback.Unclamped(this);
         }
 
-        /// <summary>
-        /// This handler leaves IsBusy set, so after an unclamp failure the port refuses further
-        /// commands until some other callback clears it.
-        /// </summary>
         public void OnUnclampFailed(string data)
         {
+            IsError = true;
+            IsBusy = false;
         }
         #endregion
 

@@ -58,8 +58,8 @@ namespace VirgoRT.Devices.YASKAWA
         /// </summary>
         public override void OnPostWork(string data = null)
         {
-            _efem[ModuleName.LoadLock].OnHomed();
-            _efem[ModuleName.TMRobot].OnHomed();
+            _efem[ModuleName.LoadPort1].OnHomed();
+            _efem[ModuleName.LoadPort2].OnHomed();
             ((_efem as Efem).MoveInfo).Action = RobotAction.Home;
             ((_efem as Efem).MoveInfo).BladeTarget = "System";
             base.OnPostWork(data);

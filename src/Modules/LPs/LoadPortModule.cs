@@ -202,7 +202,7 @@ namespace VirgoRT.Modules.LPs
 
 			OP.Subscribe(Module + ".Online", (string cmd, object[] args) =>
 			{
-				PostMsg(MSG.Online);
+				PostMsg(MSG.Online, args?.Length > 0 ? args[0] : true);
 				return true;
 			});
 
@@ -565,8 +565,8 @@ namespace VirgoRT.Modules.LPs
 
 		private bool fnOnline(object[] param)
 		{
-			// Online needs a bool as its first argument. The OP handler posts Online with no
-			// argument, so param[0] is not supplied on that path.
+			// Online needs a bool as its first argument; the OP handler posts true when it is
+			// called without one.
 			var online = (bool)param[0];
 			_efem.SetOnline(ModuleHelper.Converter(Module), online);
 			return true;

@@ -68,7 +68,7 @@ namespace VirgoRT.Modules.LPs
             Tuple<bool, Result> result = ExecuteAndWait(id, delegate ()
                 {
                     Notify(string.Format("Start write tag data {0} to {1}", TagDataSetPoint, _lpModule.LPDevice.Module));
-                    _lpModule.LPDevice.WriteCarrierID(TagDataSetPoint);
+                    _lpModule.LPDevice.WriteTagData(TagDataSetPoint);
                     return true; //must return a bool value
                 },
                 delegate ()

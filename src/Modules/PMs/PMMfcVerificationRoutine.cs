@@ -16,7 +16,6 @@ namespace VirgoRT.Modules.PMs
 
     using VirgoRT.Devices;
     using VirgoRT.Devices.IODevices;
-    using VirgoRT.Process;
 
     /// <summary>
     /// Measures one MFC by rate of rise: pump down, flow gas, close the pump valve and time the

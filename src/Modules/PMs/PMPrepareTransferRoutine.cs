@@ -14,7 +14,6 @@ using VirgoRT.Devices;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.Schedulers;
 using MECF.Framework.Common.SubstrateTrackings;
-using VirgoRT.Configuration;
 
 namespace VirgoRT.Modules.PMs
 {

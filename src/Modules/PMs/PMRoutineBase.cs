@@ -1,9 +1,7 @@
 using System;
 using MECF.Framework.Common.Equipment;
 using VirgoCommon;
-using VirgoCommon.TransferObjects;
 using MECF.Framework.Common.SubstrateTrackings;
-using VirgoRT.Events;
 using Torrozo.Core.Common.DeviceData;
 using Torrozo.Core.RT.Device;
 using Torrozo.Core.RT.DataCenter;
@@ -14,7 +12,6 @@ using Torrozo.Core.RT.Routine;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
 using VirgoRT.Devices;
-using VirgoRT.Modules.VacuumRobot;
 using ValveType = VirgoRT.Devices.ValveType;
 
 namespace VirgoRT.Modules.PMs

@@ -24,23 +24,6 @@ namespace VirgoRT.Modules.PMs
 {
     class ProcessRoutine : PMRoutineBase
     {
-        public class RecipeRunningInfo
-        {
-            public Guid InnerId { get; set; }
-            public RecipeHead Head { get; set; }
-            public List<RecipeStep> RecipeStepList { get; set; }
-
-            public string RecipeName { get; set; }
-            public DateTime BeginTime { get; set; }
-            public DateTime EndTime { get; set; }
-            public int StepNumber { get; set; }
-            public string StepName { get; set; }
-            public double StepTime { get; set; }
-            public double StepElapseTime { get; set; }
-            public double TotalTime { get; set; }
-            public double TotalElapseTime { get; set; }
-        }
-
         protected PMEntity _chamberEntity;
         public DateTime RecipeStartTime { get; private set; }
         private RecipeFACallback _faCallback;

@@ -66,7 +66,7 @@ namespace VirgoRT.Modules.PMs
                 _pumpValveDelay = SC.GetValue<int>(Module + ".Pump.PumpValveDelay");
                 Notify("开始");
 
-                return Result.DONE;
+                return Result.RUN;
             }
             return Result.FAIL;
         }
@@ -94,7 +94,7 @@ namespace VirgoRT.Modules.PMs
             }
             catch (RoutineBreakException)
             {
-                return Result.DONE;
+                return Result.RUN;
             }
             catch (RoutineFaildException)
             {
@@ -107,7 +107,7 @@ namespace VirgoRT.Modules.PMs
                 return Result.FAIL;
             }
             Notify("结束");
-            return Result.RUN;
+            return Result.DONE;
         }
 
         public override void Abort()
