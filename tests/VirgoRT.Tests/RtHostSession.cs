@@ -70,6 +70,44 @@ namespace VirgoRT.Tests
             return line?.Substring(name.Length + 3);
         }
 
+        /// <summary>Runs an operation line; true when the program accepted it.</summary>
+        public bool Do(string line, int seconds = 10)
+        {
+            Send(line);
+            var op = line.Split(' ')[0];
+            var reply = WaitFor("^" + Regex.Escape(op) + ": (accepted|not accepted)", seconds);
+            return reply != null && reply.StartsWith(op + ": accepted");
+        }
+
+        /// <summary>Polls a data item until it shows the expected text; returns the last value seen.</summary>
+        public string WaitData(string name, string expected, int seconds = 60)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            string value;
+            do
+            {
+                value = Poll(name);
+                if (value == expected) break;
+                Thread.Sleep(500);
+            } while (DateTime.Now < end);
+            return value;
+        }
+
+        /// <summary>Sends a command to the device simulators' control port (start-sims.sh ctl).</summary>
+        public static string Sims(string command)
+        {
+            var info = new ProcessStartInfo("bash", "stubs/Simulators/start-sims.sh ctl " + command)
+            {
+                WorkingDirectory = Root, UseShellExecute = false, RedirectStandardOutput = true,
+            };
+            using (var p = Process.Start(info))
+            {
+                var output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output.Trim();
+            }
+        }
+
         public bool WaitExit(int seconds) => _process.WaitForExit(seconds * 1000);
 
         public void Dispose()
@@ -87,5 +125,21 @@ namespace VirgoRT.Tests
             while (dir.Length > 1 && !File.Exists(Path.Combine(dir, "test.sh"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
             return dir;
         }
+    }
+}
+
+namespace VirgoRT.Tests
+{
+    /// <summary>The program started and launched, shared by the tests of one class (IClassFixture).</summary>
+    public sealed class RunningRt : IDisposable
+    {
+        public RtHostSession Rt { get; } = new RtHostSession();
+
+        public RunningRt()
+        {
+            if (Rt.WaitFor("succeed to Launch", 120) == null) throw new InvalidOperationException(Rt.Output);
+        }
+
+        public void Dispose() => Rt.Dispose();
     }
 }
