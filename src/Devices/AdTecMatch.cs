@@ -166,6 +166,7 @@ namespace VirgoRT.Devices
         public override void SetMatchPosition(float c1, float c2, out string reason)
         {
             reason = "";
+            SetPosition(c1, c2);
         }
 
         /// <summary>
@@ -306,6 +307,7 @@ namespace VirgoRT.Devices
         private bool SetMatchMode(out string reason, int time, object[] param)
         {
             base.SetMatchMode((string)param[0], out reason);
+            SetWorkMode(TuneMode1);
             return true;
         }
         #endregion

@@ -265,7 +265,7 @@ namespace VirgoRT.Devices
 
         public bool HasGasOutOfRange
         {
-            get => _gasLines.All(gl => gl.IsOutOfRange);
+            get => _gasLines.Any(gl => gl.IsOutOfRange);
         }
 
         #endregion
@@ -492,9 +492,9 @@ namespace VirgoRT.Devices
         public override bool CheckArmExtendOK() { return _ArmNotExtend.Value; }
         public override bool CheckAtm()
         {
-            // Atmosphere needs both the switch and a reading above 700000 in the gauge's units, so
-            // either one alone is not enough.
-            return (_ATM_sw.Value && ChamberPressure > 700000);
+            // Atmosphere needs both the switch and a reading above 700000 mTorr on the full-range
+            // chamber gauge (the process gauge reads at most 10000), so either one alone is not enough.
+            return (_ATM_sw.Value && ChamberPressurePressure > 700000);
         }
         public override bool CheckVacuum()
         {
@@ -661,6 +661,7 @@ namespace VirgoRT.Devices
 
         public void SetGuidePin(WaferSize ws, MovementPosition dirt)
         {
+            ws = PinSize(ws);
             if (ws == WaferSize.Small)
                 SetGuidePinSmall(dirt);
             else if (ws == WaferSize.Medium)
@@ -669,6 +670,7 @@ namespace VirgoRT.Devices
 
         public void PrepareGuidePinForPlace(WaferSize ws)
         {
+            ws = PinSize(ws);
             // For each size, one pin holds the substrate and every other pin is lowered, so a pin
             // left up from an earlier size cannot obstruct the new wafer.
             if (ws == WaferSize.Small)
@@ -693,6 +695,7 @@ namespace VirgoRT.Devices
         /// </summary>
         public bool CheckGuidePinIsReadyForTransfer(WaferSize ws)
         {
+            ws = PinSize(ws);
             if (ws == WaferSize.Small)
             {
                 return SmallPosition == MovementPosition.Up && MediumPosition == MovementPosition.Down;
@@ -707,6 +710,18 @@ namespace VirgoRT.Devices
             }
             else
                 return false;
+        }
+
+        /// <summary>
+        /// Wafers carry their WS size; the guide pins know Small/Medium/Large. The System small and
+        /// mid wafer sizes (as DeviceManager maps them) take the small and medium pins, any other
+        /// size needs both pins down.
+        /// </summary>
+        private WaferSize PinSize(WaferSize ws)
+        {
+            var dm = Singleton<VirgoRT.Instances.DeviceManager>.Instance;
+            if (ws == WaferSize.Small || ws == WaferSize.Medium || ws == WaferSize.UNKNOWN || ws == WaferSize.WSUnknown) return ws;
+            return ws == dm.SmallPinWaferSize ? WaferSize.Small : ws == dm.MediumPinWaferSize ? WaferSize.Medium : WaferSize.Large;
         }
 
         private void SetGuidePinSmall(MovementPosition dirt)

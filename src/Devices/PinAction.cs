@@ -85,13 +85,13 @@ namespace VirgoRT.Devices
                 // maps to slot 0, any other blade to slot 1, chamber slot is always 0.
                 if (Pos == MovementPosition.WaferUp)
                 {
-                    Singleton<WaferManager>.Instance.WaferMoved(ModuleName.AL, _Blade == Hand.Blade1 ? 0 : 1, Module, 0);
+                    Singleton<WaferManager>.Instance.WaferMoved(ModuleName.Robot, _Blade == Hand.Blade1 ? 0 : 1, Module, 0);
                 }
                 else
                 {
                     // Any other position is treated as the reverse transfer, chamber slot 0 back
                     // onto the blade slot.
-                    Singleton<WaferManager>.Instance.WaferMoved(Module, 0, ModuleName.AL, _Blade == Hand.Blade1 ? 0 : 1);
+                    Singleton<WaferManager>.Instance.WaferMoved(Module, 0, ModuleName.Robot, _Blade == Hand.Blade1 ? 0 : 1);
                 }
             }
         }

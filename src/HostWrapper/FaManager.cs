@@ -113,6 +113,9 @@ namespace VirgoRT.HostWrapper
             { "1", ModuleName.LP1 },
             { "2", ModuleName.LP2},
         };
+        // The load-port modules register their operations as LPA/LPB, and jobs take the wafer location LoadPort1/2.
+        private Dictionary<string, ModuleName> _dicPortOp = new Dictionary<string, ModuleName> { { "1", ModuleName.LPA }, { "2", ModuleName.LPB } };
+        private Dictionary<string, ModuleName> _dicPortStation = new Dictionary<string, ModuleName> { { "1", ModuleName.LoadPort1 }, { "2", ModuleName.LoadPort2 } };
         public void Initialize()
         {
             // The GEM model must be loaded before the command and data subscriptions below are
@@ -266,7 +269,7 @@ namespace VirgoRT.HostWrapper
             {
                 {"JobId", jobId },
                 {"LotId", lotId },
-                {"Module", _dicPortModule[portId].ToString () },
+                {"Module", _dicPortStation[portId].ToString () },
                 {"SlotSequence", slotSequence },
                 {"AutoStart", false }
             };
@@ -346,7 +349,7 @@ namespace VirgoRT.HostWrapper
                 return false;
             }
 
-            OP.DoOperation(string.Format("{0}.Load", _dicPortModule[portId]));
+            OP.DoOperation(string.Format("{0}.Load", _dicPortOp[portId]));
             reason = string.Empty;
             return true;
         }
@@ -379,11 +382,11 @@ namespace VirgoRT.HostWrapper
             // which leaves the carrier for a separate Unclamp.
             if (SC.GetValue<bool>("EFEM.AutoUnlockAfterUnload"))
             {
-                OP.DoOperation(string.Format("{0}.Unload", _dicPortModule[portId]));
+                OP.DoOperation(string.Format("{0}.Unload", _dicPortOp[portId]));
             }
             else
             {
-                OP.DoOperation(string.Format("{0}.Undock", _dicPortModule[portId]));
+                OP.DoOperation(string.Format("{0}.Undock", _dicPortOp[portId]));
             }
 
             reason = string.Empty;
@@ -414,7 +417,7 @@ namespace VirgoRT.HostWrapper
                 return false;
             }
 
-            OP.DoOperation(string.Format("{0}.Clamp", _dicPortModule[portId]));
+            OP.DoOperation(string.Format("{0}.Clamp", _dicPortOp[portId]));
             reason = string.Empty;
             return true;
         }
@@ -443,7 +446,7 @@ namespace VirgoRT.HostWrapper
                 return false;
             }
 
-            OP.DoOperation(string.Format("{0}.Unclamp", _dicPortModule[portId]));
+            OP.DoOperation(string.Format("{0}.Unclamp", _dicPortOp[portId]));
             reason = string.Empty;
             return true;
         }
@@ -472,7 +475,7 @@ namespace VirgoRT.HostWrapper
                 return false;
             }
 
-            OP.DoOperation(string.Format("{0}.ReadCarrierId", _dicPortModule[portId]));
+            OP.DoOperation(string.Format("{0}.ReadCarrierId", _dicPortOp[portId]));
             reason = string.Empty;
             return true;
         }
@@ -500,7 +503,7 @@ namespace VirgoRT.HostWrapper
                 return false;
             }
 
-            OP.DoOperation(string.Format("{0}.ReadTagData", _dicPortModule[portId]));
+            OP.DoOperation(string.Format("{0}.ReadTagData", _dicPortOp[portId]));
             reason = string.Empty;
             return true;
         }
@@ -529,7 +532,7 @@ namespace VirgoRT.HostWrapper
                 return false;
             }
 
-            OP.DoOperation(string.Format("{0}.WriteCarrierID", _dicPortModule[portId]), carrierID);
+            OP.DoOperation(string.Format("{0}.WriteCarrierID", _dicPortOp[portId]), carrierID);
             reason = string.Empty;
             return true;
         }
@@ -558,7 +561,7 @@ namespace VirgoRT.HostWrapper
                 return false;
             }
 
-            OP.DoOperation(string.Format("{0}.WriteTagData", _dicPortModule[portId]), tagData);
+            OP.DoOperation(string.Format("{0}.WriteTagData", _dicPortOp[portId]), tagData);
             reason = string.Empty;
             return true;
         }

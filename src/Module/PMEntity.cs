@@ -288,6 +288,7 @@ namespace VirgoRT.Module
             Transition(VirgoCommon.PMState.Idle, MSG.CloseSlitDoor, FnCloseSlitDoor, VirgoCommon.PMState.CloseSlitDoor);
             Transition(VirgoCommon.PMState.CloseSlitDoor, FSM_MSG.TIMER, FnCloseSlitDoorTimeout, VirgoCommon.PMState.Idle);
             Transition(VirgoCommon.PMState.Idle, MSG.MoveGuidePin, FnSetGuidePin, VirgoCommon.PMState.MoveGuidePin);
+            Transition(VirgoCommon.PMState.Idle, MSG.TransferHandoff, FnTransferHandoff, VirgoCommon.PMState.Idle);
             Transition(VirgoCommon.PMState.MoveGuidePin, FSM_MSG.TIMER, FnGuidePinTimeout, VirgoCommon.PMState.Idle);
 
             Transition(VirgoCommon.PMState.Idle, MSG.Clean, FnPreClean, VirgoCommon.PMState.Clean);
@@ -369,9 +370,9 @@ namespace VirgoRT.Module
             //Operation Center
             OP.Subscribe($"{Module}.{RtOperation.PM_GasFlow}", (cmd, args) => CheckToPostMessage((int)MSG.GasFlow, args));
             OP.Subscribe($"{Module}.{RtOperation.PM_RfPower}", (cmd, args) => CheckToPostMessage((int)MSG.RfPower, args));
-            // Lift pin moves from an operator pass 0 as the action id and ask for the pin delay;
-            // the pick flag is the position argument object left to the handler's casts.
-            OP.Subscribe($"{Module}.{RtOperation.PM_MoveLiftPin}", (cmd, args) => CheckToPostMessage((int)MSG.MoveLiftPin, args[0], 0, true));
+            // Lift pin moves from an operator pass 0 as the action id, the pick flag and no pin
+            // delay, in the order and types the handler casts (position, ushort id, pick, delay).
+            OP.Subscribe($"{Module}.{RtOperation.PM_MoveLiftPin}", (cmd, args) => CheckToPostMessage((int)MSG.MoveLiftPin, args[0], (ushort)0, true, false));
             OP.Subscribe($"{Module}.{RtOperation.PM_MoveGuidePin}", (cmd, args) => CheckToPostMessage((int)MSG.MoveGuidePin, args[0], args[1]));
             OP.Subscribe($"{Module}.Home", (cmd, args) => CheckToPostMessage((int)MSG.Home));
             OP.Subscribe($"{Module}.{RtOperation.PM_Reset}", (cmd, args) => CheckToPostMessage((int)MSG.Reset));
@@ -556,8 +557,9 @@ namespace VirgoRT.Module
             Result r = _gasFlowRoutine.Monitor();
             if (r == Result.FAIL || r == Result.ABORT)
             {
+                // Stays in GasFlow so the posted Abort closes the valve and stops the gas.
                 PostMsg(MSG.Abort);
-                return true;
+                return false;
             }
             return false;
         }
@@ -1026,6 +1028,13 @@ namespace VirgoRT.Module
             return true;
         }
 
+        private bool FnTransferHandoff(object[] param)
+        {
+            // Pins up for a pick, down for a place; the type comes as its name or the enum.
+            _chamber.TransferHandoff((EnumTransferType)Enum.Parse(typeof(EnumTransferType), param[0].ToString()));
+            return true;
+        }
+
         private bool FnGuidePinTimeout(object[] param)
         {
             // The guide pin is not polled; the state returns to Idle on the next tick.
@@ -1237,7 +1246,9 @@ namespace VirgoRT.Module
             Result r = _postProcessRoutine.Monitor();
             if (r == Result.DONE)
             {
-                Singleton<WaferManager>.Instance.UpdateWaferProcessStatus(Module, 0, EnumWaferProcessStatus.Completed);
+                // A recipe aborted in Process has already marked the wafer Failed; that stays.
+                if (Singleton<WaferManager>.Instance.GetWafer(Module, 0).ProcessState != EnumWaferProcessStatus.Failed)
+                    Singleton<WaferManager>.Instance.UpdateWaferProcessStatus(Module, 0, EnumWaferProcessStatus.Completed);
                 return true;
             }
             if (r == Result.FAIL)
@@ -1427,12 +1438,12 @@ namespace VirgoRT.Module
         /// <returns></returns>
         public bool IsPrepareTransferReady(ModuleName robot, EnumTransferType type, int slot, Hand blade)
         {
-            if (type == MECF.Framework.Common.Schedulers.EnumTransferType.Place)  // place
+            if (type == MECF.Framework.Common.Schedulers.EnumTransferType.Pick)  // pick
             {
-                // For a place, the size of the wafer already in slot 0 of the chamber is checked.
+                // For a pick, the size of the wafer in slot 0 of the chamber is checked.
                 return _chamber.CheckEnableTransfer(type, Singleton<WaferManager>.Instance.GetWafer(_chamber.Module, 0).Size);
             }
-            if (type == MECF.Framework.Common.Schedulers.EnumTransferType.Pick)  // pick
+            if (type == MECF.Framework.Common.Schedulers.EnumTransferType.Place)  // place
             {
                 WaferSize size = Singleton<WaferManager>.Instance.GetWafer(robot, (int)blade).Size;
                 var sizes = SC.GetStringValue(string.Format("{0}.SupportedWaferSize", this.Module));

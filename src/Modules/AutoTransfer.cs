@@ -212,9 +212,12 @@ namespace VirgoRT.Modules
             _dbCallback = new SchedulerDBCallback();
             if (SC.GetValue<bool>("System.PMAIsInstalled"))
                 _lstPms.Add(_pma);
+            if (SC.GetValue<bool>("System.PMBIsInstalled"))
+                _lstPms.Add(_pmb);
             CoolingLimit = SC.GetValue<int>("System.CoolingTimeLimit");
-            _lstCoolings.AddRange(new SchedulerAligner[] { _cooling1});
-            _lstLps.AddRange(new SchedulerLoadPort[] { _lp1 });
+            _lstAligners.AddRange(new SchedulerAligner[] { _aligner1, _aligner2 });
+            _lstCoolings.AddRange(new SchedulerAligner[] { _cooling1, _cooling2 });
+            _lstLps.AddRange(new SchedulerLoadPort[] { _lp1, _lp2 });
             DATA.Subscribe("Scheduler.LP1CycledWafer",()=>_lp1cycledWafer);
             DATA.Subscribe("Scheduler.LP2CycledWafer",()=>_lp2cycledWafer);
             DATA.Subscribe("Scheduler.LP1CycledCount",()=>_lp1cycledCount);
@@ -469,6 +472,12 @@ namespace VirgoRT.Modules
                 ProcessJobInfo pjInfo = new ProcessJobInfo();
                 pjInfo.Name = jobId + "_" + (i + 1).ToString();
                 pjInfo.Sequence = SequenceInfoHelper.GetInfo(mapPjSeq[keys[i]]);
+                if (pjInfo.Sequence == null)
+                {
+                    EV.PostWarningLog(LogSource, "sequence not valid, " + mapPjSeq[keys[i]]);
+                    _faCallback.JobCreateFailed(module, lotId, jobId, "");
+                    return;
+                }
                 pjInfo.ControlJobName = info.Name;
                 pjInfo.LotName = lotId;
                 pjInfo.SlotWafers = mapPj[keys[i]];
@@ -598,7 +607,6 @@ namespace VirgoRT.Modules
             }
 
             _faCallback.JobStopped(cj, GetFirstProcessJob(cj));
-            _dbCallback.LotFinished(cj);
         }
         /// <summary>
         /// Removes the job and its process jobs at once. Wafers lose their process job link, so
@@ -734,8 +742,8 @@ namespace VirgoRT.Modules
             }
             if (WaferManager.Instance.CheckHasWafer(ModuleName.PMA, 0))
                 modName += string.Format("{0}{1}", modName == "" ? "" : ", ", ModuleName.PMA);
-            if (WaferManager.Instance.CheckHasWafer(ModuleName.CoolingStage1, 0))
-                modName += string.Format("{0}{1}", modName == "" ? "" : ", ", ModuleName.CoolingStage1);
+            if (WaferManager.Instance.CheckHasWafer(ModuleName.Cooling1, 0))
+                modName += string.Format("{0}{1}", modName == "" ? "" : ", ", ModuleName.Cooling1);
             if (WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 0))
                 modName += string.Format("{0}{1} primary arm", modName == "" ? "" : ", ", ModuleName.Robot);
             if (WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 1))
@@ -754,7 +762,7 @@ namespace VirgoRT.Modules
                     return Result.FAIL;
                 }
             }
-            return Result.DONE;
+            return Result.RUN;
         }
         #endregion
 
@@ -773,7 +781,7 @@ namespace VirgoRT.Modules
             }
             MonitorJobTasks();
             MonitorCleanTasks();
-            return Result.DONE;
+            return Result.RUN;
         }
 
         public Result MonitorJobTasks()
@@ -868,8 +876,8 @@ namespace VirgoRT.Modules
                 {
                     _mapLpAligner[ModuleName.LoadPort1] = ModuleName.Aligner1;
                     _mapLpAligner[ModuleName.LoadPort2] = ModuleName.Aligner2;
-                    _mapLpCooling[ModuleName.LoadPort1] = ModuleName.CoolingStage1;
-                    _mapLpCooling[ModuleName.LoadPort2] = ModuleName.CoolingStage2;
+                    _mapLpCooling[ModuleName.LoadPort1] = ModuleName.Cooling1;
+                    _mapLpCooling[ModuleName.LoadPort2] = ModuleName.Cooling2;
                     bool hasValueDefine = false;
                     // A job bound to a single chamber fixes its port to that chamber, and the
                     // other port gets the other chamber.
@@ -996,9 +1004,8 @@ namespace VirgoRT.Modules
                         }
                         _faCallback.JobFinished(cj, GetFirstProcessJob(cj));
                         _dbCallback.LotFinished(cj);
-                        // Uses the count before this pass increments it, so in cycle mode the port
-                        // is noted complete only on a later pass.
-                        if (!_isCycleMode || (lpCycledCount >= lpCycleSetPoint))
+                        // The count is incremented later in this pass, so the last cycle is count + 1.
+                        if (!_isCycleMode || (lpCycledCount + 1 >= lpCycleSetPoint))
                             (GetModule(cj.Module) as SchedulerLoadPort).NoteJobComplete();
                     }
                 }
@@ -3030,7 +3037,7 @@ namespace VirgoRT.Modules
                 return false;
             if (wafer.NextSequenceStep >= wafer.ProcessJob.Sequence.Steps.Count)
                 return false;
-            if (wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepModules.Contains(ModuleName.CoolingStage1) || wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepModules.Contains(ModuleName.CoolingStage2))
+            if (wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepModules.Contains(ModuleName.Cooling1) || wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepModules.Contains(ModuleName.Cooling2))
                 return true;
             return false;
         }
@@ -3121,7 +3128,7 @@ namespace VirgoRT.Modules
                 return false;
             if (wafer.NextSequenceStep >= wafer.ProcessJob.Sequence.Steps.Count)
                 return false;
-            if (!wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepModules.Contains(ModuleName.CoolingStage1) && !wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepModules.Contains(ModuleName.CoolingStage2))
+            if (!wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepModules.Contains(ModuleName.Cooling1) && !wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepModules.Contains(ModuleName.Cooling2))
                 return false;
             return true;
         }
@@ -3249,7 +3256,7 @@ namespace VirgoRT.Modules
             }
             // The second part uses || where the first uses &&, so an enabled second blade counts
             // as a target even when it holds a wafer.
-            if ((_efemRobot.Blade1Enable && WaferManager.Instance.CheckNoWafer(ModuleName.EfemRobot, 0)) || (_efemRobot.Blade2Enable || WaferManager.Instance.CheckNoWafer(ModuleName.EfemRobot, 1)))
+            if ((_efemRobot.Blade1Enable && WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 0)) || (_efemRobot.Blade2Enable && WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 1)))
                 return true;
             return false;
         }
@@ -3441,7 +3448,7 @@ namespace VirgoRT.Modules
                 return false;
             SequenceStepInfo stepInfo = wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep];
             if (!stepInfo.StepModules.Contains(ModuleName.Aligner1) && !stepInfo.StepModules.Contains(ModuleName.Aligner2)
-                && !stepInfo.StepModules.Contains(ModuleName.CoolingStage1) && !stepInfo.StepModules.Contains(ModuleName.CoolingStage2))
+                && !stepInfo.StepModules.Contains(ModuleName.Cooling1) && !stepInfo.StepModules.Contains(ModuleName.Cooling2))
                 return false;
             Dictionary<string, object> stepParameter = (Dictionary<string, object>)stepInfo.StepParameter;
             if (!stepParameter.ContainsKey("CoolingTime"))
@@ -3458,7 +3465,7 @@ namespace VirgoRT.Modules
         private int GetWaferCountOutofLP(ModuleName lp)
         {
             int count = 0;
-            List<ModuleName> modules = new List<ModuleName>() { ModuleName.Robot, ModuleName.Aligner1, ModuleName.Aligner2, ModuleName.CoolingStage1, ModuleName.CoolingStage2, ModuleName.PMA, ModuleName.PMB };
+            List<ModuleName> modules = new List<ModuleName>() { ModuleName.Robot, ModuleName.Aligner1, ModuleName.Aligner2, ModuleName.Cooling1, ModuleName.Cooling2, ModuleName.PMA, ModuleName.PMB };
             foreach (ModuleName module in modules)
             {
                 if (ModuleHelper.IsPm(module) && !GetModule(module.ToString()).IsOnline)
@@ -3629,8 +3636,8 @@ namespace VirgoRT.Modules
         {
             List<Tuple<ModuleName, int>> slots = new List<Tuple<ModuleName, int>>()
             {
-                Tuple.Create(ModuleName.CoolingStage1, 0),
-                Tuple.Create(ModuleName.CoolingStage2, 0),
+                Tuple.Create(ModuleName.Cooling1, 0),
+                Tuple.Create(ModuleName.Cooling2, 0),
             };
             int count = 0;
             foreach (Tuple<ModuleName, int> slot in slots)

@@ -687,9 +687,9 @@ namespace VirgoRT.Modules
             {
                 size = (WaferSize)param[3];
             }
-            // The robot side uses the hand number as its slot, so Blade1 and Blade2 map to RB1
+            // The robot side uses the hand number as its slot, so Blade1 and Blade2 map to Robot
             // slots by their enum values.
-            MoveParam movePrm = new MoveParam(source, slot, ModuleName.RB1, (byte)hand, hand, size);
+            MoveParam movePrm = new MoveParam(source, slot, ModuleName.Robot, (byte)hand, hand, size);
             if (!_efem.Pick(movePrm))
                 return false;
             return true;
@@ -717,8 +717,8 @@ namespace VirgoRT.Modules
                 size = (WaferSize)param[3];
             }
 
-            // Mirror of fnPick: from RB1 at the hand's slot to the target slot.
-            MoveParam movePrm = new MoveParam(ModuleName.RB1, (byte)hand, target, slot, hand, size);
+            // Mirror of fnPick: from the Robot at the hand's slot to the target slot.
+            MoveParam movePrm = new MoveParam(ModuleName.Robot, (byte)hand, target, slot, hand, size);
             if (!_efem.Place(movePrm))
                 return false;
             return true;
@@ -781,12 +781,12 @@ namespace VirgoRT.Modules
             {
                 size = (WaferSize)param[5];
             }
-            MoveParam pickMovePrm = new MoveParam(target, slot, ModuleName.RB1, (byte)pickHand, pickHand, size);
+            MoveParam pickMovePrm = new MoveParam(target, slot, ModuleName.Robot, (byte)pickHand, pickHand, size);
 
             // The place slot comes from param[4]. param[1] is the pick slot only.
             byte pSlot = (byte)(int)param[4];
             Hand placeHand = (Hand)Enum.Parse(typeof(Hand), param[3].ToString());
-            MoveParam placeMovePrm = new MoveParam(ModuleName.RB1, (byte)placeHand, target, pSlot, placeHand, size);
+            MoveParam placeMovePrm = new MoveParam(ModuleName.Robot, (byte)placeHand, target, pSlot, placeHand, size);
 
             _efem.PickAndPlace(pickMovePrm, placeMovePrm);
             return true;

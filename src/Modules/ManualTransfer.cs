@@ -94,7 +94,7 @@ namespace VirgoRT.Modules
                     return Result.FAIL;
                 }
                 ModuleName cooling = Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Cooling1, 0) ? ModuleName.Cooling2 : ModuleName.Cooling1;
-                _moveTaskQueue.Enqueue(new EfemRobotMover(new MoveItemEx(source, sourceSlot, cooling, 0, coolingTimeS, cj)));
+                _moveTaskQueue.Enqueue(new EfemRobotMover(new MoveItemEx(source, sourceSlot, cooling, 0, 0, cj)));
                 _moveTaskQueue.Enqueue(new CoolingRoutine(cooling.ToString(), coolingTimeS));
                 _moveTaskQueue.Enqueue(new EfemRobotMover(new MoveItemEx(cooling, 0, destination, destinationSlot, 0, cj)));
             }

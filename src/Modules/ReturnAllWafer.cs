@@ -79,8 +79,8 @@ namespace VirgoRT.Modules
         public bool ReturnAllDone()
         {
             // Robot hands 0 and 1 plus slot 0 of every station must all be empty.
-            return !WaferManager.Instance.CheckHasWafer(ModuleName.EfemRobot, 0)
-                && !WaferManager.Instance.CheckHasWafer(ModuleName.EfemRobot, 1)
+            return !WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 0)
+                && !WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 1)
                 && !WaferManager.Instance.CheckHasWafer(ModuleName.Aligner1, 0)
                 && !WaferManager.Instance.CheckHasWafer(ModuleName.Aligner2, 0)
                 && !WaferManager.Instance.CheckHasWafer(ModuleName.Cooling2, 0)
@@ -94,7 +94,7 @@ namespace VirgoRT.Modules
             // Search order sets priority: robot hand A first, then the process modules, cooling
             // stations and aligners. Hand B is used only when all of these are empty.
             ModuleName[] moduleList = new ModuleName[] { 
-                ModuleName.EfemRobot, ModuleName.PMA, ModuleName.PMB,
+                ModuleName.Robot, ModuleName.PMA, ModuleName.PMB,
                 ModuleName.Cooling1, ModuleName.Cooling2,
                 ModuleName.Aligner1, ModuleName.Aligner2 };
 
@@ -116,9 +116,9 @@ namespace VirgoRT.Modules
 
             if (storageWafer == null)
             {
-                if (WaferManager.Instance.CheckHasWafer(ModuleName.EfemRobot, 1))
+                if (WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 1))
                 {
-                    SourceModule = ModuleName.EfemRobot;
+                    SourceModule = ModuleName.Robot;
                     storageWafer = WaferManager.Instance.GetWafer(SourceModule, 1);
                     hand = Hand.B;
                     srcSlot = 1;
@@ -138,8 +138,8 @@ namespace VirgoRT.Modules
                 // With both hands full and Cooling1 occupied, nothing can be picked or placed, so
                 // the return stops.
                 if (_cooling
-                    && WaferManager.Instance.CheckHasWafer(ModuleName.EfemRobot, 0)
-                    && WaferManager.Instance.CheckHasWafer(ModuleName.EfemRobot, 1)
+                    && WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 0)
+                    && WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 1)
                     && WaferManager.Instance.CheckHasWafer(ModuleName.Cooling1, 0))
                 {
                     EV.PostWarningLog(ModuleName.System.ToString(), "Can not transfer, EFEMRobot has wafer, can not auto cooling");
@@ -151,7 +151,7 @@ namespace VirgoRT.Modules
                 if (_cooling && WaferManager.Instance.CheckHasWafer(ModuleName.Cooling1, 0))
                 {
                     storageWafer = WaferManager.Instance.GetWafer(ModuleName.Cooling1, 0);
-                    if (WaferManager.Instance.CheckHasWafer(ModuleName.EfemRobot, 0))
+                    if (WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 0))
                     {
                         hand = Hand.B;
                     }

@@ -101,7 +101,7 @@ namespace VirgoRT.Modules
             if (SC.GetValue<bool>("System.PMAIsInstalled")) PMA = new PMEntity(ModuleName.PMA);
             if (SC.GetValue<bool>("System.PMBIsInstalled")) PMB = new PMEntity(ModuleName.PMB);
 
-            fsm = new StateMachine<RouteManager>(Name, (int)RtState.Init, (int)RtState.Any);
+            fsm = new StateMachine<RouteManager>(Name, (int)RtState.Init, 50);
 
             BuildTransitionTable();
             SubscribeDataVariable();
@@ -330,20 +330,20 @@ namespace VirgoRT.Modules
                 // Ready or AutoIdle.
                 if (IsAutoMode)
                 {
-                    return CheckToPostMessage((int)MSG.Map, ModuleName.LP1.ToString());
+                    return CheckToPostMessage((int)MSG.Map, ModuleName.LoadPort1.ToString());
                 }
                 // In manual mode the load port is mapped directly by the EFEM. A result equal to
-                // FSM_MSG.ALL is treated as not accepted.
-                return EFEM.InvokeMap(ModuleName.LP1.ToString()) != (int)FSM_MSG.ALL;
+                // FSM_MSG.NONE is treated as not accepted.
+                return EFEM.InvokeMap(ModuleName.LP1.ToString()) != (int)FSM_MSG.NONE;
             });
 
             OP.Subscribe("LP2.Map", (cmd, args) =>
             {
                 if (IsAutoMode)
                 {
-                    return CheckToPostMessage((int)MSG.Map, ModuleName.LP2.ToString());
+                    return CheckToPostMessage((int)MSG.Map, ModuleName.LoadPort2.ToString());
                 }
-                return EFEM.InvokeMap(ModuleName.LP2.ToString()) != (int)FSM_MSG.ALL;
+                return EFEM.InvokeMap(ModuleName.LP2.ToString()) != (int)FSM_MSG.NONE;
             });
 
             //Just for modify  value
@@ -380,15 +380,15 @@ namespace VirgoRT.Modules
                 switch (size)
                 {
                     case "3":
-                        Singleton<WaferManager>.Instance.UpdateWaferSize(loadPort.Converter(), 0, WaferSize.Wafer3);
+                        Singleton<WaferManager>.Instance.UpdateWaferSize(loadPort.Converter(), 0, WaferSize.WS3);
                         break;
 
                     case "4":
-                        Singleton<WaferManager>.Instance.UpdateWaferSize(loadPort.Converter(), 0, WaferSize.Wafer4);
+                        Singleton<WaferManager>.Instance.UpdateWaferSize(loadPort.Converter(), 0, WaferSize.WS4);
                         break;
 
                     case "6":
-                        Singleton<WaferManager>.Instance.UpdateWaferSize(loadPort.Converter(), 0, WaferSize.Wafer6);
+                        Singleton<WaferManager>.Instance.UpdateWaferSize(loadPort.Converter(), 0, WaferSize.WS6);
                         break;
 
                     default:
@@ -510,7 +510,7 @@ namespace VirgoRT.Modules
             Result ret = _auto.Monitor();
             if (!_auto.CheckAllJobDone()) return false;
 
-            _isWaitUnload = (bool)DATA.Poll("LP1.NotifyJobDone") || (bool)DATA.Poll("LP2.NotifyJobDone");
+            _isWaitUnload = (bool)DATA.Poll("LoadPort1.NotifyJobDone") || (bool)DATA.Poll("LoadPort2.NotifyJobDone");
             return ret == Result.DONE;
         }
 
@@ -548,7 +548,7 @@ namespace VirgoRT.Modules
                     return false;
             }
             // The flag is true while either load port reports its job done.
-            _isWaitUnload = (bool)DATA.Poll("LP1.NotifyJobDone") || (bool)DATA.Poll("LP2.NotifyJobDone");
+            _isWaitUnload = (bool)DATA.Poll("LoadPort1.NotifyJobDone") || (bool)DATA.Poll("LoadPort2.NotifyJobDone");
 
             return ret == Result.DONE;
         }

@@ -65,21 +65,21 @@ namespace VirgoRT.Modules
         /// Maps a port module to its event name so each callback picks the right port's event
         /// without branching on the port.
         /// </summary>
-        Dictionary<ModuleName, string> PortJobWaferStart = new Dictionary<ModuleName, string> { { ModuleName.Port1, Port1JobWaferStart }, { ModuleName.Port2, Port2JobWaferStart } };
-        Dictionary<ModuleName, string> PortJobWaferEnd = new Dictionary<ModuleName, string> { { ModuleName.Port1, Port1JobWaferEnd }, { ModuleName.Port2, Port2JobWaferEnd } };
-        Dictionary<ModuleName, string> PortJobStarted = new Dictionary<ModuleName, string> { { ModuleName.Port1, Port1JobStarted }, { ModuleName.Port2, Port2JobStarted } };
-        Dictionary<ModuleName, string> PortJobStopped = new Dictionary<ModuleName, string> { { ModuleName.Port1, Port1JobStopped }, { ModuleName.Port2, Port2JobStopped } };
-        Dictionary<ModuleName, string> PortJobPaused = new Dictionary<ModuleName, string> { { ModuleName.Port1, Port1JobPaused }, { ModuleName.Port2, Port2JobPaused } };
-        Dictionary<ModuleName, string> PortJobResumed = new Dictionary<ModuleName, string> { { ModuleName.Port1, Port1JobResumed }, { ModuleName.Port2, Port2JobResumed } };
-        Dictionary<ModuleName, string> PortJobAborted = new Dictionary<ModuleName, string> { { ModuleName.Port1, Port1JobAborted }, { ModuleName.Port2, Port2JobAborted } };
-        Dictionary<ModuleName, string> PortJobFinished = new Dictionary<ModuleName, string> { { ModuleName.Port1, Port1JobFinished }, { ModuleName.Port2, Port2JobFinished } };
-        Dictionary<ModuleName, string> PortJobFailed = new Dictionary<ModuleName, string> { { ModuleName.Port1, Port1JobFailed }, { ModuleName.Port2, Port2JobFailed } };
-        Dictionary<ModuleName, string> PortSequenceSelected = new Dictionary<ModuleName, string> { { ModuleName.Port1, Port1SequenceSelected }, { ModuleName.Port2, Port2SequenceSelected } };
-        Dictionary<ModuleName, string> PortSequenceSelectFailed = new Dictionary<ModuleName, string> { { ModuleName.Port1, Port1SequenceSelectFailed }, { ModuleName.Port2, Port2SequenceSelectFailed } };
+        Dictionary<ModuleName, string> PortJobWaferStart = new Dictionary<ModuleName, string> { { ModuleName.LoadPort1, Port1JobWaferStart }, { ModuleName.LoadPort2, Port2JobWaferStart } };
+        Dictionary<ModuleName, string> PortJobWaferEnd = new Dictionary<ModuleName, string> { { ModuleName.LoadPort1, Port1JobWaferEnd }, { ModuleName.LoadPort2, Port2JobWaferEnd } };
+        Dictionary<ModuleName, string> PortJobStarted = new Dictionary<ModuleName, string> { { ModuleName.LoadPort1, Port1JobStarted }, { ModuleName.LoadPort2, Port2JobStarted } };
+        Dictionary<ModuleName, string> PortJobStopped = new Dictionary<ModuleName, string> { { ModuleName.LoadPort1, Port1JobStopped }, { ModuleName.LoadPort2, Port2JobStopped } };
+        Dictionary<ModuleName, string> PortJobPaused = new Dictionary<ModuleName, string> { { ModuleName.LoadPort1, Port1JobPaused }, { ModuleName.LoadPort2, Port2JobPaused } };
+        Dictionary<ModuleName, string> PortJobResumed = new Dictionary<ModuleName, string> { { ModuleName.LoadPort1, Port1JobResumed }, { ModuleName.LoadPort2, Port2JobResumed } };
+        Dictionary<ModuleName, string> PortJobAborted = new Dictionary<ModuleName, string> { { ModuleName.LoadPort1, Port1JobAborted }, { ModuleName.LoadPort2, Port2JobAborted } };
+        Dictionary<ModuleName, string> PortJobFinished = new Dictionary<ModuleName, string> { { ModuleName.LoadPort1, Port1JobFinished }, { ModuleName.LoadPort2, Port2JobFinished } };
+        Dictionary<ModuleName, string> PortJobFailed = new Dictionary<ModuleName, string> { { ModuleName.LoadPort1, Port1JobFailed }, { ModuleName.LoadPort2, Port2JobFailed } };
+        Dictionary<ModuleName, string> PortSequenceSelected = new Dictionary<ModuleName, string> { { ModuleName.LoadPort1, Port1SequenceSelected }, { ModuleName.LoadPort2, Port2SequenceSelected } };
+        Dictionary<ModuleName, string> PortSequenceSelectFailed = new Dictionary<ModuleName, string> { { ModuleName.LoadPort1, Port1SequenceSelectFailed }, { ModuleName.LoadPort2, Port2SequenceSelectFailed } };
         /// <summary>
         /// PortID sent to the host is the port number as text, "1" or "2", not the module name.
         /// </summary>
-        Dictionary<ModuleName, string> PortId = new Dictionary<ModuleName, string> { { ModuleName.Port1, "1" }, { ModuleName.Port2, "2" } };
+        Dictionary<ModuleName, string> PortId = new Dictionary<ModuleName, string> { { ModuleName.LoadPort1, "1" }, { ModuleName.LoadPort2, "2" } };
         /// <summary>
         /// Every event name must be subscribed here before a callback can notify it; a name missing
         /// from this list is reported by Notify without having been registered.

@@ -93,7 +93,7 @@ namespace VirgoRT.Scheduler
         public ModuleName PreviousTarget { get; set; }
 
         public SchedulerEfemRobot()
-            : base(ModuleName.EFEM.ToString())
+            : base(ModuleName.Robot.ToString())
         {
             _entity = Singleton<RouteManager>.Instance.EFEM;
 
@@ -102,12 +102,12 @@ namespace VirgoRT.Scheduler
 
         public bool IsReadyForPick(Hand blade)
         {
-            return WaferManager.Instance.CheckNoWafer(ModuleName.EFEM, (int)blade);
+            return WaferManager.Instance.CheckNoWafer(ModuleName.Robot, (int)blade);
         }
 
         public bool IsReadyForPlace(Hand blade)
         {
-            return WaferManager.Instance.CheckHasWafer(ModuleName.EFEM, (int)blade);
+            return WaferManager.Instance.CheckHasWafer(ModuleName.Robot, (int)blade);
         }
 
         public bool Pick(ModuleName source, int slot, Hand hand)
@@ -130,7 +130,7 @@ namespace VirgoRT.Scheduler
             _hand = hand;
             // Hand is mapped to robot slot by hand: Blade1 reads slot 0, any other hand reads slot
             // 1.
-            _entityTaskToken = _entity.InvokePlace(destination, slot, hand, WaferManager.Instance.GetWafer(ModuleName.EFEM, hand == Hand.Blade1 ? 0 : 1).Size);
+            _entityTaskToken = _entity.InvokePlace(destination, slot, hand, WaferManager.Instance.GetWafer(ModuleName.Robot, hand == Hand.Blade1 ? 0 : 1).Size);
             PreviousTarget = destination;
 
             LogTaskStart(_task, $"{Module}.{hand}=>{destination}.{slot + 1}");
@@ -201,7 +201,7 @@ namespace VirgoRT.Scheduler
                     break;
 
                 case TaskType.Pick:
-                    result = WaferManager.Instance.CheckHasWafer(ModuleName.EFEM, (int)_hand);
+                    result = WaferManager.Instance.CheckHasWafer(ModuleName.Robot, (int)_hand);
 
                     if (result)
                     {
@@ -214,7 +214,7 @@ namespace VirgoRT.Scheduler
                 case TaskType.Place:
                     // Place is done once the hand is empty in tracking, regardless of entity
                     // state.
-                    result = WaferManager.Instance.CheckNoWafer(ModuleName.EFEM, (int)_hand);
+                    result = WaferManager.Instance.CheckNoWafer(ModuleName.Robot, (int)_hand);
                     break;
                 case TaskType.Map:
                     result = _entity.CheckAcked(_entityTaskToken) && _entity.IsIdle;
@@ -225,8 +225,8 @@ namespace VirgoRT.Scheduler
                 case TaskType.PickAndPlace:
                     // A swap counts as done only when both sides agree: the pick hand holds a
                     // wafer and the place hand is empty.
-                    result = (WaferManager.Instance.CheckHasWafer(ModuleName.EFEM, (int)_taskSwapPickHand)
-                           && WaferManager.Instance.CheckNoWafer(ModuleName.EFEM, (int)_taskSwapPlaceHand));
+                    result = (WaferManager.Instance.CheckHasWafer(ModuleName.Robot, (int)_taskSwapPickHand)
+                           && WaferManager.Instance.CheckNoWafer(ModuleName.Robot, (int)_taskSwapPlaceHand));
                     if (result)
                     {
                         WaferArriveTicks[(int)_taskSwapPickHand] = DateTime.Now.Ticks;

@@ -278,7 +278,7 @@ namespace VirgoRT.Scheduler
             var nextStepModules = moduleWaferInfo.ProcessJob.Sequence.Steps[stepCount].StepModules;
 
             //忽略Robot
-            if (needIgnoreRobot && nextStepModules.Any(x => x == ModuleName.EFEM))
+            if (needIgnoreRobot && nextStepModules.Any(x => x == ModuleName.Robot))
             {
                 stepCount++;
                 if (!(stepCount < moduleWaferInfo.ProcessJob.Sequence.Steps.Count))
@@ -320,7 +320,7 @@ namespace VirgoRT.Scheduler
             var nextStepModules = moduleWaferInfo.ProcessJob.Sequence.Steps[stepCount].StepModules;
 
             //忽略Robot
-            if (nextStepModules.Any(x => x == ModuleName.EFEM))
+            if (nextStepModules.Any(x => x == ModuleName.Robot))
             {
                 stepCount++;
                 if (!(stepCount < moduleWaferInfo.ProcessJob.Sequence.Steps.Count))

@@ -13,9 +13,7 @@ namespace VirgoCommon
         Ready,
         ReturnWafer,
         Error,
-
-        // RouteManager hands this to its state machine as the timer period (ms).
-        Any = 100,
+        Any,
     }
 
     /// <summary>

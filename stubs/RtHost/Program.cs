@@ -6,7 +6,8 @@
 //   sleep <seconds>             waits
 //   quit                        stops the runtime (ToolLoader.Terminate) and exits
 // Arguments are typed: 12 int, 1.5 double, true/false bool, "text" or a bare word string,
-// [a,b,...] string array, {Key:value,...} Dictionary<string,object> (values typed the same way).
+// [a,b,...] string array ([true,false,...] bool array), {Key:value,...} Dictionary<string,object> (values
+// typed the same way), 1.5f float (what the operator UI sends where a routine reads a float).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -149,7 +150,10 @@ namespace RtHost
             tok = tok.Trim();
             if (tok.Length >= 2 && tok[0] == '"' && tok[tok.Length - 1] == '"') return Unquote(tok);
             if (tok.StartsWith("[") && tok.EndsWith("]"))
-                return SplitItems(tok.Substring(1, tok.Length - 2)).Select(Unquote).ToArray();
+            {
+                var items = SplitItems(tok.Substring(1, tok.Length - 2)).Select(Unquote).ToArray();
+                return items.Length > 0 && items.All(x => bool.TryParse(x, out _)) ? (object)items.Select(bool.Parse).ToArray() : items;
+            }
             if (tok.StartsWith("{") && tok.EndsWith("}"))
             {
                 var dict = new Dictionary<string, object>();
@@ -163,6 +167,7 @@ namespace RtHost
             }
             if (int.TryParse(tok, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n)) return n;
             if (double.TryParse(tok, NumberStyles.Float, CultureInfo.InvariantCulture, out double d)) return d;
+            if (tok.EndsWith("f") && float.TryParse(tok.Substring(0, tok.Length - 1), NumberStyles.Float, CultureInfo.InvariantCulture, out float f)) return f;
             if (bool.TryParse(tok, out bool b)) return b;
             return tok;
         }

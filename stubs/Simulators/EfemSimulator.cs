@@ -4,7 +4,8 @@
 // ACK of an INF is not answered. Wrong requests are refused with "NAK:<factor>/<station>;" (bad
 // syntax, unknown operation or station, robot not homed, no carrier, arm already full/empty),
 // cancelled with "CAN:<op>/<station>|<factor>;" (nothing to pick, place target occupied) or aborted
-// with "ABS:<op>/<station>|ERROR/SYSTEM/FF01;" (robot sent into a closed load port). Events:
+// with "ABS:<op>/<station>|ERROR/SYSTEM/FF01;" (robot sent into a closed load port); the fault
+// control can also make the next command go unanswered after its ACK (DROP, for timeouts). Events:
 // load-port status "EVT:SIGSTAT/Pn/<status hex>/00000000;" 3 s after connect, after home, load and
 // unload, and on carrier place/remove; the slot map "EVT:MAPDT/Pn/<25 digits>;" after MAP and LOAD.
 using System;
@@ -177,6 +178,7 @@ namespace Simulators
 
             Task.Delay(Duration(op)).ContinueWith(_ =>
             {
+                if (kind == "DROP") return;
                 if (kind == "CAN") { Send($"CAN:{body}|{factor};"); return; }
                 if (kind == "ABS") { Send($"ABS:{body}|ERROR/SYSTEM/{factor};"); return; }
                 try { Complete(head, op, args, body); }
@@ -381,14 +383,14 @@ namespace Simulators
             return $"OK map{n}={map}";
         }
 
-        /// <summary>"NAK|CAN|ABS factor [op]": the next command (or next of that op) fails that way; "clear" drops it.</summary>
+        /// <summary>"NAK|CAN|ABS|DROP factor [op]": the next command (or next of that op) fails that way (DROP: no INF); "clear" drops it.</summary>
         public string Fault(string what)
         {
             var w = what.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             lock (_lock)
             {
                 if (w.Length == 0 || w[0] == "clear") { _faultKind = null; return "OK no fault"; }
-                if (w.Length < 2 || !new[] { "NAK", "CAN", "ABS" }.Contains(w[0].ToUpper())) return "ERR fault EFEM NAK|CAN|ABS factor [op]";
+                if (w.Length < 2 || !new[] { "NAK", "CAN", "ABS", "DROP" }.Contains(w[0].ToUpper())) return "ERR fault EFEM NAK|CAN|ABS|DROP factor [op]";
                 _faultKind = w[0].ToUpper(); _faultFactor = w[1]; _faultOp = w.Length > 2 ? w[2].ToUpper() : null;
                 return $"OK next {(_faultOp ?? "command")} gets {_faultKind} {_faultFactor}";
             }

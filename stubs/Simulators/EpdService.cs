@@ -3,7 +3,9 @@
 // the heartbeat, records RecipeStart/StartByConfig/Stop/RecipeStop per channel and reports the
 // channel state; IEPDCallbackService keeps the callback of each registered client. A step started
 // by StartByConfig reaches its end point after "epdTrigger" seconds: every registered client gets
-// OnTrigger(channel, step name, ticks), unless the step was stopped first.
+// OnTrigger(channel, step name, ticks), unless the step was stopped first. On the control port as
+// device "EPD": "fault EPD down" closes the service (the RT loses it), "fault EPD clear" opens it again,
+// "status EPD" shows the last StartByConfig.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +18,7 @@ using EPInterface.Datas;
 namespace Simulators
 {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
-    class EpdService : IEPDService, IEPDCallbackService
+    class EpdService : IEPDService, IEPDCallbackService, IFaultable
     {
         class Channel
         {
@@ -33,10 +35,12 @@ namespace Simulators
         readonly Dictionary<Guid, IEPDCallback> _clients = new Dictionary<Guid, IEPDCallback>();
         readonly Dictionary<string, string> _options = new Dictionary<string, string>();
         bool _online = true;
+        string _lastStep = "";
         static readonly List<ServiceHost> _hosts = new List<ServiceHost>();
 
         public static void Start()
         {
+            Program.Devices["EPD"] = _instance;
             var ports = Settings.Get("epd").Split(',');
             Open(typeof(IEPDService), int.Parse(ports[0]), "EPDService");
             Open(typeof(IEPDCallbackService), int.Parse(ports[1]), "EPDCallbackService");
@@ -50,6 +54,25 @@ namespace Simulators
             _hosts.Add(host);
             Log.Write("EPD", $"{contract.Name} on net.tcp://127.0.0.1:{port}/{path}");
         }
+
+        public string Fault(string what)
+        {
+            lock (_hosts)
+            {
+                if (what == "down")
+                {
+                    foreach (var h in _hosts) h.Abort();
+                    _hosts.Clear();
+                    lock (_lock) _clients.Clear();
+                    return "OK EPD down";
+                }
+                if (what != "clear") return "ERR fault EPD down|clear";
+                if (_hosts.Count == 0) Start();
+                return "OK EPD up";
+            }
+        }
+
+        public string Status() { lock (_hosts) return (_hosts.Count > 0 ? "up" : "down") + " clients=" + _clients.Count + " last " + _lastStep; }
 
         Channel Ch(int channel)
         {
@@ -104,7 +127,7 @@ namespace Simulators
                 ch.Step = name; ch.StepStart = DateTime.Now; ch.State = EPDState.Recording;
                 run = ++ch.StepRun;
             }
-            Record($"StartByConfig channel {channel} {name}: {what}");
+            Record(_lastStep = $"StartByConfig channel {channel} {name}: {what}");
             var delay = (int)(double.Parse(Settings.Get("epdTrigger"), System.Globalization.CultureInfo.InvariantCulture) * 1000);
             System.Threading.Tasks.Task.Delay(delay).ContinueWith(_ => Trigger(channel, run));
         }

@@ -73,9 +73,13 @@ namespace VirgoRT.Tests
         /// <summary>Runs an operation line; true when the program accepted it.</summary>
         public bool Do(string line, int seconds = 10)
         {
+            int start;
+            lock (_lines) start = _read;
             Send(line);
             var op = line.Split(' ')[0];
             var reply = WaitFor("^" + Regex.Escape(op) + ": (accepted|not accepted)", seconds);
+            // what the operation printed before its reply stays for the next WaitFor; only the reply is used up
+            if (reply != null) lock (_lines) { _lines[_read - 1] = "# " + reply; _read = start; }
             return reply != null && reply.StartsWith(op + ": accepted");
         }
 

@@ -419,8 +419,20 @@ namespace VirgoRT.Devices.EFEM
 
         #region load port commands
 
+        /// <summary>
+        /// A port command that got no reply (its routine timed out) keeps the port busy, and a
+        /// busy port refuses even Home; the reset drops such commands and frees the port.
+        /// </summary>
         public void LPReset(ModuleName mod)
         {
+            var lp = GetLoadport(mod);
+            lock (_lockerAction)
+            {
+                foreach (var a in _actions.Where(x => x.IsBackground && GetLoadport(x.Module) == lp && lp != null).ToList())
+                    _actions.Remove(a);
+            }
+            if (lp != null)
+                lp.IsBusy = false;
             AddAction(new LoadPortClearErrorAction(this, mod));
         }
 

@@ -44,7 +44,7 @@ namespace VirgoRT.Devices.YASKAWA
             // robot slots 0 and 1.
             if (MoveParam.Arm == Hand.Both)
             {
-                if (MoveParam.DestModule == ModuleName.EfemRobot)
+                if (MoveParam.DestModule == ModuleName.Robot)
                 {
                     WaferManager.Instance.WaferMoved(MoveParam.SrcModule, MoveParam.SrcSlot, MoveParam.DestModule, 0);
                     WaferManager.Instance.WaferMoved(MoveParam.SrcModule, MoveParam.SrcSlot + 1, MoveParam.DestModule, 1);

@@ -58,35 +58,35 @@ namespace VirgoRT.Devices.YASKAWA
             {
                 // A wafer is created only where none is recorded, so an existing record and its
                 // data are kept.
-                if (WaferManager.Instance.CheckNoWafer(ModuleName.EfemRobot, FEMWaferPos.UpLayer))
+                if (WaferManager.Instance.CheckNoWafer(ModuleName.Robot, FEMWaferPos.UpLayer))
                 {
-                    WaferManager.Instance.CreateWafer(ModuleName.EfemRobot, FEMWaferPos.UpLayer, Torrozo.Core.Common.WaferStatus.Normal);
+                    WaferManager.Instance.CreateWafer(ModuleName.Robot, FEMWaferPos.UpLayer, Torrozo.Core.Common.WaferStatus.Normal);
                 }
             }
             else
             {
                 // 这个位置和机械手冲突，需要特殊处理
-                if (WaferManager.Instance.CheckHasWafer(ModuleName.EfemRobot, FEMWaferPos.UpLayer))
+                if (WaferManager.Instance.CheckHasWafer(ModuleName.Robot, FEMWaferPos.UpLayer))
                 {
                     // A recorded wafer is never removed automatically. The operator is warned and
                     // must delete it by hand.
-                    EV.PostWarningLog(Module.ToString(), $" {ModuleName.EfemRobot} upper arm has wafer information, while EFEM return empty, manually delete if really no wafer");
+                    EV.PostWarningLog(Module.ToString(), $" {ModuleName.Robot} upper arm has wafer information, while EFEM return empty, manually delete if really no wafer");
                 }
             }
 
             if (data[1] == '1')
             {
-                if (WaferManager.Instance.CheckNoWafer(ModuleName.EfemRobot, FEMWaferPos.LowerLayer))
+                if (WaferManager.Instance.CheckNoWafer(ModuleName.Robot, FEMWaferPos.LowerLayer))
                 {
-                    WaferManager.Instance.CreateWafer(ModuleName.EfemRobot, FEMWaferPos.LowerLayer, Torrozo.Core.Common.WaferStatus.Normal);
+                    WaferManager.Instance.CreateWafer(ModuleName.Robot, FEMWaferPos.LowerLayer, Torrozo.Core.Common.WaferStatus.Normal);
                 }
             }
             else
             {
                 // 这个位置和机械手冲突，需要特殊处理
-                if (WaferManager.Instance.CheckHasWafer(ModuleName.EfemRobot, FEMWaferPos.LowerLayer))
+                if (WaferManager.Instance.CheckHasWafer(ModuleName.Robot, FEMWaferPos.LowerLayer))
                 {
-                    EV.PostWarningLog(Module.ToString(), $" {ModuleName.EfemRobot} lower arm has wafer information, while EFEM return empty, manually delete if really no wafer");
+                    EV.PostWarningLog(Module.ToString(), $" {ModuleName.Robot} lower arm has wafer information, while EFEM return empty, manually delete if really no wafer");
                 }
             }
 

@@ -93,15 +93,15 @@ namespace VirgoRT.Modules.PMs
         public Result Start(params object[] objs)
         {
             Reset();
-            if (CheckLid() != Result.RUNNING)
+            if (CheckLid() != Result.DONE)
             {
                 return Result.FAIL;
             }
-            if (CheckSlitDoor() != Result.RUNNING)
+            if (CheckSlitDoor() != Result.DONE)
             {
                 return Result.FAIL;
             }
-            if (CheckDryPump() != Result.RUNNING)
+            if (CheckDryPump() != Result.DONE)
             {
                 return Result.FAIL;
             }

@@ -69,15 +69,15 @@ namespace VirgoRT.Modules.PMs
         }
 
         /// <summary>
-        /// The wafer size comes from the wafer being moved. For a place, that is the one in slot 0
-        /// of pEquipment. For a pick, it is the one in slot 0 of this chamber.
+        /// The wafer size comes from the wafer being moved. For a place, that is the one on the
+        /// robot (blade 0 if it holds one, else blade 1). For a pick, it is the one in slot 0 of this chamber.
         /// </summary>
         public Result Init(EnumTransferType type, float temp)
         {
             WaferSize size = WaferSize.UNKNOWN;
             if (type == EnumTransferType.Place)
             {
-                size = WaferManager.Instance.GetWafer(ModuleName.pEquipment, 0).Size;
+                size = WaferManager.Instance.GetWafer(ModuleName.Robot, WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 0) ? 0 : 1).Size;
             }
             else if (type == EnumTransferType.Pick)
             {

@@ -632,7 +632,7 @@ namespace VirgoRT.Modules.PMs
                         }
                         return true;
                     }
-                    return true;
+                    return false;
                 },
                 timeLimit * 1000);
             if (result.Item1)
@@ -793,6 +793,12 @@ namespace VirgoRT.Modules.PMs
                 },
                 () => // Func <2>
                 {
+                    // As for the substrate, a target within 0.1 of zero (no temperature given)
+                    // counts as reached at once.
+                    if (Math.Abs(target) <= 0.1)
+                    {
+                        return true;
+                    }
                     // The chiller status must be good before the temperature is compared. A
                     // disconnected or faulted chiller keeps the step waiting until it times out.
                     if (!this._chamber.CheckChillerStatus())

@@ -166,9 +166,9 @@ namespace VirgoRT.Modules.PMs
                     }
                     else
                     {
-                        // The pins go down with a 5000 ms limit before venting, so the vent
-                        // routine runs with the pins already down.
-                        SetLiftPinUpDown((int)PostProcessSequence.SetLiftPin, false, 5000);
+                        // The pins go down with a 5 s limit (SetLiftPinUpDown takes seconds) before
+                        // venting, so the vent routine runs with the pins already down.
+                        SetLiftPinUpDown((int)PostProcessSequence.SetLiftPin, false, 5);
                         ExecuteRoutine((int)PostProcessSequence.VentEndToPrecision, _ventRoutine);
                     }
                     // Closes the vent valve after either vent path so the chamber does not keep

@@ -258,7 +258,7 @@ namespace VirgoRT.Modules.PMs
             }
 
             //Verify the chamber dry pump status
-            if (CheckDryPump() != Result.RUN)
+            if (CheckDryPump() != Result.DONE)
             {
                 return Result.FAIL;
             }

@@ -33,38 +33,38 @@ namespace VirgoRT.Modules.PMs
         #endregion
 
         /// <summary>
-        /// Module-to-event-name tables. Only PM1 and PM2 have entries, so any other module throws
-        /// KeyNotFoundException at the lookup. That happens only after a wafer has been found in
+        /// Module-to-event-name tables: chambers PMA and PMB send the host's PM1 and PM2 events. Any
+        /// other module throws KeyNotFoundException at the lookup. That happens only after a wafer has been found in
         /// its slot.
         /// </summary>
         private Dictionary<ModuleName, string> PMRecipeStart = new Dictionary<ModuleName, string>
             {
-                { ModuleName.PM1, PM1RecipeStart },
-                { ModuleName.PM2, PM2RecipeStart },
+                { ModuleName.PMA, PM1RecipeStart },
+                { ModuleName.PMB, PM2RecipeStart },
             };
 
         private Dictionary<ModuleName, string> PMRecipeComplete = new Dictionary<ModuleName, string>
             {
-                { ModuleName.PM1, PM1RecipeComplete },
-                { ModuleName.PM2, PM2RecipeComplete },
+                { ModuleName.PMA, PM1RecipeComplete },
+                { ModuleName.PMB, PM2RecipeComplete },
             };
 
         private Dictionary<ModuleName, string> PMRecipeStepStart = new Dictionary<ModuleName, string>
             {
-                { ModuleName.PM1, PM1RecipeStepStart },
-                { ModuleName.PM2, PM2RecipeStepStart },
+                { ModuleName.PMA, PM1RecipeStepStart },
+                { ModuleName.PMB, PM2RecipeStepStart },
             };
 
         private Dictionary<ModuleName, string> PMRecipeStepEnd = new Dictionary<ModuleName, string>
             {
-                { ModuleName.PM1, PM1RecipeStepEnd },
-                { ModuleName.PM2, PM2RecipeStepEnd },
+                { ModuleName.PMA, PM1RecipeStepEnd },
+                { ModuleName.PMB, PM2RecipeStepEnd },
             };
 
         private Dictionary<ModuleName, string> PMRecipeFailed = new Dictionary<ModuleName, string>
             {
-                { ModuleName.PM1, PM1RecipeFailed },
-                { ModuleName.PM2, PM2RecipeFailed },
+                { ModuleName.PMA, PM1RecipeFailed },
+                { ModuleName.PMB, PM2RecipeFailed },
             };
 
         /// <summary>

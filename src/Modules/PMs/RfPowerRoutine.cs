@@ -70,7 +70,7 @@ namespace VirgoRT.Modules.PMs
                 _matchC2 = 0;
                 _rfPowerOnTime = 0;
             }
-            return Result.DONE;
+            return Result.RUN;
         }
 
         public Result Monitor()
@@ -89,7 +89,7 @@ namespace VirgoRT.Modules.PMs
             }
             catch (RoutineBreakException)
             {
-                return Result.DONE;
+                return Result.RUN;
             }
             catch (RoutineFaildException)
             {
@@ -100,7 +100,7 @@ namespace VirgoRT.Modules.PMs
                 Stop(ex.Message);
                 return Result.FAIL;
             }
-            return Result.RUN;
+            return Result.DONE;
         }
 
         public void RFPowerOn(int id, string name)

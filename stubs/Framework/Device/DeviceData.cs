@@ -177,7 +177,7 @@ namespace Torrozo.Core.Common.DeviceData
     public static class AITPressureControlOperation
     {
         public const string SetTVPressure = "SetTVPressure";
-        public const string SetTvPosition = "SetTVPosition";
+        public const string SetTvPosition = "SetTvPosition";
         public const string SetTVMode = "SetTVMode";
         public const string SetChamberPressure = "SetChamberPressure";
     }

@@ -27,6 +27,9 @@ namespace Torrozo.Core.RT.RecipeCenter
     {
         /// <summary>Builds the scheduler's view of a sequence from its file text; null when the text is not a valid sequence.</summary>
         SequenceInfo GetSequenceInfo(string name, string content);
+
+        /// <summary>False, with the reason, when the sequence must not be deleted (e.g. a job uses it).</summary>
+        bool CheckCanDelete(string sequenceName, out string reason);
     }
 
     public class RecipeFileManager : Singleton<RecipeFileManager>
@@ -130,6 +133,11 @@ namespace Torrozo.Core.RT.RecipeCenter
             {
                 if (path == null || !File.Exists(path))
                     return false;
+                if (SequenceContext != null && !SequenceContext.CheckCanDelete(sequenceName, out string reason))
+                {
+                    LOG.Write(reason);
+                    return false;
+                }
                 try
                 {
                     File.Delete(path);

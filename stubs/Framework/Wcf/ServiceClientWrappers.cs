@@ -68,10 +68,7 @@ namespace Torrozo.Core.WCF
             {
                 var co = _channel as ICommunicationObject;
                 if (co != null && (co.State == CommunicationState.Faulted || co.State == CommunicationState.Closed))
-                {
-                    co.Abort();
-                    _channel = null;
-                }
+                    Drop();
                 if (_channel == null)
                 {
                     if (_factory == null || _factory.State != CommunicationState.Created && _factory.State != CommunicationState.Opened)
@@ -91,6 +88,9 @@ namespace Torrozo.Core.WCF
             {
                 (_channel as ICommunicationObject)?.Abort();
                 _channel = null;
+                // Aborting the channel can dispose the factory's inner factory (Mono), so the factory is made anew too.
+                try { _factory?.Abort(); } catch { }
+                _factory = null;
             }
         }
 
