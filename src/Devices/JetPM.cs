@@ -471,6 +471,11 @@ namespace VirgoRT.Devices
             _slitDoor.SetCylinder(open,out reason);
         }
 
+        public void LockLid(bool isLock, out string reason)
+        {
+            _Lid.SetLock(isLock, out reason);
+        }
+
         //water leak
         public override bool CheckWaterLeak()
         {

@@ -289,6 +289,7 @@ namespace VirgoRT.Module
             Transition(VirgoCommon.PMState.CloseSlitDoor, FSM_MSG.TIMER, FnCloseSlitDoorTimeout, VirgoCommon.PMState.Idle);
             Transition(VirgoCommon.PMState.Idle, MSG.MoveGuidePin, FnSetGuidePin, VirgoCommon.PMState.MoveGuidePin);
             Transition(VirgoCommon.PMState.Idle, MSG.TransferHandoff, FnTransferHandoff, VirgoCommon.PMState.Idle);
+            Transition(VirgoCommon.PMState.Idle, MSG.LockLid, FnLockLid, VirgoCommon.PMState.Idle);
             Transition(VirgoCommon.PMState.MoveGuidePin, FSM_MSG.TIMER, FnGuidePinTimeout, VirgoCommon.PMState.Idle);
 
             Transition(VirgoCommon.PMState.Idle, MSG.Clean, FnPreClean, VirgoCommon.PMState.Clean);
@@ -1032,6 +1033,13 @@ namespace VirgoRT.Module
         {
             // Pins up for a pick, down for a place; the type comes as its name or the enum.
             _chamber.TransferHandoff((EnumTransferType)Enum.Parse(typeof(EnumTransferType), param[0].ToString()));
+            return true;
+        }
+
+        private bool FnLockLid(object[] param)
+        {
+            string reason;
+            _chamber.LockLid((bool)param[0], out reason);
             return true;
         }
 

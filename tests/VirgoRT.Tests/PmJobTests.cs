@@ -270,6 +270,16 @@ namespace VirgoRT.Tests
         }
 
         [Fact]
+        public void LidLocksAndUnlocks()
+        {
+            Ready("PMA");
+            Assert.True(rt.Do("PMA.PM_LockLid"));
+            Assert.Equal("True", rt.WaitData("PMA.Lid.IsLocked", "True", 5));
+            Assert.True(rt.Do("PMA.PM_UnlockLid"));
+            Assert.Equal("False", rt.WaitData("PMA.Lid.IsLocked", "False", 5));
+        }
+
+        [Fact]
         public void GeneratorAlarmMovesTheChamberToErrorAndResetClearsIt()
         {
             Ready("PMA");

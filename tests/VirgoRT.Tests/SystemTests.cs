@@ -122,6 +122,50 @@ namespace VirgoRT.Tests
         }
 
         [Fact]
+        public void Job_TwoWafersOnOnePort_ProcessCoolAndReturn()
+        {
+            FreshCassette(1);
+            Assert.True(Rt.Do("SetIntValue System.Job.BuzzerTimeWhenJobDone -1"));   // unload request until the carrier goes
+            EnterAuto();
+            string job = NewId("SJ"), lot = NewId("SL");
+            Assert.True(CreateJob(job, lot, "LoadPort1", SeqA, 1, 2));
+            Assert.True(See($@"Port1SequenceSelected \{{LotID: {lot}, JobID: {job}", 10));
+            Assert.Equal("WAIT_RUN", Rt.Poll("LoadPort1.LocalJobStatus"));
+            Assert.Equal("AutoIdle", Rt.Poll("Rt.Status"));
+
+            Assert.True(Rt.Do($"System.StartJob {job}"));
+            Assert.True(See($@"Port1JobStarted \{{LotID: {lot}, JobID: {job}", 10));
+            Assert.True(See(@"Task start:Cooling\d, Cooling, Cooling 5 seconds", 150));  // the sequence's 1 s raised to System.CoolingTimeLimit
+            Assert.Equal("Ready", Rt.WaitData("Rt.Status", "Ready", 5));
+            Assert.Equal("2", Rt.Poll("EquipmentStatus"));
+            Assert.Equal("0", Rt.Poll("EquipmentMode"));
+            Assert.True(See($@"Port1JobWaferEnd \{{LotID: {lot}, JobID: {job}, PortID: 1, SlotID: 1, WaferProcessResult: 1", 150));
+            Assert.True(See($@"Port1JobWaferEnd \{{LotID: {lot}, JobID: {job}, PortID: 1, SlotID: 2, WaferProcessResult: 1", 90));
+            Assert.True(See($@"Port1JobFinished \{{LotID: {lot}, JobID: {job}.*ProcessedWaferCount: 2", 30));
+            Assert.Equal("AutoIdle", Rt.WaitData("Rt.Status", "AutoIdle", 10));
+            Assert.Equal("True", Rt.Poll("System.IsWaitUnload"));
+
+            var lp = Rt.Poll("WaferManager.LoadPort1");
+            Assert.Contains("1:LoadPort1.01(Normal,Completed", lp);
+            Assert.Contains("2:LoadPort1.02(Normal,Completed", lp);
+            Assert.Contains("3:LoadPort1.03(Normal,Idle", lp);
+            // one lot row, closed, and its process job
+            Assert.Equal("2|t", Sql($"select wafer_count, end_time is not null from lot_data where name = '{lot}'"));
+            Assert.Equal("2|t", Sql($"select wafer_count, end_time is not null from pj_data where name = '{job}_1'"));
+
+            // the port posts System.CassetteLeave when the carrier goes
+            int mark = Rt.Output.Length;
+            Assert.True(Rt.Do("LPA.Unload"));
+            Assert.True(See("LPA: Unload: Finished", 20, mark));
+            Assert.True(WaitUntil(() => RtHostSession.Sims("remove 1").StartsWith("OK"), 20), "carrier not released");
+            Assert.Equal("False", Rt.WaitData("System.IsWaitUnload", "False", 5));
+            FreshCassette(1);
+            Assert.True(Rt.Do("SetIntValue System.Job.BuzzerTimeWhenJobDone 3"));
+            Assert.True(Rt.Do("System.SetManualMode"));
+            Assert.Equal("Idle", Rt.WaitData("Rt.Status", "Idle", 5));
+        }
+
+        [Fact]
         public void Job_BothPortsInParallel_EachOnItsChamber()
         {
             FreshCassette(1);
@@ -313,7 +357,6 @@ namespace VirgoRT.Tests
                 Rt.WaitData("Rt.Status", "Homing", 5);
                 Assert.Equal("Idle", Rt.WaitData("Rt.Status", "Idle", 60));
             }
-            Rt.Do("SetIntValue System.CoolingTimeLimit 1");
             Rt.Do("SetIntValue System.IsCycleMode false");
             foreach (var pm in new[] { "PMA", "PMB" })
             {

@@ -3,7 +3,7 @@
 //   IoValve  - one output (interlock-checked), optional open feedback; alarms when the feedback does
 //              not follow the output within 5 s.
 //   IoSensor - one digital input.
-//   IoLid    - open/closed inputs.
+//   IoLid    - open/closed inputs, lock output.
 //   IoRf     - RF generator wired through IO: on/off output, power set point (float AO), forward and
 //              reflected power (float AIs), optional interlock input.
 using System.Xml;
@@ -105,6 +105,7 @@ namespace Torrozo.Core.RT.Device.Unit
     {
         private readonly DIAccessor _diON;
         private readonly DIAccessor _diOFF;
+        private readonly DOAccessor _doLock;
 
         public IoLid(string module, XmlElement node, string ioModule = "")
         {
@@ -114,11 +115,21 @@ namespace Torrozo.Core.RT.Device.Unit
             DeviceID = node.GetAttribute("schematicId");
             _diON = ParseDiNode("diON", node, ioModule);
             _diOFF = ParseDiNode("diOFF", node, ioModule);
+            _doLock = ParseDoNode("doLock", node, ioModule);
         }
 
         public bool ONFeedback => _diON != null && _diON.Value;
 
         public bool OFFFeedback => _diOFF != null && _diOFF.Value;
+
+        [Subscription("IsLocked")]
+        public bool IsLocked => _doLock != null && _doLock.Value;
+
+        public bool SetLock(bool isLock, out string reason)
+        {
+            reason = $"{Display} has no lock output";
+            return _doLock != null && _doLock.SetValue(isLock, out reason);
+        }
 
     }
 
