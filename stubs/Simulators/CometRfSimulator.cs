@@ -132,11 +132,9 @@ namespace Simulators
             double step = (now - _last).TotalSeconds * 20;
             _last = now;
             bool preset = _reg[8202] == 1;
-            if (On) { _load = Approach(_load, 38.5, step); _tune = Approach(_tune, 61.0, step); }
-            else if (preset) { _load = Approach(_load, _reg[8203] / 10.0, step); _tune = Approach(_tune, _reg[8204] / 10.0, step); }
+            if (On) { _load = PtyDevice.Approach(_load, 38.5, step); _tune = PtyDevice.Approach(_tune, 61.0, step); }
+            else if (preset) { _load = PtyDevice.Approach(_load, _reg[8203] / 10.0, step); _tune = PtyDevice.Approach(_tune, _reg[8204] / 10.0, step); }
         }
-
-        static double Approach(double v, double t, double s) => Math.Abs(t - v) <= s ? t : v + Math.Sign(t - v) * s;
 
         bool Read(int cmd, out int value)
         {

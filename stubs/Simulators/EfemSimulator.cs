@@ -252,10 +252,10 @@ namespace Simulators
                 case Kw.Pick: case Kw.Place: case Kw.Goto: case Kw.Extend: case Kw.Retract:
                     string arm = a.FirstOrDefault(x => Regex.IsMatch(x, "^ARM[123]$"));
                     bool isExtend = op == Kw.Extend || op == Kw.Retract;
-                    bool posOk = isExtend ? Stations.Contains(p1) : ParsePosition(p1, out _, out _);
+                    bool parsed = ParsePosition(p1, out var st, out _);
+                    bool posOk = isExtend ? Stations.Contains(p1) : parsed;
                     if (!posOk || arm == null) { kind = "NAK"; factor = "PARAM_NG"; return; }
                     if (!_robotHomed) { kind = "NAK"; factor = "NOORGCMPL"; return; }
-                    ParsePosition(p1, out var st, out _);
                     int port = PortOf(st);
                     if (port > 0 && !_ports[port - 1].Open) { kind = "ABS"; factor = "FF01"; return; }
                     if (arm == "ARM3" || isExtend || op == Kw.Goto) return;

@@ -130,7 +130,7 @@ namespace Simulators
         protected static readonly Dictionary<string, AdTecGeneratorSim> Generators = new Dictionary<string, AdTecGeneratorSim>();
 
         /// <summary>Moves value toward target by at most rate*seconds.</summary>
-        protected static double Approach(double value, double target, double step)
+        internal static double Approach(double value, double target, double step)
         {
             if (Math.Abs(target - value) <= step) return target;
             return value + Math.Sign(target - value) * step;

@@ -16,7 +16,6 @@ RUN_DIR=${VIRGO_SIM_DIR:-/tmp/virgo-sims}
 CTL_PORT=${VIRGO_SIM_CTL:-10119}
 SCCFG=${VIRGO_SCCFG:-$here/../../src/Config/System.sccfg}
 DEVICES=${VIRGO_SIM_DEVICES:-$(grep -o 'default="/tmp/virgo-pty/[^"]*"' "$SCCFG" 2>/dev/null | sed 's|.*/||; s|"||' | sort -u | tr '\n' ' ')}
-DEVICES=${DEVICES:-"PMA-Rf PMA-match PMA-Chiller PMA-DryPump PMB-Rf PMB-BiasRf PMB-BiasMatch PMB-Chiller PMB-GridChiller PMB-DryPump"}
 
 # Kills a process this script started (pid file), only if it still is that program.
 stop_pid() {

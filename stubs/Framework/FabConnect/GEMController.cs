@@ -282,11 +282,7 @@ namespace FabConnect.SecsGemInterface.GemModel
                 return false;
             }
             uint sys = NextSystemBytes();
-            var hm = new HsmsMessage
-            {
-                SessionId = (ushort)Hsms.deviceId, Stream = (byte)msg.Stream, Function = (byte)msg.Function,
-                WBit = msg.WBit, SystemBytes = sys, Body = msg.EncodeBody()
-            };
+            var hm = HsmsMessage.DataMessage((ushort)Hsms.deviceId, msg, sys, msg.WBit);
             if (msg.WBit)
                 lock (_lock) _pending[sys] = new Pending { Msg = hm, Done = done, T3 = new Timer(_ => T3Expired(sys), null, Math.Max(1, Hsms.T3Timeout) * 1000, Timeout.Infinite) };
             Log($">> [{sys}] {msg}");
@@ -304,11 +300,7 @@ namespace FabConnect.SecsGemInterface.GemModel
                 _open.Remove(transactionId);
             }
             Log($">> [{transactionId}] {message}");
-            _link?.Write(new HsmsMessage
-            {
-                SessionId = p.SessionId, Stream = (byte)message.Stream, Function = (byte)message.Function,
-                SystemBytes = transactionId, Body = message.EncodeBody()
-            });
+            _link?.Write(HsmsMessage.DataMessage(p.SessionId, message, transactionId, false));
         }
         #endregion
 
@@ -763,9 +755,7 @@ namespace FabConnect.SecsGemInterface.GemModel
                 }
                 else if (rsda == 0) PurgeSpool();
             }
-            var r = new SECsMessage(6, 24, false);
-            r.DataItem.Add("RSDA", rsda, SECsFormat.BinaryItem);
-            SendReply(r, id);
+            SendReply(ProcessProgramService.Single(6, 24, "RSDA", (byte)rsda), id);
             foreach (var m in send) SendPrimary(m, null);
         }
 
@@ -781,7 +771,7 @@ namespace FabConnect.SecsGemInterface.GemModel
             if (string.IsNullOrEmpty(_logDir)) return;
             try
             {
-                var dir = Path.DirectorySeparatorChar == '\\' ? _logDir : _logDir.Replace('\\', Path.DirectorySeparatorChar);
+                var dir = Torrozo.Core.RT.Log.LogManager.LocalPath(_logDir);
                 var file = Path.Combine(dir, $"FabConnect_{DateTime.Now:yyyyMMdd}.log");
                 lock (_logLock)
                 {

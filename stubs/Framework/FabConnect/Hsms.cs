@@ -6,6 +6,7 @@ using System;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
+using FabConnect.SecsGemInterface.Common;
 
 namespace FabConnect
 {
@@ -25,6 +26,10 @@ namespace FabConnect
 
         public static HsmsMessage Control(byte stype, uint systemBytes, byte b2 = 0, byte b3 = 0)
             => new HsmsMessage { SessionId = 0xFFFF, SType = stype, SystemBytes = systemBytes, Stream = b2, Function = b3 };
+
+        /// <summary>A data message carrying one SECS-II message.</summary>
+        public static HsmsMessage DataMessage(ushort sessionId, SECsMessage m, uint systemBytes, bool wBit)
+            => new HsmsMessage { SessionId = sessionId, Stream = (byte)m.Stream, Function = (byte)m.Function, WBit = wBit, SystemBytes = systemBytes, Body = m.EncodeBody() };
 
         public byte[] Header()
         {

@@ -218,13 +218,6 @@ namespace FabConnect.SecsGemInterface.Common
         private static (SECsFormat f, int code, string sml, Type t, int size) Row(SECsFormat f) => Table.First(r => r.f == f);
 
         #region SECS-II encoding
-        public byte[] Encode()
-        {
-            var ms = new List<byte>();
-            EncodeTo(ms);
-            return ms.ToArray();
-        }
-
         public byte[] EncodeChildren()
         {
             var ms = new List<byte>();

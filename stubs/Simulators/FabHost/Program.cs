@@ -244,7 +244,7 @@ internal static class Program
         uint sys = Next();
         if (m.WBit) lock (Outstanding) Outstanding[sys] = $"S{m.Stream}F{m.Function}";
         Print($">> [{sys}] {m}");
-        _link.Write(new HsmsMessage { SessionId = _device, Stream = (byte)m.Stream, Function = (byte)m.Function, WBit = m.WBit, SystemBytes = sys, Body = m.EncodeBody() });
+        _link.Write(HsmsMessage.DataMessage(_device, m, sys, m.WBit));
     }
 
     private static void OnReceived(HsmsMessage h)
@@ -297,7 +297,7 @@ internal static class Program
             default: r = new SECsMessage(h.Stream, 0, false); break;
         }
         Print($">> [{h.SystemBytes}] {r}");
-        _link.Write(new HsmsMessage { SessionId = h.SessionId, Stream = (byte)r.Stream, Function = (byte)r.Function, SystemBytes = h.SystemBytes, Body = r.EncodeBody() });
+        _link.Write(HsmsMessage.DataMessage(h.SessionId, r, h.SystemBytes, false));
     }
 
     private static string DescribeEvent(SECsMessage m)
