@@ -49,8 +49,6 @@ namespace MECF.Framework.Common.Communications
             _asciiMode = asciiMode;
         }
 
-        public bool IsOpen => _open;
-
         public bool Open()
         {
             if (_open) return true;
@@ -178,7 +176,7 @@ namespace MECF.Framework.Common.Communications
             }
         }
 
-        private static int IndexOf(List<byte> data, byte[] pattern)
+        internal static int IndexOf(List<byte> data, byte[] pattern)
         {
             for (int i = 0; i + pattern.Length <= data.Count; i++)
             {

@@ -119,14 +119,12 @@ namespace MECF.Framework.Common.Communications
     public class AsyncSocketDevice : IDisposable
     {
         private readonly TcpLink _link = new TcpLink();
-        private string _address;
 
         public event Action<byte[]> OnDataChanged;
         public event Action<ErrorEventArgsDevice> OnErrorHappened;
 
         public AsyncSocketDevice(string address, string newLine = "\r")
         {
-            _address = address;
             _link.Received = d => OnDataChanged?.Invoke(d);
             _link.Failed = r => OnErrorHappened?.Invoke(new ErrorEventArgsDevice(r));
         }
@@ -135,7 +133,6 @@ namespace MECF.Framework.Common.Communications
 
         public void Connect(string address)
         {
-            _address = address;
             _link.Connect(address);
         }
 
@@ -195,7 +192,7 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robot
                 else
                 {
                     int end;
-                    while ((end = Find()) >= 0)
+                    while ((end = AsyncSerialPort.IndexOf(_pending, _eol)) >= 0)
                     {
                         int len = end + _eol.Length;
                         lines.Add(Encoding.ASCII.GetString(_pending.GetRange(0, len).ToArray()));
@@ -205,17 +202,6 @@ namespace MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robot
             }
             foreach (var l in lines)
                 OnDataChanged?.Invoke(l);
-        }
-
-        private int Find()
-        {
-            for (int i = 0; i + _eol.Length <= _pending.Count; i++)
-            {
-                int j = 0;
-                while (j < _eol.Length && _pending[i + j] == _eol[j]) j++;
-                if (j == _eol.Length) return i;
-            }
-            return -1;
         }
     }
 }

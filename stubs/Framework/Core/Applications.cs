@@ -58,14 +58,11 @@ namespace MECF.Framework.RT.Core.Applications
         }
     }
 
-    /// <summary>Keeps the backend views the tool adds (the backend window itself does not exist here).</summary>
+    /// <summary>Takes the backend views the tool adds (the backend window itself does not exist here, so they are not kept).</summary>
     public class RtSystemManager
     {
-        private readonly Dictionary<string, object> _backends = new Dictionary<string, object>();
-
         public void AddCustomBackend(string name, object view)
         {
-            lock (_backends) _backends[name] = view;
         }
     }
 }

@@ -24,9 +24,6 @@ namespace Torrozo.Core.RT.DBCore
 
         public bool IsConnected { get; private set; }
 
-        /// <summary>Connection string of the program's database (null before Initialize).</summary>
-        internal string ConnectionString => _connectionString;
-
         public void Initialize(string connectionString, string dbName, string sqlFile)
         {
             try
@@ -54,7 +51,7 @@ namespace Torrozo.Core.RT.DBCore
 
                 builder = new NpgsqlConnectionStringBuilder(connectionString) { Database = dbName };
                 _connectionString = builder.ConnectionString;
-                string script = LocalPath(sqlFile);
+                string script = LogManager.LocalPath(sqlFile);
                 if (File.Exists(script))
                 {
                     using (var conn = new NpgsqlConnection(_connectionString))
@@ -163,7 +160,5 @@ namespace Torrozo.Core.RT.DBCore
                     cmd.Parameters.AddWithValue("p" + i, values[i] ?? DBNull.Value);
             return cmd;
         }
-
-        private static string LocalPath(string p) => Path.DirectorySeparatorChar == '\\' ? p : p?.Replace('\\', Path.DirectorySeparatorChar);
     }
 }

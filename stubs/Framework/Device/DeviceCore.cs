@@ -131,7 +131,7 @@ namespace Torrozo.Core.RT.Device
             return BitConverter.ToSingle(b, 0);
         }
 
-        private static void FloatToWords(short[] buf, int index, float value)
+        internal static void FloatToWords(short[] buf, int index, float value)
         {
             if (buf == null || index + 1 >= buf.Length) return;
             var b = BitConverter.GetBytes(value);

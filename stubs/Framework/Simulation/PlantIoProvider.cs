@@ -18,6 +18,7 @@ using System.Linq;
 using System.Threading;
 using System.Xml;
 using Torrozo.Core.RT.DataCenter;
+using Torrozo.Core.RT.Device;
 using Torrozo.Core.RT.IOCore;
 using Torrozo.Core.RT.Log;
 
@@ -221,16 +222,17 @@ namespace MECF.Framework.RT.Core.IoProviders.Simulation
         }
 
         private static AOAccessor Ao(string m, string n) => IO.AO[Full(m, n)] ?? throw new ArgumentException($"no AO {n}");
+        private static AIAccessor Ai(string m, string n) => IO.AI[Full(m, n)] ?? throw new ArgumentException($"no AI {n}");
 
         private static Func<float> Analog(string m, string n)
         {
             if (n.StartsWith("AI_"))
             {
-                var a = IO.AI[Full(m, n)] ?? throw new ArgumentException($"no AI {n}");
-                return () => GetFloat(a.Buffer, a.Index);
+                var a = Ai(m, n);
+                return () => BaseDevice._GetRealFloat(a);
             }
             var o = Ao(m, n);
-            return () => GetFloat(o.Buffer, o.Index);
+            return () => BaseDevice._GetRealFloat(o);
         }
 
         private static Func<short> Word(string m, string n)
@@ -241,8 +243,8 @@ namespace MECF.Framework.RT.Core.IoProviders.Simulation
 
         private static Action<float> WriteAi(string m, string n)
         {
-            var a = IO.AI[Full(m, n)] ?? throw new ArgumentException($"no AI {n}");
-            return v => SetFloat(a.Buffer, a.Index, v);
+            var a = Ai(m, n);
+            return v => BaseDevice.FloatToWords(a.Buffer, a.Index, v);
         }
 
         private Action<double> Compile(string m, string[] r, Chamber chamber)
@@ -311,14 +313,15 @@ namespace MECF.Framework.RT.Core.IoProviders.Simulation
                     var read = Analog(m, r[1]);
                     var write = WriteAi(m, r[1]);
                     string dev = $"{m}.{r[2]}";
+                    string isRunning = dev + ".IsRunning", feedback = dev + ".ControlTcFeedback";
                     double tau = double.Parse(r[3]);
                     write((float)Ambient);
                     return dt =>
                     {
                         double target = Ambient;
-                        if (DATA.Poll(dev + ".IsRunning") is bool on && on)
+                        if (DATA.Poll(isRunning) is bool on && on)
                         {
-                            object fb = DATA.Poll(dev + ".ControlTcFeedback");
+                            object fb = DATA.Poll(feedback);
                             if (fb != null) target = Convert.ToDouble(fb);
                         }
                         write(Approach(read(), target, tau, dt));
@@ -396,13 +399,13 @@ namespace MECF.Framework.RT.Core.IoProviders.Simulation
                 c.PumpOn = () =>
                 {
                     if (DATA.Poll(data) is bool b) return b;
-                    if (run != null && ioCtrl != null && GetFloat(ioCtrl.Buffer, ioCtrl.Index) > 0.5f) return run.Value;
+                    if (run != null && ioCtrl != null && BaseDevice._GetRealFloat(ioCtrl) > 0.5f) return run.Value;
                     return true;
                 };
                 foreach (var g in GasLines)
                 {
-                    var range = Ao(m, g[2]);
-                    c.Gas.Add(Tuple.Create(Digital(m, g[0]), Analog(m, g[1]), (Func<short>)(() => range.Value)));
+                    var range = Word(m, g[2]);
+                    c.Gas.Add(Tuple.Create(Digital(m, g[0]), Analog(m, g[1]), range));
                 }
                 _chambers.Add(c);
                 return c;
@@ -466,19 +469,5 @@ namespace MECF.Framework.RT.Core.IoProviders.Simulation
         }
 
         #endregion
-
-        // Two-word float: Buffer[i] = low 16 bits, Buffer[i + 1] = high 16 bits.
-        private static float GetFloat(short[] buffer, int index)
-        {
-            int bits = (ushort)buffer[index] | (buffer[index + 1] << 16);
-            return BitConverter.ToSingle(BitConverter.GetBytes(bits), 0);
-        }
-
-        private static void SetFloat(short[] buffer, int index, float value)
-        {
-            int bits = BitConverter.ToInt32(BitConverter.GetBytes(value), 0);
-            buffer[index] = (short)(bits & 0xFFFF);
-            buffer[index + 1] = (short)(bits >> 16);
-        }
     }
 }

@@ -19,6 +19,7 @@ namespace Torrozo.Core.WCF
         private ChannelFactory<T> _factory;
         private T _channel;
         private string _lastError;
+        private Tuple<EndpointAddress, string, string> _endpoint;    // address, binding and security mode, read once
 
         public string ServiceName { get; }
 
@@ -73,8 +74,9 @@ namespace Torrozo.Core.WCF
                 {
                     if (_factory == null || _factory.State != CommunicationState.Created && _factory.State != CommunicationState.Opened)
                     {
-                        ReadEndpoint(_endpointName, out var binding, out var address);
-                        _factory = CreateFactory(binding, address);
+                        if (_endpoint == null)
+                            _endpoint = ReadEndpoint(_endpointName);
+                        _factory = CreateFactory(NewBinding(_endpointName, _endpoint.Item2, _endpoint.Item3), _endpoint.Item1);
                     }
                     _channel = _factory.CreateChannel();
                 }
@@ -105,20 +107,27 @@ namespace Torrozo.Core.WCF
             }
         }
 
-        /// <summary>Address and binding of the named client endpoint in the app config.</summary>
-        private static void ReadEndpoint(string name, out Binding binding, out EndpointAddress address)
+        /// <summary>Address, binding kind and security mode of the named client endpoint in the app config.</summary>
+        private static Tuple<EndpointAddress, string, string> ReadEndpoint(string name)
         {
             var doc = new XmlDocument();
             doc.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
             var ep = (XmlElement)doc.SelectSingleNode($"/configuration/system.serviceModel/client/endpoint[@name='{name}']");
             if (ep == null)
                 throw new InvalidOperationException($"no client endpoint \"{name}\" in the app config");
-            address = new EndpointAddress(ep.GetAttribute("address"));
+            var address = new EndpointAddress(ep.GetAttribute("address"));
             string kind = ep.GetAttribute("binding");
             string cfg = ep.GetAttribute("bindingConfiguration");
             var bc = string.IsNullOrEmpty(cfg) ? null
                 : (XmlElement)doc.SelectSingleNode($"/configuration/system.serviceModel/bindings/{kind}/binding[@name='{cfg}']");
             string mode = (bc?.SelectSingleNode("security") as XmlElement)?.GetAttribute("mode");
+            return Tuple.Create(address, kind, mode);
+        }
+
+        /// <summary>A new binding of the endpoint's kind and security mode.</summary>
+        private static Binding NewBinding(string name, string kind, string mode)
+        {
+            Binding binding;
             switch (kind)
             {
                 case "netTcpBinding":
@@ -133,6 +142,7 @@ namespace Torrozo.Core.WCF
                     throw new InvalidOperationException($"binding {kind} of endpoint \"{name}\" is not supported");
             }
             binding.OpenTimeout = binding.SendTimeout = TimeSpan.FromSeconds(5);
+            return binding;
         }
     }
 
