@@ -52,6 +52,7 @@ namespace MECF.Framework.Common.Device.Bases
         protected float _recipeAlarmRange;
         protected float _recipeWarningRange;
         protected int _recipeIgnoreTimeMS;
+        private Tuple<string, List<Tuple<float, float>>, List<Tuple<float, float>>> _calibration;
 
         protected RfPowerBase(string module, string name) : base(module, name, name, "")
         {
@@ -141,24 +142,37 @@ namespace MECF.Framework.Common.Device.Bases
         /// </summary>
         protected float CalibrationData(float value, bool toDevice)
         {
-            var table = new List<Tuple<float, float>>();
             string text = _scCalibrationTable?.StringValue ?? "";
-            foreach (var item in text.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                var p = item.Split('#');
-                if (p.Length == 2 && float.TryParse(p[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float a)
-                    && float.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float b))
-                    table.Add(toDevice ? Tuple.Create(a, b) : Tuple.Create(b, a));
-            }
+            var calibration = _calibration;
+            if (calibration == null || calibration.Item1 != text)
+                _calibration = calibration = ParseCalibrationTable(text);
+            var table = toDevice ? calibration.Item2 : calibration.Item3;
             if (table.Count < 2)
                 return value;
-            table = table.OrderBy(t => t.Item1).ToList();
             int i = 1;
             while (i < table.Count - 1 && value > table[i].Item1) i++;
             var lo = table[i - 1];
             var hi = table[i];
             if (Math.Abs(hi.Item1 - lo.Item1) < 1e-6) return hi.Item2;
             return lo.Item2 + (value - lo.Item1) * (hi.Item2 - lo.Item2) / (hi.Item1 - lo.Item1);
+        }
+
+        /// <summary>The table text with its pairs as (set, actual) and as (actual, set), each sorted by the first.</summary>
+        private static Tuple<string, List<Tuple<float, float>>, List<Tuple<float, float>>> ParseCalibrationTable(string text)
+        {
+            var toDevice = new List<Tuple<float, float>>();
+            var fromDevice = new List<Tuple<float, float>>();
+            foreach (var item in text.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var p = item.Split('#');
+                if (p.Length == 2 && float.TryParse(p[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float a)
+                    && float.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float b))
+                {
+                    toDevice.Add(Tuple.Create(a, b));
+                    fromDevice.Add(Tuple.Create(b, a));
+                }
+            }
+            return Tuple.Create(text, toDevice.OrderBy(t => t.Item1).ToList(), fromDevice.OrderBy(t => t.Item1).ToList());
         }
     }
 
@@ -308,11 +322,6 @@ namespace MECF.Framework.Common.Device.Bases
 
         protected SignalTowerBase(string module, string name) : base(module, name, name, "")
         {
-        }
-
-        public override bool Initialize()
-        {
-            return true;
         }
 
         protected void CustomSignalTower()

@@ -46,10 +46,15 @@ namespace Torrozo.Core.RT.Device
         public virtual void Terminate() { }
         public virtual void Reset() { }
 
+        /// <summary>The trimmed value of attribute `name` of the node; "" if there is none.</summary>
+        private static string AttributeValue(string name, XmlElement node)
+        {
+            return node != null && node.HasAttribute(name) ? node.GetAttribute(name).Trim() : "";
+        }
+
         private static string IoName(string attr, XmlElement node, string ioModule)
         {
-            if (node == null || !node.HasAttribute(attr)) return null;
-            string v = node.GetAttribute(attr).Trim();
+            string v = AttributeValue(attr, node);
             if (v.Length == 0) return null;
             return string.IsNullOrEmpty(ioModule) ? v : $"{ioModule}.{v}";
         }
@@ -84,7 +89,7 @@ namespace Torrozo.Core.RT.Device
         /// </summary>
         public static SCConfigItem ParseScNode(string name, XmlElement node, string ioModule = "", string defaultScPath = "")
         {
-            string v = node != null && node.HasAttribute(name) ? node.GetAttribute(name).Trim() : "";
+            string v = AttributeValue(name, node);
             if (v.Length == 0) v = defaultScPath;
             return FindSc(v, ioModule);
         }
@@ -94,7 +99,7 @@ namespace Torrozo.Core.RT.Device
         /// </summary>
         public static SCConfigItem ParseScNodeEx(string name, XmlElement node, string ioModule = "")
         {
-            string v = node != null && node.HasAttribute(name) ? node.GetAttribute(name).Trim() : "";
+            string v = AttributeValue(name, node);
             if (v.Length == 0) return null;
             if (!string.IsNullOrEmpty(ioModule) && SC.ContainsItem($"{ioModule}.{v}"))
                 return SC.GetConfigItem($"{ioModule}.{v}");
@@ -115,7 +120,7 @@ namespace Torrozo.Core.RT.Device
         /// </summary>
         public static T ParseDeviceNode<T>(string module, string name, XmlElement node) where T : class
         {
-            string v = node != null && node.HasAttribute(name) ? node.GetAttribute(name).Trim() : "";
+            string v = AttributeValue(name, node);
             if (v.Length == 0) return null;
             return DEVICE.GetDevice<T>($"{module}.{v}");
         }
@@ -173,8 +178,6 @@ namespace Torrozo.Core.RT.Device
             _devices[name] = device;
         }
 
-        internal static IEnumerable<KeyValuePair<string, object>> Devices => _devices;
-
         public static void Register(string name, DeviceOperation op)
         {
             _operations[name] = op;
@@ -226,10 +229,12 @@ namespace Torrozo.Core.RT.Device
         private Thread _thread;
         private volatile bool _running;
         private readonly HashSet<string> _reported = new HashSet<string>();
+        private IList<IDevice> _devices;
 
         public bool Initialize()
         {
-            foreach (var dev in Singleton<T>.Instance.Devices)
+            _devices = Singleton<T>.Instance.Devices;
+            foreach (var dev in _devices)
             {
                 try
                 {
@@ -266,15 +271,14 @@ namespace Torrozo.Core.RT.Device
         {
             while (_running)
             {
-                var devices = Singleton<T>.Instance.Devices;
                 while (_msgs.TryDequeue(out var msg))
                 {
                     if (msg == MSG.RESET)
-                        foreach (var dev in devices)
+                        foreach (var dev in _devices)
                             Call(dev, "Reset", dev.Reset);
                 }
 
-                foreach (var dev in devices)
+                foreach (var dev in _devices)
                     Call(dev, "Monitor", dev.Monitor);
 
                 Thread.Sleep(50);

@@ -88,9 +88,7 @@ namespace Torrozo.Core.RT.Device
                     {
                         object dev = Activator.CreateInstance(t, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
                             null, new object[] { mod, node, ioModule }, null);
-                        DEVICE.AddDevice($"{mod}.{id}", dev);
-                        if (dev is IDevice d)
-                            lock (_devices) _devices.Add(d);
+                        Register($"{mod}.{id}", dev);
                     }
                     catch (Exception ex)
                     {
@@ -105,15 +103,19 @@ namespace Torrozo.Core.RT.Device
         /// <summary>Adds a device registered as "{Module}.{Name}".</summary>
         public void AddCustomModuleDevice(BaseDevice device)
         {
-            DEVICE.AddDevice($"{device.Module}.{device.Name}", device);
-            if (device is IDevice d)
-                lock (_devices) _devices.Add(d);
+            Register($"{device.Module}.{device.Name}", device);
         }
 
         /// <summary>Adds a device registered as "{Name}".</summary>
         public void AddCustomDevice(BaseDevice device)
         {
-            DEVICE.AddDevice(device.Name, device);
+            Register(device.Name, device);
+        }
+
+        /// <summary>Registers the device in DEVICE under `name` and adds it to Devices if it is an IDevice.</summary>
+        private void Register(string name, object device)
+        {
+            DEVICE.AddDevice(name, device);
             if (device is IDevice d)
                 lock (_devices) _devices.Add(d);
         }

@@ -96,8 +96,7 @@ namespace MECF.Framework.RT.ModuleLibrary.LPModules
             Result ret = _routine.Monitor();
             if (ret != Result.DONE)
                 return ret;
-            _routine = null;
-            return QueueRoutine.Count > 0 ? StartRoutine() : Result.DONE;
+            return StartRoutine();
         }
 
         protected void AbortRoutine()

@@ -62,8 +62,6 @@ namespace Torrozo.Core.RT.RecipeCenter
         {
             string path = FilePath(string.IsNullOrEmpty(chamberId) ? "" : chamberId, recipeName, ".rcp");
             string content = Read(path);
-            if (needValidation && content != "" && !CheckRecipe(chamberId, content, out var items))
-                LOG.Write($"Recipe {recipeName} not valid: " + string.Join("; ", items));
             return content;
         }
 
@@ -103,8 +101,6 @@ namespace Torrozo.Core.RT.RecipeCenter
         public string GetSequence(string sequenceName, bool needValidation)
         {
             string content = Read(FilePath(SequenceFolder, sequenceName, ".seq"));
-            if (needValidation && content != "" && SequenceContext != null && SequenceContext.GetSequenceInfo(sequenceName, content) == null)
-                LOG.Write($"Sequence {sequenceName} not valid");
             return content;
         }
 

@@ -38,21 +38,6 @@ namespace MECF.Framework.Common.SubstrateTrackings
             NextSequenceStep = 0;
             ProcessJob = null;
         }
-
-        internal void CopyFrom(WaferInfo w)
-        {
-            Status = w.Status;
-            ProcessState = w.ProcessState;
-            Size = w.Size;
-            InnerId = w.InnerId;
-            OriginStation = w.OriginStation;
-            OriginSlot = w.OriginSlot;
-            WaferOrigin = w.WaferOrigin;
-            LotId = w.LotId;
-            SequenceName = w.SequenceName;
-            NextSequenceStep = w.NextSequenceStep;
-            ProcessJob = w.ProcessJob;
-        }
     }
 
     /// <summary>Blades of the robot as wafer positions (slot = value).</summary>

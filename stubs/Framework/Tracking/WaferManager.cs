@@ -65,14 +65,14 @@ namespace MECF.Framework.Common.SubstrateTrackings
         public bool IsWaferSlotLocationValid(ModuleName module, int slot)
         {
             lock (_lock)
-                return _locations.TryGetValue(module, out var s) && slot >= 0 && slot < s.Length;
+                return TryGetSlots(module, slot, out _);
         }
 
         /// <summary>The wafer (or empty slot) at module/slot; null for a location that does not exist.</summary>
         public WaferInfo GetWafer(ModuleName module, int slot)
         {
             lock (_lock)
-                return _locations.TryGetValue(module, out var s) && slot >= 0 && slot < s.Length ? s[slot] : null;
+                return TryGetSlots(module, slot, out var s) ? s[slot] : null;
         }
 
         public WaferInfo[] GetWafers(ModuleName module)
@@ -121,7 +121,7 @@ namespace MECF.Framework.Common.SubstrateTrackings
             WaferInfo wafer;
             lock (_lock)
             {
-                if (!_locations.TryGetValue(module, out var s) || slot < 0 || slot >= s.Length)
+                if (!TryGetSlots(module, slot, out var s))
                 {
                     LOG.Write($"WaferManager: cannot create a wafer at {module} slot {slot + 1}, no such location");
                     return null;
@@ -169,8 +169,7 @@ namespace MECF.Framework.Common.SubstrateTrackings
         {
             lock (_lock)
             {
-                if (!_locations.TryGetValue(moduleFrom, out var src) || slotFrom < 0 || slotFrom >= src.Length
-                    || !_locations.TryGetValue(moduleTo, out var dst) || slotTo < 0 || slotTo >= dst.Length)
+                if (!TryGetSlots(moduleFrom, slotFrom, out var src) || !TryGetSlots(moduleTo, slotTo, out var dst))
                 {
                     LOG.Write($"WaferManager: invalid wafer move {moduleFrom}.{slotFrom + 1} -> {moduleTo}.{slotTo + 1}");
                     return;
@@ -222,6 +221,12 @@ namespace MECF.Framework.Common.SubstrateTrackings
                 Save();
                 return w;
             }
+        }
+
+        /// <summary>The slots of module when it is a location and slot is one of them (call under _lock).</summary>
+        private bool TryGetSlots(ModuleName module, int slot, out WaferInfo[] slots)
+        {
+            return _locations.TryGetValue(module, out slots) && slot >= 0 && slot < slots.Length;
         }
 
         private static WaferInfo NewEmpty(WaferSize size)
