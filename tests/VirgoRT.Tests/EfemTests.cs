@@ -38,9 +38,7 @@ namespace VirgoRT.Tests
         /// <summary>Runs an operation and waits until the state machine (EFEM, LPA, LPB) is back in Idle, coming from prevState.</summary>
         private void Run(string fsm, string op, string prevState)
         {
-            Assert.True(rt.Do(op), op);
-            Thread.Sleep(300);   // the state machine takes the message
-            Assert.Equal("Idle", rt.WaitData($"{fsm}.FsmState", "Idle", 15));
+            rt.RunToIdle(fsm, op, 15);
             Assert.Equal(prevState, rt.Poll($"{fsm}.FsmPrevState"));
         }
 

@@ -260,25 +260,17 @@ namespace VirgoRT.Tests
     }
 
     /// <summary>The fab-host tool (stubs/Simulators/FabHost) run as a process, connected HSMS-active to the program.</summary>
-    public sealed class FabHostSession : IDisposable
+    public sealed class FabHostSession : ConsoleSession, IDisposable
     {
-        private readonly Process _process;
-        private readonly List<string> _lines = new List<string>();
-        private int _read;
+        private FabHostSession(int port) : base(Arguments(port))
+        {
+        }
 
-        private FabHostSession(int port)
+        private static string Arguments(int port)
         {
             var exe = Path.Combine(RtHostSession.Root, "stubs", "Simulators", "FabHost", "bin", "Debug", "net48", "FabHost.exe");
             var model = Path.Combine(RtHostSession.HostDir, "Config", "ClusterGemModel.xml");
-            _process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" 127.0.0.1 {port} -m \"{model}\"")
-            {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-            });
-            DataReceivedEventHandler add = (s, e) => { if (e.Data != null) lock (_lines) { _lines.Add(e.Data); Monitor.PulseAll(_lines); } };
-            _process.OutputDataReceived += add;
-            _process.ErrorDataReceived += add;
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
+            return $"\"{exe}\" 127.0.0.1 {port} -m \"{model}\"";
         }
 
         /// <summary>Connects, selects, establishes communication (the program goes online remote by itself) and enables all events and alarms.</summary>
@@ -302,28 +294,6 @@ namespace VirgoRT.Tests
             {
                 host.Dispose();
                 throw;
-            }
-        }
-
-        public string Output { get { lock (_lines) return string.Join("\n", _lines); } }
-
-        public void Send(string line) { _process.StandardInput.WriteLine(line); _process.StandardInput.Flush(); }
-
-        /// <summary>Waits for a line after the last one matched; returns it, or null on timeout.</summary>
-        public string WaitFor(string pattern, int seconds)
-        {
-            var regex = new Regex(pattern);
-            var end = DateTime.Now.AddSeconds(seconds);
-            lock (_lines)
-            {
-                while (true)
-                {
-                    for (; _read < _lines.Count; _read++)
-                        if (regex.IsMatch(_lines[_read])) return _lines[_read++];
-                    var left = end - DateTime.Now;
-                    if (left <= TimeSpan.Zero) return null;
-                    Monitor.Wait(_lines, left);
-                }
             }
         }
 

@@ -29,10 +29,7 @@ namespace VirgoRT.Tests
         /// <summary>Runs the operation, then waits until the chamber is back in Idle.</summary>
         private void RunToIdle(string line, int seconds)
         {
-            var pm = line.Substring(0, 3);
-            Assert.True(rt.Do(line), line);
-            Thread.Sleep(300);
-            Assert.Equal("Idle", rt.WaitData(pm + ".FsmState", "Idle", seconds));
+            rt.RunToIdle(line.Substring(0, 3), line, seconds);
         }
 
         /// <summary>Chamber homed (Idle, no alarm) with its dry pump running.</summary>
@@ -74,7 +71,6 @@ namespace VirgoRT.Tests
                 RunToIdle(pm + ".Home", 30);
                 Assert.Equal("False", Field(rt.Poll(pm + ".LiftPin.DeviceData"), "OpenFeedback"));
                 Assert.Equal("True", Field(rt.Poll(pm + ".SlitDoor.DeviceData"), "CloseFeedback"));
-                Ready(pm);
                 PumpedDown(pm);
                 RunToIdle(pm + ".PM_Venting", 60);
                 Assert.True(Pressure(pm) > 700000);

@@ -4,41 +4,35 @@ using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Xunit;
 
 namespace VirgoRT.Tests
 {
-    /// <summary>
-    /// Runs the program the way a user starts it (stubs/RtHost under Mono) and talks to its console.
-    /// </summary>
-    public sealed class RtHostSession : IDisposable
+    /// <summary>A program run under Mono whose console output (stdout and stderr) is read line by line.</summary>
+    public abstract class ConsoleSession
     {
-        public static readonly string Root = FindRoot();
-        public static string HostDir => Path.Combine(Root, "stubs", "RtHost", "bin", "Debug", "net48");
+        protected readonly Process _process;
+        protected readonly List<string> _lines = new List<string>();
+        protected int _read;
 
-        private readonly Process _process;
-        private readonly List<string> _lines = new List<string>();
-        private int _read;
-
-        public RtHostSession()
+        protected ConsoleSession(string arguments, string workingDirectory = null)
         {
-            var info = new ProcessStartInfo("mono", "RtHost.exe")
+            _process = Process.Start(new ProcessStartInfo("mono", arguments)
             {
-                WorkingDirectory = HostDir,
+                WorkingDirectory = workingDirectory,
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-            };
-            _process = Process.Start(info);
-            _process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_lines) { _lines.Add(e.Data); Monitor.PulseAll(_lines); } };
-            _process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_lines) { _lines.Add(e.Data); Monitor.PulseAll(_lines); } };
+            });
+            DataReceivedEventHandler add = (s, e) => { if (e.Data != null) lock (_lines) { _lines.Add(e.Data); Monitor.PulseAll(_lines); } };
+            _process.OutputDataReceived += add;
+            _process.ErrorDataReceived += add;
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
         }
 
         public string Output { get { lock (_lines) return string.Join("\n", _lines); } }
-
-        public bool HasExited => _process.HasExited;
 
         public void Send(string line) { _process.StandardInput.WriteLine(line); _process.StandardInput.Flush(); }
 
@@ -61,6 +55,21 @@ namespace VirgoRT.Tests
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// Runs the program the way a user starts it (stubs/RtHost under Mono) and talks to its console.
+    /// </summary>
+    public sealed class RtHostSession : ConsoleSession, IDisposable
+    {
+        public static readonly string Root = FindRoot();
+        public static string HostDir => Path.Combine(Root, "stubs", "RtHost", "bin", "Debug", "net48");
+
+        public RtHostSession() : base("RtHost.exe", HostDir)
+        {
+        }
+
+        public bool HasExited => _process.HasExited;
 
         /// <summary>Sends a data query and returns the value printed for it.</summary>
         public string Poll(string name, int seconds = 10)
@@ -81,6 +90,14 @@ namespace VirgoRT.Tests
             // what the operation printed before its reply stays for the next WaitFor; only the reply is used up
             if (reply != null) lock (_lines) { _lines[_read - 1] = "# " + reply; _read = start; }
             return reply != null && reply.StartsWith(op + ": accepted");
+        }
+
+        /// <summary>Runs an operation line, then waits until the state machine <paramref name="fsm"/> is back in Idle.</summary>
+        public void RunToIdle(string fsm, string line, int seconds)
+        {
+            Assert.True(Do(line), line);
+            Thread.Sleep(300);   // the state machine takes the message
+            Assert.Equal("Idle", WaitData($"{fsm}.FsmState", "Idle", seconds));
         }
 
         /// <summary>Polls a data item until it shows the expected text; returns the last value seen.</summary>

@@ -154,10 +154,7 @@ namespace VirgoRT.Tests
             Assert.Equal("2|t", Sql($"select wafer_count, end_time is not null from pj_data where name = '{job}_1'"));
 
             // the port posts System.CassetteLeave when the carrier goes
-            int mark = Rt.Output.Length;
-            Assert.True(Rt.Do("LPA.Unload"));
-            Assert.True(See("LPA: Unload: Finished", 20, mark));
-            Assert.True(WaitUntil(() => RtHostSession.Sims("remove 1").StartsWith("OK"), 20), "carrier not released");
+            RemoveCarrier(1);
             Assert.Equal("False", Rt.WaitData("System.IsWaitUnload", "False", 5));
             FreshCassette(1);
             Assert.True(Rt.Do("SetIntValue System.Job.BuzzerTimeWhenJobDone 3"));
@@ -178,8 +175,8 @@ namespace VirgoRT.Tests
             Assert.True(Rt.Do($"System.StartJob {job1}"));
             Assert.True(Rt.Do($"System.StartJob {job2}"));
 
-            Assert.True(WaitOutput($@"Port1JobFinished \{{LotID: {job1}", 180), "LoadPort1 job not finished");
-            Assert.True(WaitOutput($@"Port2JobFinished \{{LotID: {job2}", 120), "LoadPort2 job not finished");
+            Assert.True(See($@"Port1JobFinished \{{LotID: {job1}", 180, 0), "LoadPort1 job not finished");
+            Assert.True(See($@"Port2JobFinished \{{LotID: {job2}", 120, 0), "LoadPort2 job not finished");
             Assert.Matches(@"PM1RecipeStart \{RecipeID: PMA\\Process\\SysRcp, StationName: PMA, PortID: 1, SlotID: 3", Rt.Output);
             Assert.Matches(@"PM2RecipeStart \{RecipeID: PMB\\Process\\SysRcp, StationName: PMB, PortID: 2, SlotID: 3", Rt.Output);
             Assert.Equal("AutoIdle", Rt.WaitData("Rt.Status", "AutoIdle", 10));
@@ -392,16 +389,23 @@ namespace VirgoRT.Tests
                 // a port is unloaded only from the loaded (mapped) state
                 if (Rt.Poll($"LoadPort{port}.IsMapped") != "True") Assert.True(Rt.Do(lp + ".Load"));
                 Assert.Equal("True", Rt.WaitData($"LoadPort{port}.IsMapped", "True", 20));
-                int mark = Rt.Output.Length;
-                Assert.True(Rt.Do(lp + ".Unload"));
-                Assert.True(See(lp + ": Unload: Finished", 20, mark));
-                Assert.True(WaitUntil(() => RtHostSession.Sims("remove " + port).StartsWith("OK"), 20), "carrier not released");
+                RemoveCarrier(port);
             }
             Assert.Equal("Absent", Rt.WaitData($"LoadPort{port}.CassetteState", "Absent", 10));
             RtHostSession.Sims("place " + port);
             Assert.Equal("Normal", Rt.WaitData($"LoadPort{port}.CassetteState", "Normal", 10));
             Assert.True(Rt.Do(lp + ".Load"));
             Assert.Equal("True", Rt.WaitData($"LoadPort{port}.IsMapped", "True", 20));
+        }
+
+        /// <summary>Unloads the loaded (mapped) port and takes its carrier away.</summary>
+        private void RemoveCarrier(int port)
+        {
+            string lp = port == 1 ? "LPA" : "LPB";
+            int mark = Rt.Output.Length;
+            Assert.True(Rt.Do(lp + ".Unload"));
+            Assert.True(See(lp + ": Unload: Finished", 20, mark));
+            Assert.True(WaitUntil(() => RtHostSession.Sims("remove " + port).StartsWith("OK"), 20), "carrier not released");
         }
 
         /// <summary>A manual move (or return): Transfer, then Idle again.</summary>
@@ -464,8 +468,6 @@ namespace VirgoRT.Tests
                 Thread.Sleep(300);
             }
         }
-
-        private bool WaitOutput(string pattern, int seconds) => WaitUntil(() => Regex.IsMatch(Rt.Output, pattern), seconds);
 
         /// <summary>Writes Recipes\Sequence\{name}.seq: robot, chamber, robot, cooling.</summary>
         private static void WriteSequence(string name, string pm)

@@ -37,7 +37,6 @@ namespace VirgoRT.Devices.EFEM
         }
 
         private readonly Loadport[] _loadports = new Loadport[2];
-        private readonly Dictionary<ModuleName, Loadport> _portOf = new Dictionary<ModuleName, Loadport>();
 
         /// <summary>
         /// Actions whose completion runs the next queued action instead of ending the motion
@@ -67,12 +66,6 @@ namespace VirgoRT.Devices.EFEM
 
             _loadports[0] = new Loadport(ModuleName.LoadPort1, this);
             _loadports[1] = new Loadport(ModuleName.LoadPort2, this);
-            // The load ports go by several names (LoadPort1, LPA, LP1, Port1); all lead to the same port.
-            foreach (var name in new[] { "LoadPort1", "LPA", "LP1", "Port1" })
-                if (Enum.TryParse(name, out ModuleName m)) _portOf[m] = _loadports[0];
-            foreach (var name in new[] { "LoadPort2", "LPB", "LP2", "Port2" })
-                if (Enum.TryParse(name, out ModuleName m)) _portOf[m] = _loadports[1];
-
             foreach (var name in new[] { "Aligner1", "Aligner2", "Aligner3", "Aligner4", "AL1", "AL2", "ALN3", "ALN4", "Cooling1", "Cooling2" })
                 if (Enum.TryParse(name, out ModuleName m)) IsBufferPinUp[m] = false;
 
@@ -95,8 +88,12 @@ namespace VirgoRT.Devices.EFEM
 
         public Loadport GetLoadport(ModuleName mod)
         {
-            Loadport lp;
-            return _portOf.TryGetValue(mod, out lp) ? lp : null;
+            switch (Tracked(mod))
+            {
+                case ModuleName.LoadPort1: return _loadports[0];
+                case ModuleName.LoadPort2: return _loadports[1];
+            }
+            return null;
         }
 
         private void WatchLink()

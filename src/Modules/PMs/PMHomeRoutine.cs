@@ -72,20 +72,6 @@ namespace VirgoRT.Modules.PMs
             return Result.DONE;
         }
 
-        private void CheckResult(Tuple<bool, Result> result, string timeoutMessage)
-        {
-            if (!result.Item1)
-                return;
-            if (result.Item2 == Result.FAIL || result.Item2 == Result.STOP)
-                throw new RoutineFaildException();
-            if (result.Item2 == Result.TIMEOUT || result.Item2 == Result.ABORT)
-            {
-                Stop(timeoutMessage);
-                throw new RoutineFaildException();
-            }
-            throw new RoutineBreakException();
-        }
-
         /// <summary>
         /// Abort only ends the wait; the pins and door keep moving.
         /// </summary>

@@ -873,5 +873,20 @@ namespace VirgoRT.Modules.PMs
                     throw new RoutineBreakException();
             }
         }
+
+        /// <summary>Returns when the step is done; otherwise fails (Stop with timeoutMessage on a timeout) or breaks the pass.</summary>
+        protected void CheckResult(Tuple<bool, Result> result, string timeoutMessage)
+        {
+            if (!result.Item1)
+                return;
+            if (result.Item2 == Result.FAIL)
+                throw new RoutineFaildException();
+            if (result.Item2 == Result.TIMEOUT)
+            {
+                Stop(timeoutMessage);
+                throw new RoutineFaildException();
+            }
+            throw new RoutineBreakException();
+        }
     }
 }

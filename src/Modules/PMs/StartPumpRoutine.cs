@@ -52,18 +52,7 @@ namespace VirgoRT.Modules.PMs
                     _chamber.StartPump(true);
                     return true;
                 }, () => _chamber.IsPumpRunning && !_chamber.HasPumpError, _pumpStartTimeout * 1000);
-
-                if (result.Item1)
-                {
-                    if (result.Item2 == Result.FAIL || result.Item2 == Result.STOP)
-                        throw new RoutineFaildException();
-                    if (result.Item2 == Result.TIMEOUT || result.Item2 == Result.ABORT)
-                    {
-                        Stop($"泵没有在 {_pumpStartTimeout} 秒内启动");
-                        throw new RoutineFaildException();
-                    }
-                    throw new RoutineBreakException();
-                }
+                CheckResult(result, $"泵没有在 {_pumpStartTimeout} 秒内启动");
 
                 End((int)RoutineStep.End);
             }
