@@ -153,6 +153,7 @@ namespace VirgoRT.Tests
                     Assert.Contains("ACKC7 0x00", host.Reply("s7f3 HostJobSeq @" + body, "S7F4"));
                     Assert.True(_rt.Do("PMA.PM_AutoFunction"));
                     Assert.True(_rt.Do("PMA.PM_OnlineMode"));
+                    Assert.Equal("True", _rt.WaitData("PMA.IsOnline", "True", 5));   // the chamber takes the mode on its own thread
                     Assert.True(_rt.Do("System.SetAutoMode"));
                     Assert.Equal("True", _rt.WaitData("System.IsAutoMode", "True", 10));
                     Assert.Contains("\"AutoIdle\"", WaitLine(() => host.Reply("s1f3 102", "S1F4"), "\"AutoIdle\""));

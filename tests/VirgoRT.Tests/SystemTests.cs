@@ -125,6 +125,7 @@ namespace VirgoRT.Tests
         public void Job_TwoWafersOnOnePort_ProcessCoolAndReturn()
         {
             FreshCassette(1);
+            FreshCassette(2);   // a done job left on port 2 would keep the unload request up
             Assert.True(Rt.Do("SetIntValue System.Job.BuzzerTimeWhenJobDone -1"));   // unload request until the carrier goes
             EnterAuto();
             string job = NewId("SJ"), lot = NewId("SL");
