@@ -155,6 +155,8 @@ namespace VirgoRT.Tests
             Assert.Equal("False", rt.Poll("LoadPort1.IsLoaded"));
             Port("LPA", "Undock", "Undocking");
             Assert.Equal("True", rt.Poll("LoadPort1.IsClamped"));
+            Port("LPA", "Dock", "Docking");
+            Assert.Contains("P1:carrier,clamped,docked", RtHostSession.Sims("status EFEM"));
             Port("LPA", "Unclamp", "Unclamping");
             Assert.Equal("False", rt.Poll("LoadPort1.IsClamped"));
             Port("LPA", "Clamp", "Clamping");

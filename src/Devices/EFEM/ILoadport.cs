@@ -21,6 +21,8 @@ namespace VirgoRT.Devices.EFEM
         void OnClampFailed(string data);
         void OnUnclamped();
         void OnUnclampFailed(string data);
+        void OnDocked();
+        void OnDockFailed(string data);
         void OnCarrierIDRead(string data);
         void OnCarrierIDReadFailed(string data);
         void OnCarrierIDWrite(string data);

@@ -278,8 +278,8 @@ namespace VirgoRT.Devices.YASKAWA
     }
 
     /// <summary>
-    /// Docks a load port in the background, relying wholly on the base class for the request and
-    /// the reply.
+    /// Docks a load port in the background. The base class sends the request; the port is told
+    /// when the dock completes or fails.
     /// </summary>
     internal class DockModuleAction : EfemAction
     {
@@ -288,6 +288,18 @@ namespace VirgoRT.Devices.YASKAWA
             Type = EfemOperation.Dock;
             Module = mod;
             IsBackground = true;
+        }
+
+        public override void OnPostWork(string data = null)
+        {
+            _efem[Module].OnDocked();
+            base.OnPostWork(data);
+        }
+
+        public override void OnError(string data = null)
+        {
+            _efem[Module].OnDockFailed(data);
+            base.OnError(data);
         }
     }
 

@@ -94,6 +94,7 @@ namespace VirgoRT.Modules.LPs
 		//流程任务
 		private LoadPortHomeRoutine _home;
 		private LoadPortClampRoutine _clamp;
+		private LoadPortDockRoutine _dock;
 		private LoadPortReadCarrierIdRoutine _readCarrierId;
 		private LoadPortWriteCarrierIdRoutine _writeCarrierId;
 		private LoadPortReadTagDataRoutine _readTag;
@@ -232,6 +233,7 @@ namespace VirgoRT.Modules.LPs
 		{
 			_home = new LoadPortHomeRoutine(this);
 			_clamp = new LoadPortClampRoutine(this);
+			_dock = new LoadPortDockRoutine(this);
 			_readCarrierId = new LoadPortReadCarrierIdRoutine(this);
 			_writeCarrierId = new LoadPortWriteCarrierIdRoutine(this);
 			_readTag = new LoadPortReadTagDataRoutine(this);
@@ -476,7 +478,12 @@ namespace VirgoRT.Modules.LPs
 
 		private bool FsmStartDock(object[] param)
 		{
-			return false;
+			Result ret = StartRoutine(_dock);
+			if (ret == Result.FAIL || ret == Result.DONE)
+			{
+				return false;
+			}
+			return ret == Result.RUN;
 		}
 
 		private bool FsmStartUnclamp(object[] param)
