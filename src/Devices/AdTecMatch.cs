@@ -151,6 +151,7 @@ namespace VirgoRT.Devices
         public override void Terminate()
         {
             SendCmd("SP");
+            _serial?.Close();
         }
 
         public override void Reset()
@@ -205,15 +206,14 @@ namespace VirgoRT.Devices
                 // parsed only as status.
                 if (str.Contains("S3"))
                 {
-                    // Status digits sit at offsets 4–5 and are read as decimal, not hex; a reply
-                    // shorter than 6 characters or with non-digit text there throws, and no catch
-                    // is in this path.
+                    // The status byte sits at offsets 4–5 as two hex digits; a reply shorter than
+                    // 6 characters or with non-hex text there throws, and no catch is in this path.
                     string status = str.Substring(4, 2);
-                    ushort out1 = Convert.ToUInt16(status);//10进制转换
+                    ushort out1 = Convert.ToUInt16(status, 16);
                     byte[] aaa = BitConverter.GetBytes(out1);
                     System.Collections.BitArray a = new System.Collections.BitArray(aaa);
-                    // Bit 7 of the decimal status value selects the mode: set means manual, clear
-                    // means auto. Example: "S3" status "80" is 80 = 0x50, bit 7 clear, so auto.
+                    // Bit 7 of the status byte selects the mode: set means manual, clear means
+                    // auto. Example: "S3" status "80" is 0x80, bit 7 set, so manual.
                     WorkMode = a[7] ? EnumRfMatchTuneMode.Man : EnumRfMatchTuneMode.Auto;
                     TuneMode1 = WorkMode;
                     TuneMode2 = WorkMode;

@@ -76,7 +76,7 @@ namespace VirgoRT.Devices
         }
         public bool Communication
         {
-            get { return !(_commErr && !_commErr) || _exceuteErr; }
+            get { return !(_commErr || _exceuteErr); }
         }
         public bool Error
         {
@@ -144,7 +144,7 @@ namespace VirgoRT.Devices
             {
                 if (IsPowerOn)
                     _powerOnElapsedTime = DateTime.Now - _powerOnStartTime;
-                return string.Format("{0:00}:{1:00}:{2:00}", (int)_powerOnElapsedTime.TotalHours, _powerOnElapsedTime.Minutes, (_powerOnElapsedTime.Seconds > 0 ? _powerOnElapsedTime.Seconds + 1 : 0));
+                return string.Format("{0:00}:{1:00}:{2:00}", (int)_powerOnElapsedTime.TotalHours, _powerOnElapsedTime.Minutes, _powerOnElapsedTime.Seconds);
             }
         }
 
@@ -188,6 +188,7 @@ namespace VirgoRT.Devices
 
         protected bool _commErr = false;
         protected bool _exceuteErr = false;
+        private volatile bool _terminated = false;
 
         private readonly DeviceTimer _timerQueryStatus = new DeviceTimer();
         private readonly DeviceTimer _timerTotal = new DeviceTimer();
@@ -291,11 +292,11 @@ namespace VirgoRT.Devices
             // 设置匹配模式为NETWORK
             SendCmd(Mode.Write, 8201, 2);
 
-            // This thread polls forever with no exit condition, and each SendCmd takes at least
-            // 100 ms. A full pass of eight reads therefore takes at least 800 ms.
+            // This thread polls until Terminate, and each SendCmd takes at least 100 ms. A full
+            // pass of eight reads therefore takes at least 800 ms.
             var keepGetStatusThread = new Thread(() =>
             {
-                while (true)
+                while (!_terminated)
                 {
                     //get rf status
                     SendCmd(Mode.Read, 8000, 1);
@@ -695,9 +696,9 @@ namespace VirgoRT.Devices
 
                 //获取RF 功率SP
                 case 1206:
-                    // The setpoint arrives in thousandths and is divided as an integer, after
-                    // calibration when it is enabled. For example, 150000 gives 150.
-                    PowerSetPoint = (_scEnableCalibration.BoolValue ? value : CalibrationData(value, false)) / 1000;
+                    // The setpoint arrives in thousandths and is divided as an integer, then
+                    // calibrated back when calibration is enabled. For example, 150000 gives 150.
+                    PowerSetPoint = _scEnableCalibration.BoolValue ? CalibrationData(value / 1000, false) : value / 1000;
                     break;
 
                 //设置调配盒匹配模式
@@ -818,6 +819,7 @@ namespace VirgoRT.Devices
 
         public override void Terminate()
         {
+            _terminated = true;
             _socket?.Dispose();
         }
         public override void SetPower(float val)
@@ -872,9 +874,9 @@ namespace VirgoRT.Devices
         #endregion
 
         /// <summary>
-        /// This sends one request and blocks for 100 ms. _currentCommandNumber is overwritten on
-        /// every call, so a reply arriving after the next send is attributed to the newer command
-        /// or dropped by the transaction check.
+        /// This sends one request and blocks for 100 ms under _locker, so the polling thread and
+        /// operations send one at a time. A reply arriving after the next send is still
+        /// attributed to the newer command or dropped by the transaction check.
         /// </summary>
         private bool SendCmd(Mode mode, int command, int argument)
         {
@@ -892,12 +894,15 @@ namespace VirgoRT.Devices
                 EV.PostInfoLog(Module, string.Format("Bias Generator send [{0}W]", argument / 1000));
             }
 
-            // This must be set before the write so that OnDataChanged can match the read reply to
-            // this command.
-            _currentCommandNumber = command;
-            _sendData = BuildMessage(mode, command, argument);
-            _socket?.Write(_sendData);
-            Thread.Sleep(100);
+            lock (_locker)
+            {
+                // This must be set before the write so that OnDataChanged can match the read reply
+                // to this command.
+                _currentCommandNumber = command;
+                _sendData = BuildMessage(mode, command, argument);
+                _socket?.Write(_sendData);
+                Thread.Sleep(100);
+            }
 
             return true;
         }
@@ -1058,8 +1063,9 @@ namespace VirgoRT.Devices
         {
             var mode = (BiasRfMatchMode)Enum.Parse(typeof(BiasRfMatchMode), (string)param[0], true);
             reason = "";
-            // Preset maps to auto mode off, which writes 0 to 8202. Every other mode writes 1.
-            if (mode == BiasRfMatchMode.Preset)
+            // Auto maps to auto mode off, which writes 0 (Hold) to 8202, as in RfPowerRoutine.
+            // Preset and Position write 1 (Preset).
+            if (mode == BiasRfMatchMode.Auto)
                 SetMatchingAutoMode(false, out reason);
             else
                 SetMatchingAutoMode(true, out reason);

@@ -328,8 +328,8 @@ namespace VirgoRT.Devices
             }
             else
             {
-                string reason;
-                if (!_doPowerOn.SetValue(on, out reason))
+                string reason = Name + " has no power output";
+                if (_doPowerOn == null || !_doPowerOn.SetValue(on, out reason))
                 {
                     EV.PostWarningLog(Module, reason);
                     return false;
@@ -443,13 +443,12 @@ namespace VirgoRT.Devices
                 return;
             }
 
-            // The lower band is the requested setpoint minus the range, and the upper band is the
-            // offset analog setpoint plus the range, so with a positive offset the upper band is
-            // widened by that offset.
+            // The band is the requested setpoint plus or minus the range; the feedback has the
+            // table offset removed, so the offset analog setpoint is not used here.
             _checkerWarning.Monitor(
                 ControlTcFeedback, 
                 (ControlTcSetPointView - Math.Abs(_scDeviationWarningRange.IntValue)), 
-                (ControlTcSetPoint + Math.Abs(_scDeviationWarningRange.IntValue)),
+                (ControlTcSetPointView + Math.Abs(_scDeviationWarningRange.IntValue)),
                 _scDeviationWarningTime.IntValue);
             if (_checkerWarning.Trig)
             {
@@ -462,7 +461,7 @@ namespace VirgoRT.Devices
             _checkerAlarm.Monitor(
                 ControlTcFeedback, 
                 (ControlTcSetPointView - Math.Abs(_scDeviationAlarmRange.IntValue)), 
-                (ControlTcSetPoint + Math.Abs(_scDeviationAlarmRange.IntValue)),
+                (ControlTcSetPointView + Math.Abs(_scDeviationAlarmRange.IntValue)),
                 _scDeviationAlarmTime.IntValue);
             if (_checkerAlarm.Trig)
             {

@@ -51,9 +51,9 @@ namespace Simulators
             lock (_lock)
             {
                 Update();
-                // "S3", 2 characters, the status as 2 decimal digits (00: auto; the RT reads bit 7
-                // as manual, which 2 decimal digits cannot hold), 38 filler characters, VPP in 3 hex digits.
-                line = "S3" + "00" + "00" + new string('0', 38) + Vpp().ToString("X3");
+                // "S3", 2 characters, the status byte as 2 hex digits (bit 7 set: manual, so 80 manual
+                // and 00 auto), 38 filler characters, VPP in 3 hex digits.
+                line = "S3" + "00" + (_auto ? "00" : "80") + new string('0', 38) + Vpp().ToString("X3");
             }
             Send(line + "\r");
         }

@@ -70,6 +70,7 @@ namespace VirgoRT.Tests
             Assert.Equal("True", _rt.WaitData("PMA.EPD.IsConnected", "True", 20));
             Assert.True(_rt.Do("PMA.EPD.SetConfig 0 \"ExposureTime=10;WaveLengthA=300;AlgorithmType=Below_ABS_Value;Criteria=50\""));
             Assert.NotNull(_rt.WaitFor("PMA EPD, EPD: \\d+\\.step0 Triggered", 10));
+            Assert.False(_rt.Do("PMA.EPD.SetConfig 0 \"ExposureTime=ten\""));        // not parsed, so not sent
         }
     }
 }

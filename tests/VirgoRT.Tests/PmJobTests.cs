@@ -110,6 +110,28 @@ namespace VirgoRT.Tests
         }
 
         [Fact]
+        public void GasFlowOutsideTheRecipeBandIsOutOfTolerance()
+        {
+            PumpedDown("PMA");
+            try
+            {
+                // Recipe alarm band 5 % of 100 = 5 sccm (tighter than the config's 10); the reading halves to 50.
+                Assert.True(rt.Do("PMA.MfcGas1.SetRecipeTolerance 0 \"0\" \"5\""));
+                Assert.True(rt.Do("SetIntValue PMA.MfcGas1.FlowRegulationFactor 2"));
+                Assert.True(rt.Do("PMA.PM_GasFlow 100.0 0.0 0.0 0.0 0.0"));
+                Assert.Equal("True", rt.WaitData("PMA.MfcGas1.IsOutOfTolerance", "True", 20));   // after MfcAlarmTime (10 s)
+            }
+            finally
+            {
+                rt.Do("SetIntValue PMA.MfcGas1.FlowRegulationFactor 1");
+                rt.Do("PMA.MfcGas1.SetRecipeTolerance 0 \"0\" \"0\"");
+                if (rt.Poll("PMA.FsmState") == "GasFlow") rt.Do("PMA.PM_Abort");
+                rt.Do("PMA.MfcGas1 \"0\"");                                     // the alarm may have left it flowing in Error
+                if (rt.WaitData("PMA.FsmState", "Idle", 2) == "Error") rt.Do("PMA.PM_Reset");
+            }
+        }
+
+        [Fact]
         public void RfPowerIsOnForItsTimeThenOff()
         {
             foreach (var pm in new[] { "PMA", "PMB" })
@@ -125,6 +147,53 @@ namespace VirgoRT.Tests
                 Thread.Sleep(1500);                                 // generator status is read every second
                 Assert.Equal("False", Field(rt.Poll(pm + ".Rf.DeviceData"), "IsRfOn"));
             }
+        }
+
+        [Fact]
+        public void CometBiasRfSetPointMatchPresetAndOnTime()
+        {
+            Ready("PMA");
+            try
+            {
+                // Calibrated: 100 W asked is 200 W at the generator; the echoed set point reads back as 100 W.
+                Assert.True(rt.Do("SetIntValue PMA.BiasRf.CalibrationTable \"0#0;100#200\""));
+                Assert.True(rt.Do("SetIntValue PMA.BiasRf.EnableCalibration true"));
+                Assert.True(rt.Do("PMA.BiasRf.SetPower \"100\""));
+                Thread.Sleep(300);
+                Assert.Equal("100", Field(rt.Poll("PMA.BiasRf.DeviceData"), "PowerSetPoint"));
+            }
+            finally
+            {
+                rt.Do("SetIntValue PMA.BiasRf.EnableCalibration false");
+                rt.Do("SetIntValue PMA.BiasRf.CalibrationTable \"\"");
+            }
+
+            // Preset match mode takes C1/C2 set points.
+            Assert.True(rt.Do("PMA.BiasRf.SetMatchProcessMode Preset"));
+            Assert.True(rt.Do("PMA.BiasRf.SetMatchPositionC1 \"30\""));
+            Thread.Sleep(300);
+            var match = rt.Poll("PMA.BiasRf.DeviceData");
+            Assert.Equal("1", Field(match, "MatchPresetMode"));                  // MatchingAutoMode.Preset
+            Assert.Equal("30", Field(match, "MatchPositionC1SetPoint"));
+            Assert.True(rt.Do("PMA.BiasRf.SetMatchPositionC1 \"50\""));
+
+            // The on-time shown never runs ahead of the time since the RF on command.
+            Assert.True(rt.Do("PMA.BiasRf.SetPower \"50\""));
+            var on = DateTime.Now;
+            Assert.True(rt.Do("PMA.BiasRf.SetPowerOnOff \"true\""));
+            try
+            {
+                while (DateTime.Now < on.AddSeconds(3))
+                {
+                    var data = rt.Poll("PMA.BiasRf.DeviceData");
+                    var hms = Field(data, "PowerOnElapsedTime").Split(':');
+                    var shown = int.Parse(hms[0]) * 3600 + int.Parse(hms[1]) * 60 + int.Parse(hms[2]);
+                    if (Field(data, "IsRfOn") == "True")
+                        Assert.True(shown <= (DateTime.Now - on).TotalSeconds, $"{shown} s shown {(DateTime.Now - on).TotalSeconds:0.0} s after RF on");
+                    Thread.Sleep(200);
+                }
+            }
+            finally { rt.Do("PMA.BiasRf.SetPowerOnOff \"false\""); }
         }
 
         [Fact]
@@ -309,6 +378,10 @@ namespace VirgoRT.Tests
             Thread.Sleep(2500);                                          // match reports its position every second
             Assert.Equal("30", rt.Poll("PMB.match.C1"));
             Assert.Equal("70", rt.Poll("PMB.match.C2"));
+            Assert.True(rt.Do("PMB.match.SetMatchProcessMode Manual"));          // the status line reports it in bit 7
+            Assert.Equal("Man", rt.WaitData("PMB.match.MatchWorkMode", "Man", 5));
+            Assert.True(rt.Do("PMB.match.SetMatchProcessMode Auto"));
+            Assert.Equal("Auto", rt.WaitData("PMB.match.MatchWorkMode", "Auto", 5));
 
             Assert.True(rt.Do("PMB.Rf.SetPower \"150\""));
             Assert.True(rt.Do("PMB.Rf.SetPowerOnOff \"true\""));

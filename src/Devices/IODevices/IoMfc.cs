@@ -141,7 +141,7 @@ namespace VirgoRT.Devices.IODevices
         [Subscription("IsOutOfTolerance")]
         public override bool IsOutOfTolerance
         {
-            get { return _alarmChecker.Result; }
+            get { return _alarmChecker.Result || _recipeAlarmChecker.Result; }
         }
 
         [Subscription("IsEnableAlarm")]

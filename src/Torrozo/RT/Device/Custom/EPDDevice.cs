@@ -137,13 +137,14 @@ namespace Torrozo.RT.Device.Custom
 
         /// <summary>
         /// 启动设备 recipe 的 step
+        /// 返回值 - 配置是否已发送
         /// </summary>
-        public void StepStart(string config, int index)
+        public bool StepStart(string config, int index)
         {
             if (!IsConnected)
             {
                 LOG.Write("EPD not connected, call step start ignored");
-                return;
+                return false;
             }
             // The index is zero-based. Logs show index + 1 (index 0 prints "step 1"), but the
             // service gets the raw index and the name "step0".
@@ -172,8 +173,8 @@ namespace Torrozo.RT.Device.Custom
                     {
                         case "ExposureTime":
                             // A value that does not parse throws and jumps to the catch below, so
-                            // StartByConfig is skipped and the service gets no config for this
-                            // step.
+                            // StartByConfig is skipped, the service gets no config for this step
+                            // and StepStart returns false.
                             cfg.Columns[0].nCCDExposureTime = int.Parse(values[1]);
                             break;
                         case "WaveLengthA":
@@ -259,13 +260,15 @@ namespace Torrozo.RT.Device.Custom
                 // The step name is built from the zero-based index, for example "step0" for the
                 // first step.
                 EPDClient.Instance.Service.StartByConfig(_channel, index, string.Format("step{0}", index), cfg);
+                return true;
             }
             catch (Exception ex)
             {
                 // Covers parse errors and failures of the service call alike. Both end in an info
-                // log only.
+                // log and a false result.
                 LOG.Write(ex);
                 EV.PostInfoLog(Module, string.Format("{0} {1}, Step {2} config values not valid, {3}", Module, Name, index + 1, ex.Message));
+                return false;
             }
         }
 
@@ -436,6 +439,9 @@ namespace Torrozo.RT.Device.Custom
         /// </summary>
         public void Terminate()
         {
+            _monitorThead?.Stop();
+            EPDCallbackClient.Instance.Notify -= Instance_Notify;
+            EPDCallbackClient.Instance.Trigger -= Instance_Trigger;
         }
 
         /// <summary>
@@ -470,10 +476,9 @@ namespace Torrozo.RT.Device.Custom
             // call.
             _isEnd = false;
             // Fewer than two args throws out of this method uncaught. A config that fails to parse
-            // still returns true, because StepStart catches it and only logs.
-            StepStart(args[1].ToString(), Convert.ToInt32(args[0]));
+            // or a failed service call returns false, as StepStart does.
             reason = "";
-            return true;
+            return StepStart(args[1].ToString(), Convert.ToInt32(args[0]));
         }
     }
 }
