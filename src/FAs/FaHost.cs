@@ -467,9 +467,8 @@ namespace VirgoRT.FAs
                     DeleteRecipe(recips, out reason);
                 }
 
-                // DeleteSuccess is always replied once the delete calls return. A refused or
-                // failed delete is only posted as a warning, and the host still sees success.
-                var reply = _gem.Services.ProcessProgram.DeleteProcessProgramAcknowledge((byte)DeletePPAck.DeleteSuccess);
+                // A refused or failed delete sets the reason and is replied as CanNotPerforms.
+                var reply = _gem.Services.ProcessProgram.DeleteProcessProgramAcknowledge((byte)(string.IsNullOrEmpty(reason) ? DeletePPAck.DeleteSuccess : DeletePPAck.CanNotPerforms));
                 _gem.SendReply(reply, e.TransactionID);
             }
             catch (Exception ex)
@@ -491,7 +490,8 @@ namespace VirgoRT.FAs
                 // the rest kept.
                 if (!RecipeFileManager.Instance.DeleteSequence(recipeName))
                 {
-                    EV.PostWarningLog("System", "Can not delete " + recipeName + ", delete all failed.");
+                    reason = "Can not delete " + recipeName + ", delete all failed.";
+                    EV.PostWarningLog("System", reason);
                     return;
                 }
             }
@@ -507,7 +507,8 @@ namespace VirgoRT.FAs
                 // remaining names in the list.
                 if (!IsRelativeRecipeName(fileName) || !RecipeFileManager.Instance.DeleteSequence(fileName))
                 {
-                    EV.PostWarningLog("System", "Can not delete " + fileName + ".");
+                    reason = "Can not delete " + fileName + ".";
+                    EV.PostWarningLog("System", reason);
                     return;
                 }
                 EV.PostWarningLog("System", "Delete recipe " + fileName + ".");
@@ -1096,9 +1097,7 @@ namespace VirgoRT.FAs
 
                     if (item.IsAlarm)
                     {
-                        // SetAlarm runs on its own task. The alarm may therefore be raised after
-                        // later queued items have already set their DVs, and the alarm report can
-                        // carry those newer values.
+                        // SetAlarm waits for its task, so the alarm goes out with this item's DVs.
                         SetAlarm(item.EventName, item.Text);
                     }
                     else
@@ -1366,7 +1365,7 @@ namespace VirgoRT.FAs
                     _gem.EquipmentModel.Alarms[alarmTag].description = text;
                     _gem.SetAlarm(alarmTag);
                 }
-            });
+            }).Wait();
         }
 
         public void ClearAlarm(string alarmTag)

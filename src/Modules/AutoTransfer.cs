@@ -233,21 +233,21 @@ namespace VirgoRT.Modules
                 {
                     // Takes the first job on this port. When a finished job and a new job coexist,
                     // the older entry wins.
-                    ControlJobInfo cj = _lstControlJobs.FirstOrDefault(x => x.Module == lp.Module.ToString());
+                    ControlJobInfo cj = _lstControlJobs.ToArray().FirstOrDefault(x => x.Module == lp.Module.ToString());
                     if (cj != null)
                         return cj.Name;
                     return "";
                 });
                 DATA.Subscribe(string.Format("{0}.JobLotName", lp.Module), () =>
                 {
-                    ControlJobInfo cj = _lstControlJobs.FirstOrDefault(x => x.Module == lp.Module.ToString());
+                    ControlJobInfo cj = _lstControlJobs.ToArray().FirstOrDefault(x => x.Module == lp.Module.ToString());
                     if (cj != null)
                         return cj.LotName;
                     return "";
                 });
                 DATA.Subscribe(string.Format("{0}.LocalJobStatus", lp.Module), () =>
                 {
-                    ControlJobInfo cj = _lstControlJobs.FirstOrDefault(x => x.Module == lp.Module.ToString());
+                    ControlJobInfo cj = _lstControlJobs.ToArray().FirstOrDefault(x => x.Module == lp.Module.ToString());
                     if (cj != null)
                         return cj.State.ToString();
                     return "";
@@ -260,13 +260,14 @@ namespace VirgoRT.Modules
                     // job. A process job covering slots 0 and 3 with sequence "S1" gives "S1" at
                     // indexes 0 and 3.
                     List<string> lstRet = Enumerable.Repeat("", 25).ToList();
-                    for (int i = 0; i < _lstProcessJobs.Count; i++)
+                    ProcessJobInfo[] pjs = _lstProcessJobs.ToArray();
+                    for (int i = 0; i < pjs.Length; i++)
                     {
-                        foreach (var item in _lstProcessJobs[i].SlotWafers)
+                        foreach (var item in pjs[i].SlotWafers)
                         {
                             if (item.Item1 == mdl.Module)
                             {
-                                lstRet[item.Item2] = _lstProcessJobs[i].Sequence.Name;
+                                lstRet[item.Item2] = pjs[i].Sequence.Name;
                             }
                         }
                     }
@@ -1418,11 +1419,14 @@ namespace VirgoRT.Modules
                 if (lp.IsWaitTransfer(ModuleName.Robot, EnumTransferType.Place))
                 {
                     lp.PostTransfer(ModuleName.Robot);
-                    // Reports wafer end for the slot just placed. The wafer must still have its
-                    // process job, or the lookup fails.
+                    // Reports wafer end for the slot just placed. A wafer of an aborted job has
+                    // no process job and reports none.
                     var pj = WaferManager.Instance.GetWafer(lp.Module, lp.InTransferSlot).ProcessJob;
-                    ControlJobInfo cj = _lstControlJobs.Find(x => x.Name == pj.ControlJobName);
-                    _faCallback.JobWaferEnd(cj, pj, lp.Module.ToString(), lp.InTransferSlot);
+                    if (pj != null)
+                    {
+                        ControlJobInfo cj = _lstControlJobs.Find(x => x.Name == pj.ControlJobName);
+                        _faCallback.JobWaferEnd(cj, pj, lp.Module.ToString(), lp.InTransferSlot);
+                    }
                 }
             }
 
@@ -3254,8 +3258,7 @@ namespace VirgoRT.Modules
                 if (WaferManager.Instance.CheckNoWafer(module, 0))
                     return true;
             }
-            // The second part uses || where the first uses &&, so an enabled second blade counts
-            // as a target even when it holds a wafer.
+            // Either enabled blade that holds no wafer counts as a target.
             if ((_efemRobot.Blade1Enable && WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 0)) || (_efemRobot.Blade2Enable && WaferManager.Instance.CheckNoWafer(ModuleName.Robot, 1)))
                 return true;
             return false;

@@ -813,7 +813,7 @@ namespace VirgoRT.Modules
             // Creating on an occupied slot leaves the existing wafer and still returns true.
             if (Singleton<WaferManager>.Instance.CheckHasWafer(name, index))
             {
-                EV.PostInfoLog(ModuleName.System.ToString(), $"{name} slot {index} already has wafer.create wafer is not valid");
+                EV.PostInfoLog(ModuleName.System.ToString(), $"{name} slot {index + 1} already has wafer.create wafer is not valid");
                 return true;
             }
 

@@ -227,8 +227,8 @@ namespace VirgoRT.Scheduler
                 return false;
 
             // Slot match is a substring test, so thisSlot 1 also matches "10" or "11"; a step
-            // without a "SlotSelection" key throws here.
-            if (!moduleWaferInfo.ProcessJob.Sequence.Steps[moduleWaferInfo.NextSequenceStep].StepParameter["SlotSelection"].ToString().Contains(thisSlot.ToString()))
+            // without a "SlotSelection" key matches no slot.
+            if (!moduleWaferInfo.ProcessJob.Sequence.Steps[moduleWaferInfo.NextSequenceStep].StepParameter.ContainsKey("SlotSelection") || !moduleWaferInfo.ProcessJob.Sequence.Steps[moduleWaferInfo.NextSequenceStep].StepParameter["SlotSelection"].ToString().Contains(thisSlot.ToString()))
                 return false;
 
             return true;
@@ -253,8 +253,7 @@ namespace VirgoRT.Scheduler
 
             var sequenceParameter = moduleWaferInfo.ProcessJob.Sequence.Steps[moduleWaferInfo.NextSequenceStep].StepParameter;
 
-            // Unlike the non-swap check, a missing "SlotSelection" key returns false instead of
-            // throwing.
+            // As in the non-swap check, a missing "SlotSelection" key returns false.
             if (sequenceParameter.ContainsKey("SlotSelection") && sequenceParameter["SlotSelection"].ToString().Contains(thisSlot.ToString()))
                 return true;
 

@@ -126,6 +126,7 @@ namespace VirgoRT.Tests
                 // refused: a path leaving the store, a body that is not a sequence document
                 Assert.Contains("ACKC7 0x01", host.Reply("s7f3 ..\\HostPpOut @" + body, "S7F4"));
                 Assert.Contains("ACKC7 0x01", host.Reply("s7f3 HostPpText plain-text", "S7F4"));
+                Assert.Contains("ACKC7 0x01", host.Reply("s7f17 ..\\HostPpOut", "S7F18"));   // a refused delete is not reported as done
 
                 Assert.Contains("ACKC7 0x00", host.Reply("s7f17 HostPp1 HostPp2", "S7F18"));
                 list = host.Reply("s7f19", "S7F20");

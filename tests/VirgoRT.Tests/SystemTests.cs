@@ -16,7 +16,7 @@ namespace VirgoRT.Tests
     public class SystemTests : IClassFixture<RunningRt>, IDisposable
     {
         private const string SeqA = "SysSeqA";   // cassette -> PMA -> cooling -> cassette
-        private const string SeqB = "SysSeqB";   // cassette -> PMB -> cooling -> cassette
+        private const string SeqB = "SysSeqB";   // the same through PMB, robot steps without SlotSelection
         private static bool _pumpsOn;
         private readonly RtHostSession Rt;
         private int _from;   // See() looks for events in the program's output from here on
@@ -28,7 +28,7 @@ namespace VirgoRT.Tests
             TestFiles.WriteRecipe("PMB", "SysRcp", 1, headAttributes: "SubstrateTemp=\"25\"");
             TestFiles.WriteRecipe("PMA", "SysClean", 1, headAttributes: "SubstrateTemp=\"25\"");
             WriteSequence(SeqA, "PMA");
-            WriteSequence(SeqB, "PMB");
+            WriteSequence(SeqB, "PMB", "");
             Prepare();
             _from = Rt.Output.Length;
         }
@@ -71,6 +71,8 @@ namespace VirgoRT.Tests
         {
             Assert.True(Rt.Do("CreateWafer Aligner2 0"));
             Assert.Contains("1:Aligner2.01", Rt.Poll("WaferManager.Aligner2"));
+            Assert.True(Rt.Do("CreateWafer Aligner2 0"));
+            Assert.True(See("Aligner2 slot 1 already has wafer", 5));
             Assert.False(Rt.Do("CreateWafer Aligner2 5"), "slot outside the station");
             Assert.False(Rt.Do("ReturnWafer LoadPort1 0"), "a wafer in a cassette has nowhere to return");
             Assert.True(Rt.Do("DeleteWafer Aligner2 0"));
@@ -184,6 +186,37 @@ namespace VirgoRT.Tests
             Assert.Contains("3:LoadPort1.03(Normal,Completed", Rt.Poll("WaferManager.LoadPort1"));
             Assert.Contains("3:LoadPort2.03(Normal,Completed", Rt.Poll("WaferManager.LoadPort2"));
             Assert.True(Rt.Do("System.SetManualMode"));
+        }
+
+        [Fact]
+        public void Job_CycleMode_RunsEachCycleThenAsksForUnload()
+        {
+            FreshCassette(1);
+            FreshCassette(2);
+            Assert.True(Rt.Do("SetIntValue System.Job.BuzzerTimeWhenJobDone -1"));
+            Assert.True(Rt.Do("SetIntValue System.IsCycleMode true"));
+            Assert.True(Rt.Do("SetIntValue System.CycleCount 2"));
+            try
+            {
+                EnterAuto();
+                string job = NewId("SC");
+                Assert.True(CreateJob(job, job, "LoadPort1", SeqA, 1));
+                Assert.True(Rt.Do($"System.StartJob {job}"));
+                Assert.True(See($@"Port1JobFinished \{{LotID: {job}", 150));
+                Assert.True(See($@"Port1JobFinished \{{LotID: {job}", 150));
+                Assert.Equal("2", Rt.WaitData("Scheduler.LP1CycledCount", "2", 10));
+                Assert.Equal("True", Rt.WaitData("System.IsWaitUnload", "True", 10));   // the port asks for unload after the last cycle
+            }
+            finally
+            {
+                Rt.Do("SetIntValue System.IsCycleMode false");
+                Rt.Do("SetIntValue System.CycleCount 1");
+                Rt.Do("SetIntValue System.Job.BuzzerTimeWhenJobDone 3");
+            }
+            RemoveCarrier(1);
+            FreshCassette(1);
+            Assert.True(Rt.Do("System.SetManualMode"));
+            Assert.Equal("Idle", Rt.WaitData("Rt.Status", "Idle", 5));
         }
 
         [Fact]
@@ -471,12 +504,12 @@ namespace VirgoRT.Tests
         }
 
         /// <summary>Writes Recipes\Sequence\{name}.seq: robot, chamber, robot, cooling.</summary>
-        private static void WriteSequence(string name, string pm)
+        private static void WriteSequence(string name, string pm, string robotSlots = " SlotSelection=\"0,1\"")
         {
             var content = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Torrozo><TableSequenceData>\n" +
-                          "<Step Position=\"Robot\" SlotSelection=\"0,1\" />\n" +
+                          $"<Step Position=\"Robot\"{robotSlots} />\n" +
                           $"<Step Position=\"{pm}\" {pm}Recipe=\"{pm}\\Process\\SysRcp\" />\n" +
-                          "<Step Position=\"Robot\" SlotSelection=\"0,1\" />\n" +
+                          $"<Step Position=\"Robot\"{robotSlots} />\n" +
                           "<Step Position=\"Cooling1,Cooling2\" CoolingTime=\"1\" />\n" +
                           "</TableSequenceData></Torrozo>\n";
             var path = Path.Combine(TestFiles.RecipeRoot, "Sequence", name + ".seq");

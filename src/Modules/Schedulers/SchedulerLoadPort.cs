@@ -73,13 +73,15 @@ namespace VirgoRT.Modules.Schedulers
         /// <returns></returns>
         public override bool IsReadyForPick(ModuleName robot, int slot,Hand blade)
         {
-            // Hand.AB picks two wafers at once, so slot and slot + 1 must both hold wafers. This
-            // branch does not check the robot blades.
+            // Hand.AB picks two wafers at once, so slot and slot + 1 must both hold wafers and
+            // both robot blades must be empty.
             if(blade == Hand.AB)
                 return
                     _entity.IsPrepareTransferReady(Module, EnumTransferType.ToRobot, slot) &&
                     Singleton<WaferManager>.Instance.CheckHasWafer(ModuleHelper.Converter(_module), slot) &&
-                    Singleton<WaferManager>.Instance.CheckHasWafer(ModuleHelper.Converter(_module), slot + 1);
+                    Singleton<WaferManager>.Instance.CheckHasWafer(ModuleHelper.Converter(_module), slot + 1) &&
+                    Singleton<WaferManager>.Instance.CheckNoWafer(robot, 0) &&
+                    Singleton<WaferManager>.Instance.CheckNoWafer(robot, 1);
             else
                 return 
                     _entity.IsPrepareTransferReady(Module, EnumTransferType.ToRobot, slot) &&
