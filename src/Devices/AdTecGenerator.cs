@@ -121,10 +121,9 @@ namespace VirgoRT.Devices
                 if (_cmdRFPowerOn)
                     _powerOnElapsedTime = DateTime.Now - _powerOnStartTime;
 
-                // Hours are not wrapped at 24. Seconds are shown as one higher once any have
-                // elapsed; for example, 65.2 s displays as 00:01:06.
+                // Hours are not wrapped at 24; for example, 65.2 s displays as 00:01:05.
                 return string.Format("{0:00}:{1:00}:{2:00}", (int)_powerOnElapsedTime.TotalHours, _powerOnElapsedTime.Minutes,
-                    _powerOnElapsedTime.Seconds > 0 ? (_powerOnElapsedTime.Seconds + 1) : 0);
+                    _powerOnElapsedTime.Seconds);
             }
         }
         public bool RFInterlock

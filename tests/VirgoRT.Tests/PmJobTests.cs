@@ -137,11 +137,14 @@ namespace VirgoRT.Tests
             foreach (var pm in new[] { "PMA", "PMB" })
             {
                 PumpedDown(pm);
+                var on = DateTime.Now;
                 Assert.True(rt.Do(pm + ".PM_RfPower 100.0 50.0 3.0 1 40.0 60.0"));
                 Assert.NotNull(rt.WaitFor(pm + ": RF Power: 放电开始", 10));
                 Thread.Sleep(1500);
                 Assert.Equal("RfPower", rt.Poll(pm + ".FsmState"));
-                Assert.Equal("100", Field(rt.Poll(pm + ".Rf.DeviceData"), "ForwardPower"));
+                var rf = rt.Poll(pm + ".Rf.DeviceData");
+                Assert.Equal("100", Field(rf, "ForwardPower"));
+                Assert.True(TimeSpan.Parse(Field(rf, "PowerOnElapsedTime")) <= DateTime.Now - on);   // the on-time never runs ahead
                 Assert.Equal("50", Field(rt.Poll(pm + ".BiasRf.DeviceData"), "ForwardPower"));
                 Assert.Equal("Idle", rt.WaitData(pm + ".FsmState", "Idle", 10));
                 Thread.Sleep(1500);                                 // generator status is read every second
