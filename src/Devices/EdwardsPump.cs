@@ -59,11 +59,10 @@ namespace VirgoRT.Devices
         private readonly R_TRIG _trigPMNeeded = new R_TRIG();
 
         /// <summary>
-        /// Static, so every instance shares it. A reply is decoded by whichever command was written
-        /// last, so a reply that arrives after a newer command is read as the answer to that newer
-        /// command.
+        /// Per instance. A reply is decoded by whichever command this pump was sent last, so a reply
+        /// that arrives after a newer command is read as the answer to that newer command.
         /// </summary>
-        private static string SendData;
+        private string SendData;
         private const char MSG_DELIMITER = ' ';
         private const string EOF = "\r";
         private readonly AsyncSerialPort _serial; 
@@ -144,7 +143,7 @@ namespace VirgoRT.Devices
                     DeviceModule = Module,
                     DeviceSchematicId = DeviceID,
                     DisplayName = Display,
-                    IsError = false,
+                    IsError = IsError,
                     IsWarning = false,
                     IsOn = IsRunning,
                     IsDryPumpEnable = true,
@@ -312,8 +311,7 @@ namespace VirgoRT.Devices
         {
             try
             {
-                // Polling stops while in ERROR. Only a serial error sets ERROR, and nothing here
-                // clears it.
+                // Polling stops while in ERROR. Only a serial error sets ERROR, and Reset clears it.
                 if (_timerQueryStatus.IsTimeout() && StatusDry != EdwardsPumpState.ERROR)
                 {
                     SendCmd("?P");
@@ -343,10 +341,10 @@ namespace VirgoRT.Devices
 
                 if (_trigOnOff.M)
                 {
-                    // Elapsed milliseconds divided by 1000, 60 and 60. For example, 7,200,000 ms
-                    // adds 2.0.
-                    TotalDays = _total + (_timerTotal.GetElapseTime() / 1000.0 / 60 / 60);
-                    DaysFromLastPM = _fromLast + (_timerFromLast.GetElapseTime() / 1000.0 / 60 / 60);
+                    // Elapsed milliseconds divided by 1000, 60, 60 and 24. For example, 172,800,000
+                    // ms adds 2.0.
+                    TotalDays = _total + (_timerTotal.GetElapseTime() / 1000.0 / 60 / 60 / 24);
+                    DaysFromLastPM = _fromLast + (_timerFromLast.GetElapseTime() / 1000.0 / 60 / 60 / 24);
                 }
                 
                 // An interval of 0 or less (including no stats item) disables the PM check.
@@ -395,11 +393,13 @@ namespace VirgoRT.Devices
         }
         public override void Reset()
         {
-            // Re-arms all edge triggers so the on/off, no-reply and PM messages can fire again.
+            // Re-arms all edge triggers so the on/off, no-reply and PM messages can fire again, and
+            // clears a serial error so polling resumes.
             _trigPumpOn.RST = true;
             _trigPumpOff.RST = true;
             _trigReceiveStatus.RST = true;
             _trigPMNeeded.RST = true;
+            if (StatusDry == EdwardsPumpState.ERROR) StatusDry = EdwardsPumpState.Connected;
             SendCmd("/");
         }
 

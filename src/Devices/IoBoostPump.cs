@@ -78,7 +78,7 @@ namespace VirgoRT.Devices
 			get
 			{
 				if (_aoBoosterSetPoint == null) { return 0; };
-				return _aoBoosterSetPoint.Value;
+				return _GetRealFloat(_aoBoosterSetPoint);
 			}
 		}
 		[Subscription("InverterFrequency")]
@@ -173,8 +173,7 @@ namespace VirgoRT.Devices
 				return false;
 			}
 			reason = string.Empty;
-			// The cast drops the fractional part. For example, 12.7 is written as 12.
-			_aoBoosterSetPoint.Value = (short)setpoint;
+			_SetRealFloat(_aoBoosterSetPoint, (float)setpoint);
 			return true;
 		}
 		public void Terminate()
@@ -238,7 +237,7 @@ namespace VirgoRT.Devices
 				reason = string.Format("boost pump pressure set to {0} is not valid, should be less than {1}", setpoint, PressureSetPointMax);
 				return false;
 			}
-			_aoBoosterSetPoint.Value = (short)setpoint;
+			_SetRealFloat(_aoBoosterSetPoint, (float)setpoint);
 			reason = string.Empty;
 			return true;
 		}

@@ -23,8 +23,7 @@ namespace VirgoRT.Devices
         {
             get
             {
-                // Error and warning are always reported false here even when IsError is true, and
-                // the enable flags are fixed values.
+                // Warning is always reported false here, and the enable flags are fixed values.
                 var data = new AITPumpData
                 {
                     DeviceName = Name,
@@ -32,7 +31,7 @@ namespace VirgoRT.Devices
                     DeviceSchematicId = DeviceID,
                     DisplayName = Display,
                     // state
-                    IsError = false,
+                    IsError = IsError,
                     IsWarning = false,
                     IsOn = IsRunning,
                     IsDryPumpEnable = true,

@@ -53,6 +53,10 @@ namespace VirgoRT.Devices
         private bool[] LastAlarmflag = new bool[48];
         private string[] AlarmMsg = new string[48];
         private bool[] NeedToStop = new bool[48];
+        /// <summary>
+        /// Set by a serial error and cleared by Reset; polling and the state rebuild stop meanwhile.
+        /// </summary>
+        private bool _serialError;
 
         private SCConfigItem _scAlarmRange;
         private SCConfigItem _scEnableAlarm;
@@ -220,6 +224,7 @@ namespace VirgoRT.Devices
 
         private void OnErrorOccurred(string obj)
         {
+            _serialError = true;
             StatusSMC = SMCChillerState.ERROR;
             LOG.Error("[" + Module + "] smc chiller error: [" + obj + "]");
         }
@@ -229,18 +234,21 @@ namespace VirgoRT.Devices
             {
                 if (Module == "PMB" && SC.GetValue<bool>("PMB.Chiller.ChillerSameWithPMA") && SC.GetValue<bool>("PMB.Chiller.EnableChiller")) return;
 
-                // Polling stops while the state is ERROR. An alarm state only clears on replies to
-                // polls that were sent earlier.
-                if (_timerQueryStatus.IsTimeout() && StatusSMC != SMCChillerState.ERROR)
+                // Polling stops after a serial error until Reset. It goes on through chiller alarms,
+                // so a cleared alarm is seen.
+                if (_timerQueryStatus.IsTimeout() && !_serialError)
                 {
                     // Reads 11 holding registers from slave 1, starting at address 0.
                     SendCmd("01030000000B");
                     _timerQueryStatus.Start(CHK_ST_INTERVAL);
                 }
-                // The state is rebuilt from the flags on every cycle. Any alarm bit then overrides
-                // it with ERROR.
-                if (Statusflag[0]) StatusSMC = SMCChillerState.ON;
-                else StatusSMC = SMCChillerState.OFF;
+                // The state is rebuilt from the flags on every cycle, unless the port is lost or has
+                // failed. Any alarm bit then overrides it with ERROR.
+                if (StatusSMC != SMCChillerState.Disconnected && !_serialError)
+                {
+                    if (Statusflag[0]) StatusSMC = SMCChillerState.ON;
+                    else StatusSMC = SMCChillerState.OFF;
+                }
 
                 for (int i = 0; i < 48; i++)
                 {
@@ -293,6 +301,7 @@ namespace VirgoRT.Devices
         public override void Reset()
         {
             _toleranceChecker.RST = true;
+            _serialError = false;
         }
 
         public override void Terminate()
@@ -415,7 +424,7 @@ namespace VirgoRT.Devices
                     DeviceModule = Module,
                     DeviceSchematicId = DeviceID,
                     DisplayName = Display,
-                    IsError = false,
+                    IsError = IsError,
                     IsWarning = false,
                     IsPowerOn = IsRunning,
                     ScaleMax = SetPointLimitMax,

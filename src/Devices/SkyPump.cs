@@ -126,7 +126,7 @@ namespace VirgoRT.Devices
         {
             get
             {
-                // Error and warning are always reported false here even when IsError is true.
+                // Warning is always reported false here.
                 var data = new AITPumpData
                 {
                     DeviceName = Name,
@@ -134,7 +134,7 @@ namespace VirgoRT.Devices
                     DeviceSchematicId = DeviceID,
                     DisplayName = Display,
                     // state
-                    IsError = false,
+                    IsError = IsError,
                     IsWarning = false,
                     IsOn = IsRunning,
                     IsDryPumpEnable = true,
@@ -277,8 +277,7 @@ namespace VirgoRT.Devices
         /// </summary>
         private void OnErrorOccurred(string obj)
         {
-            // ERROR stops Monitor from querying and from the no-reply warning, and only a later
-            // run-status frame can change StatusDry again.
+            // ERROR stops Monitor from querying and from the no-reply warning until Reset clears it.
             StatusDry = SkyPumpState.ERROR;
             LOG.Error("[" + Module + "] sky pump error: [" + obj + "]");
         }
@@ -596,10 +595,10 @@ namespace VirgoRT.Devices
 
                 if (_trigOnOff.M)
                 {
-                    // Elapsed milliseconds divided by 1000, 60 and 60 gives hours, added to the
-                    // stored value; for example 7,200,000 ms adds 2.
-                    TotalDays = _total + _timerTotal.GetElapseTime() / 1000 / 60 / 60;
-                    DaysFromLastPM = _fromLast + _timerFromLast.GetElapseTime() / 1000 / 60 / 60;
+                    // Elapsed milliseconds divided by 1000, 60, 60 and 24 gives days, added to the
+                    // stored value; for example 172,800,000 ms adds 2.
+                    TotalDays = _total + _timerTotal.GetElapseTime() / 1000 / 60 / 60 / 24;
+                    DaysFromLastPM = _fromLast + _timerFromLast.GetElapseTime() / 1000 / 60 / 60 / 24;
                 }
 
                 // The maintenance check runs only when an interval above 0 is configured.
@@ -639,6 +638,8 @@ namespace VirgoRT.Devices
             _trigPumpOff.RST = true;
             _trigReceiveStatus.RST = true;
             _trigPMNeeded.RST = true;
+            // A serial error is cleared so querying resumes.
+            if (StatusDry == SkyPumpState.ERROR) StatusDry = SkyPumpState.Connected;
         }
 
         public override void Terminate()

@@ -78,6 +78,18 @@ namespace VirgoRT.Tests
         }
 
         [Fact]
+        public void DryPumpOnTimeIsCountedInDays()
+        {
+            foreach (var pm in new[] { "PMA", "PMB" })      // Sky and Edwards pumps
+            {
+                Ready(pm);
+                double before = Number(rt.Poll(pm + ".PumpOnTime"));
+                Thread.Sleep(4000);
+                Assert.InRange((Number(rt.Poll(pm + ".PumpOnTime")) - before) * 86400, 3, 7);   // seconds run
+            }
+        }
+
+        [Fact]
         public void CyclePurgeWaitsForEachPumpDown()
         {
             PumpedDown("PMB");
@@ -135,6 +147,21 @@ namespace VirgoRT.Tests
             var chiller = rt.Poll("PMA.Chiller.DeviceData");
             Assert.Equal("27", Field(chiller, "SetPoint"));
             Assert.InRange(Number(Field(chiller, "CoolantOutletFeedBack")), 22, 32);
+        }
+
+        [Fact]
+        public void ChillerAlarmIsReportedUntilItClears()
+        {
+            Ready("PMA");
+            Assert.StartsWith("OK", RtHostSession.Sims("fault PMA-Chiller 27"));   // maintenance of pump, a warning
+            try
+            {
+                Assert.Equal("True", rt.WaitData("PMA.Chiller.IsError", "True", 5));
+                Assert.Equal("True", Field(rt.Poll("PMA.Chiller.DeviceData"), "IsError"));
+            }
+            finally { RtHostSession.Sims("fault PMA-Chiller clear"); }
+            Assert.Equal("False", rt.WaitData("PMA.Chiller.IsError", "False", 5));
+            Assert.Equal("False", Field(rt.Poll("PMA.Chiller.DeviceData"), "IsError"));
         }
 
         [Fact]
@@ -337,6 +364,15 @@ namespace VirgoRT.Tests
             Assert.True(rt.Do("DeviceOperation PMB BoostPump.EnableSwitch 1"));
             Assert.Equal("1", Field(rt.Poll("Device.PMB.BoostPump"), "EnableSetPoint"));
             Assert.True(rt.Do("DeviceOperation PMB BoostPump.EnableSwitch 0"));
+            // A set point above the 16-bit range, within a raised maximum, reads back unchanged.
+            Assert.True(rt.Do("SetIntValue PMB.BoostPump.PressureSetPointMaxValue 50000.0"));
+            try
+            {
+                Assert.True(rt.Do("DeviceOperation PMB BoostPump.PressureSetPoint 40000"));
+                Assert.Equal("40000", Field(rt.Poll("Device.PMB.BoostPump"), "PressureSetPoint"));
+            }
+            finally { rt.Do("SetIntValue PMB.BoostPump.PressureSetPointMaxValue 1000.0"); }
+            Assert.True(rt.Do("DeviceOperation PMB BoostPump.PressureSetPoint 0"));
         }
     }
 }
