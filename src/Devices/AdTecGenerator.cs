@@ -253,10 +253,10 @@ namespace VirgoRT.Devices
             if (_rfOnTrigger.M)
             {
                 // Elapsed milliseconds are added to the totals captured when the RF turned on, so
-                // each on-period is counted exactly once. The result is in hours even though the
-                // names say days; for example, 5 400 000 ms adds 1.5.
-                TotalDays = _total + _timerTotal.GetElapseTime() / 1000 / 60 / 60;
-                DaysFromLastPM = _fromLast + _timerFromLast.GetElapseTime() / 1000 / 60 / 60;
+                // each on-period is counted exactly once. The result is in days; for example,
+                // 129 600 000 ms adds 1.5.
+                TotalDays = _total + _timerTotal.GetElapseTime() / 1000 / 60 / 60 / 24;
+                DaysFromLastPM = _fromLast + _timerFromLast.GetElapseTime() / 1000 / 60 / 60 / 24;
 
                 // The recipe percentage band replaces the configured absolute band only when it is
                 // set and narrower. Example: 5 % of a 1000 W setpoint gives ±50 W, which is used

@@ -766,10 +766,10 @@ namespace VirgoRT.Devices
 
             if (_rfOnTrigger.M)
             {
-                // The elapsed milliseconds are converted to hours, even though the names speak of
-                // days. For example, 5,400,000 ms adds 1.5.
-                TotalDays = _total + _timerTotal.GetElapseTime() / 1000.0 / 60.0 / 60.0;
-                DaysFromLastPM = _fromLast + _timerFromLast.GetElapseTime() / 1000.0 / 60.0 / 60.0;
+                // The elapsed milliseconds are converted to days. For example, 129,600,000 ms
+                // adds 1.5.
+                TotalDays = _total + _timerTotal.GetElapseTime() / 1000.0 / 60.0 / 60.0 / 24.0;
+                DaysFromLastPM = _fromLast + _timerFromLast.GetElapseTime() / 1000.0 / 60.0 / 60.0 / 24.0;
                 // Forward power must stay within setpoint ± PowerAlarmRange for PowerAlarmTime.
                 // Otherwise an alarm is posted and RF is switched off.
                 _checkerPower.Monitor(ForwardPower, PowerSetPoint - _scPowerAlarmRange.DoubleValue, PowerSetPoint + _scPowerAlarmRange.DoubleValue, _scPowerAlarmTime.DoubleValue);

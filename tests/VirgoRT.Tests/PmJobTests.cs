@@ -149,6 +149,7 @@ namespace VirgoRT.Tests
             foreach (var pm in new[] { "PMA", "PMB" })
             {
                 PumpedDown(pm);
+                double rfOn = Number(rt.Poll(pm + ".RfOnTime")), biasOn = pm == "PMA" ? Number(rt.Poll("PMA.BiasRfOnTime")) : 0;
                 var on = DateTime.Now;
                 Assert.True(rt.Do(pm + ".PM_RfPower 100.0 50.0 3.0 1 40.0 60.0"));
                 Assert.NotNull(rt.WaitFor(pm + ": RF Power: 放电开始", 10));
@@ -161,6 +162,8 @@ namespace VirgoRT.Tests
                 Assert.Equal("Idle", rt.WaitData(pm + ".FsmState", "Idle", 10));
                 Thread.Sleep(1500);                                 // generator status is read every second
                 Assert.Equal("False", Field(rt.Poll(pm + ".Rf.DeviceData"), "IsRfOn"));
+                Assert.InRange((Number(rt.Poll(pm + ".RfOnTime")) - rfOn) * 86400, 1, 8);         // on-time counted in days
+                if (pm == "PMA") Assert.InRange((Number(rt.Poll("PMA.BiasRfOnTime")) - biasOn) * 86400, 1, 8);   // the Comet bias RF
             }
         }
 
