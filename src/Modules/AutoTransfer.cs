@@ -1622,11 +1622,11 @@ namespace VirgoRT.Modules
 
                     // Prefers the lower origin slot within the same process job, or a process job
                     // with fewer wafers on the cooling stages.
-                    if (arrivePM == ModuleName.NONE || (oldSlot > wafer.OriginSlot && oldPJName == wafer.ProcessJob.Name) || GetCoolingWaferCount(wafer.ProcessJob.Name) < coolingCount)
+                    if (arrivePM == ModuleName.NONE || (oldSlot > wafer.OriginSlot && oldPJName == wafer.ProcessJob?.Name) || GetCoolingWaferCount(wafer.ProcessJob?.Name) < coolingCount)
                     {
                         oldSlot = wafer.OriginSlot;
                         arrivePM = pm.Module;
-                        oldPJName = wafer.ProcessJob.Name;
+                        oldPJName = wafer.ProcessJob?.Name;
                         coolingCount = GetCoolingWaferCount(oldPJName);
                     }
                 }
@@ -1770,11 +1770,11 @@ namespace VirgoRT.Modules
                     if (!vacuumHasTarget)
                         continue;
 
-                    if (arrivePM == ModuleName.NONE || (oldSlot > wafer.OriginSlot && oldPJName == wafer.ProcessJob.Name) || GetCoolingWaferCount(wafer.ProcessJob.Name) < coolingCount)
+                    if (arrivePM == ModuleName.NONE || (oldSlot > wafer.OriginSlot && oldPJName == wafer.ProcessJob?.Name) || GetCoolingWaferCount(wafer.ProcessJob?.Name) < coolingCount)
                     {
                         oldSlot = wafer.OriginSlot;
                         arrivePM = pm.Module;
-                        oldPJName = wafer.ProcessJob.Name;
+                        oldPJName = wafer.ProcessJob?.Name;
                         coolingCount = GetCoolingWaferCount(oldPJName);
                     }
                 }
@@ -2197,11 +2197,11 @@ namespace VirgoRT.Modules
                     if (!bufferHasTarget)
                         continue;
 
-                    if (arrivePM == ModuleName.NONE || (oldSlot > wafer.OriginSlot && oldPJName == wafer.ProcessJob.Name) || GetCoolingWaferCount(wafer.ProcessJob.Name) < coolingCount)
+                    if (arrivePM == ModuleName.NONE || (oldSlot > wafer.OriginSlot && oldPJName == wafer.ProcessJob?.Name) || GetCoolingWaferCount(wafer.ProcessJob?.Name) < coolingCount)
                     {
                         oldSlot = wafer.OriginSlot;
                         arrivePM = aligner.Module;
-                        oldPJName = wafer.ProcessJob.Name;
+                        oldPJName = wafer.ProcessJob?.Name;
                         coolingCount = GetCoolingWaferCount(oldPJName);
                     }
                 }
@@ -2312,11 +2312,11 @@ namespace VirgoRT.Modules
                     if (!vacuumHasTarget)
                         continue;
 
-                    if (arrivePM == ModuleName.NONE || (oldSlot > wafer.OriginSlot && oldPJName == wafer.ProcessJob.Name) || GetCoolingWaferCount(wafer.ProcessJob.Name) < coolingCount)
+                    if (arrivePM == ModuleName.NONE || (oldSlot > wafer.OriginSlot && oldPJName == wafer.ProcessJob?.Name) || GetCoolingWaferCount(wafer.ProcessJob?.Name) < coolingCount)
                     {
                         oldSlot = wafer.OriginSlot;
                         arrivePM = pm.Module;
-                        oldPJName = wafer.ProcessJob.Name;
+                        oldPJName = wafer.ProcessJob?.Name;
                         coolingCount = GetCoolingWaferCount(oldPJName);
                     }
                 }
@@ -2478,11 +2478,11 @@ namespace VirgoRT.Modules
 
                     // Unlike the chamber pick, the tie-break prefers the process job with fewer
                     // wafers in the chambers.
-                    if (arrivePM == ModuleName.NONE || (oldSlot > wafer.OriginSlot && oldPJName == wafer.ProcessJob.Name) || GetProcessingWaferCount(wafer.ProcessJob.Name) < coolingCount)
+                    if (arrivePM == ModuleName.NONE || (oldSlot > wafer.OriginSlot && oldPJName == wafer.ProcessJob?.Name) || GetProcessingWaferCount(wafer.ProcessJob?.Name) < coolingCount)
                     {
                         oldSlot = wafer.OriginSlot;
                         arrivePM = pm.Module;
-                        oldPJName = wafer.ProcessJob.Name;
+                        oldPJName = wafer.ProcessJob?.Name;
                         coolingCount = GetProcessingWaferCount(oldPJName);
                     }
                 }
@@ -2594,11 +2594,11 @@ namespace VirgoRT.Modules
                     if (!vacuumHasTarget)
                         continue;
 
-                    if (arrivePM == ModuleName.NONE || (oldSlot > wafer.OriginSlot && oldPJName == wafer.ProcessJob.Name) || GetProcessingWaferCount(wafer.ProcessJob.Name) < coolingCount)
+                    if (arrivePM == ModuleName.NONE || (oldSlot > wafer.OriginSlot && oldPJName == wafer.ProcessJob?.Name) || GetProcessingWaferCount(wafer.ProcessJob?.Name) < coolingCount)
                     {
                         oldSlot = wafer.OriginSlot;
                         arrivePM = pm.Module;
-                        oldPJName = wafer.ProcessJob.Name;
+                        oldPJName = wafer.ProcessJob?.Name;
                         coolingCount = GetProcessingWaferCount(oldPJName);
                     }
                 }
