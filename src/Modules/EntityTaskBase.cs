@@ -33,8 +33,8 @@ namespace VirgoRT.Modules
 
         /// <summary>
         /// Starts routines from the head of the queue, dropping each one whose Start finishes at
-        /// once, and stops at the first that keeps running. It returns RUN even when every routine
-        /// finished during Start.
+        /// once, and stops at the first that keeps running or fails. It returns RUN even when every
+        /// routine finished during Start, and the failure when a Start fails.
         /// </summary>
         public Result TaskStart()
         {
@@ -52,7 +52,7 @@ namespace VirgoRT.Modules
                 }
                 break;
             }
-            return Result.RUN;
+            return rlt == Result.DONE ? Result.RUN : rlt;
         }
 
         public Result TaskMonitor()

@@ -1,7 +1,7 @@
 // Stand-in for the EFEM controller (robot, aligners, cooling stages, signal tower, two load ports),
 // TCP server on EFEM.IPAddress speaking the controller's text protocol: frames "HEAD:OP/p1/p2;" + CR.
 // Each MOV/GET/SET is answered "ACK:<same>;" at once and "INF:<same>[/data];" when done; the RT's
-// ACK of an INF is not answered. Wrong requests are refused with "NAK:<factor>/<station>;" (bad
+// ACK of an INF is not answered (the last one shows in the status). Wrong requests are refused with "NAK:<factor>/<station>;" (bad
 // syntax, unknown operation or station, robot not homed, no carrier, arm already full/empty),
 // cancelled with "CAN:<op>/<station>|<factor>;" (nothing to pick, place target occupied) or aborted
 // with "ABS:<op>/<station>|ERROR/SYSTEM/FF01;" (robot sent into a closed load port); the fault
@@ -53,6 +53,7 @@ namespace Simulators
         bool _robotHomed;
         string _faultKind, _faultFactor, _faultOp;   // one injected failure for the next matching command
         TcpClient _client;
+        string _lastAck;   // the RT's last ACK of an INF, without its head
         readonly object _sendLock = new object();
 
         public EfemSimulator()
@@ -143,7 +144,7 @@ namespace Simulators
             Log.Write("EFEM", "<- " + frame);
             int colon = frame.IndexOf(':');
             string head = colon > 0 ? frame.Substring(0, colon).ToUpper() : "";
-            if (head == "ACK") return;
+            if (head == "ACK") { _lastAck = frame.Substring(colon + 1); return; }
             string body = colon > 0 ? frame.Substring(colon + 1) : frame;
             int semi = body.IndexOf(';');
             if (semi >= 0) body = body.Substring(0, semi);
@@ -408,6 +409,7 @@ namespace Simulators
                     if (p.Carrier) sb.Append(" map=" + new string(p.Slots));
                 }
                 foreach (var kv in _wafer.Where(x => x.Value)) sb.Append(" wafer@" + kv.Key);
+                if (_lastAck != null) sb.Append(" ack=" + _lastAck);
                 return sb.ToString();
             }
         }

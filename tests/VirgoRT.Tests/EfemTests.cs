@@ -79,6 +79,13 @@ namespace VirgoRT.Tests
             Assert.Equal("1:-", rt.Poll("WaferManager.PMA"));
             try
             {
+                // both arms: two adjacent slots onto the robot and back
+                Efem("RB1.Pick LoadPort1 2 WS300 Both", "Picking");
+                Assert.Equal("1:LoadPort1.03(Normal,Idle,WS300) 2:LoadPort1.04(Normal,Idle,WS300)", rt.Poll("WaferManager.Robot"));
+                Efem("RB1.Place LoadPort1 2 WS300 Both", "Placing");
+                Assert.Equal("1:- 2:-", rt.Poll("WaferManager.Robot"));
+                Assert.Contains("3:LoadPort1.03(Normal,Idle,WS300) 4:LoadPort1.04(", rt.Poll("WaferManager.LoadPort1"));
+
                 Efem("RB1.Pick LoadPort1 4 WS300 Blade1", "Picking");
                 Assert.StartsWith("1:LoadPort1.05", rt.Poll("WaferManager.Robot"));
                 Assert.Contains("5:-", rt.Poll("WaferManager.LoadPort1"));
@@ -129,10 +136,12 @@ namespace VirgoRT.Tests
             Assert.Equal(AllWafers, rt.Poll("LoadPort1.SlotMap"));
             try
             {
-                Port("LPA", "WriteCarrierID EFT-77", "WritingCarrierId");
-                Assert.Equal("EFT-77", rt.Poll("LoadPort1.CarrierId"));
+                Port("LPA", "WriteCarrierID INF-77", "WritingCarrierId");
+                Assert.Equal("INF-77", rt.Poll("LoadPort1.CarrierId"));
                 Port("LPA", "ReadCarrierId", "ReadingCarrierId");
-                Assert.Equal("EFT-77", rt.Poll("LoadPort1.CarrierId"));
+                Assert.Equal("INF-77", rt.Poll("LoadPort1.CarrierId"));
+                // the ACK of the reply echoes it unchanged
+                Assert.EndsWith(" ack=CSTID/P1/INF-77;", RtHostSession.Sims("status EFEM"));
 
                 Assert.True(rt.Do("LPA.WriteTagData TAG9"));
                 Assert.NotNull(rt.WaitFor("Port1TagDataWrite .*TagData: TAG9", 15));

@@ -19,9 +19,8 @@ namespace VirgoRT.Device.YASKAWA
         readonly IList<EfemMessage> _msgQueue = new List<EfemMessage>();
 
         /// <summary>
-        /// Completed means the last queued message is an INF from the front end. The ACK that
-        /// ReceiveMessage sends back for an INF is also queued, so the last entry after that is an
-        /// ACK.
+        /// Completed means the last queued message is an INF from the front end. ReceiveMessage
+        /// queues an INF after the ACK it sends back for it, so this holds until the next send.
         /// </summary>
         public bool IsCompleted => _msgQueue.Count > 0 && EfemMessage.MsgHead.INF == _msgQueue[_msgQueue.Count - 1].Head;
 
@@ -69,12 +68,14 @@ namespace VirgoRT.Device.YASKAWA
                             Status = ActionStatus.RecINF,
                         });
                         // An INF is acknowledged by sending the same text with the head changed to
-                        // ACK, and the ACK is logged as outgoing.
-                        string reply = msg.RawString.Replace("INF", "ACK");
+                        // ACK, and the ACK is logged as outgoing, followed by the INF.
+                        int at = msg.RawString.IndexOf("INF", StringComparison.OrdinalIgnoreCase);
+                        string reply = msg.RawString.Remove(at, 3).Insert(at, "ACK");
                         _efem.Comm.SendTo(reply);
                         var mm = reply.ToMessage();
                         mm.Direct = MsgDirection.To;
                         _msgQueue.Add(mm);
+                        _msgQueue.Add(msg);
                         // Completed follows RecINF, so subscribers see both. Data holds the first
                         // item only, or empty if there is none.
                         OnCommandUpdated(new EfemActionArgs

@@ -135,7 +135,7 @@ namespace VirgoRT.Devices.YASKAWA
                     LtStatus.ToString()
                 }
             });
-            // Nothing shown here sets the unit back to Idle after a light command.
+            // OnPostWork sets the unit back to Idle after a light command.
             _efem.Status = Torrozo.Sorter.Common.DeviceState.Running;
 
             Status = ActionStatus.SendCmd;
@@ -143,6 +143,7 @@ namespace VirgoRT.Devices.YASKAWA
 
         public override void OnPostWork(string data)
         {
+            _efem.Status = Torrozo.Sorter.Common.DeviceState.Idle;
         }
     }
     /// <summary>

@@ -38,6 +38,7 @@ namespace VirgoRT.Devices.YASKAWA
             (_efem as Efem).MoveInfo.Action = MECF.Framework.Common.CommonData.RobotAction.Complete;
             (_efem as Efem).MoveInfo.BladeTarget = nameof(ModuleName.System);
 
+            _efem.Status = DeviceState.Idle;
             EV.PostInfoLog(Module.ToString(), $"Cmd {ID} {Type} End");
         }
     }

@@ -41,8 +41,14 @@ namespace VirgoRT.Devices.YASKAWA
 
         public override void OnPostWork(string data)
         {
-            // Only one wafer record is moved, even when both arms are used.
-            WaferManager.Instance.WaferMoved(MoveParam.SrcModule, MoveParam.SrcSlot, MoveParam.DestModule, MoveParam.DestSlot);
+            // A two-arm place moves robot slots 0 and 1 to two adjacent destination slots.
+            if (MoveParam.Arm == Hand.Both)
+            {
+                WaferManager.Instance.WaferMoved(MoveParam.SrcModule, 0, MoveParam.DestModule, MoveParam.DestSlot);
+                WaferManager.Instance.WaferMoved(MoveParam.SrcModule, 1, MoveParam.DestModule, MoveParam.DestSlot + 1);
+            }
+            else
+                WaferManager.Instance.WaferMoved(MoveParam.SrcModule, MoveParam.SrcSlot, MoveParam.DestModule, MoveParam.DestSlot);
             _efem.Status = DeviceState.Idle;
             (_efem as Efem).MoveInfo.Action = MECF.Framework.Common.CommonData.RobotAction.Complete;
         }
