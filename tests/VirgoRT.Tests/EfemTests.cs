@@ -133,7 +133,7 @@ namespace VirgoRT.Tests
             PortHomed("LPA");
             Port("LPA", "Load", "Loading");
             Assert.Equal("True", rt.Poll("LoadPort1.IsLoaded"));
-            Assert.Equal(AllWafers, rt.Poll("LoadPort1.SlotMap"));
+            Assert.Equal(AllWafers, rt.WaitData("LoadPort1.SlotMap", AllWafers, 5));   // the map event follows the load's reply
             try
             {
                 Port("LPA", "WriteCarrierID INF-77", "WritingCarrierId");
