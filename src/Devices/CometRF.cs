@@ -903,6 +903,9 @@ namespace VirgoRT.Devices
                 _socket?.Write(_sendData);
                 Thread.Sleep(100);
             }
+            // The polling thread would take the lock again at once; this lets a waiting operation
+            // send first.
+            Thread.Sleep(1);
 
             return true;
         }
