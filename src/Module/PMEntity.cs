@@ -1185,8 +1185,8 @@ namespace VirgoRT.Module
             _processRoutine.AbortRecipe();
             Singleton<WaferManager>.Instance.UpdateWaferProcessStatus(Module, 0, EnumWaferProcessStatus.Failed);
             _processRoutine.Abort();
-            // A DONE or FAIL here returns false, so the move is refused; only a running
-            // post-process moves the state.
+            // A DONE here returns false, so the move is refused; a FAIL posts Error and moves on,
+            // so the Error is not handled again in Process.
             Result r1 = _postProcessRoutine.Start(_processRoutine.CurrentRecipeRunningName, _processRoutine.CurrentRecipeContent);
             if (r1 == Result.DONE)
             {
@@ -1195,7 +1195,7 @@ namespace VirgoRT.Module
             if (r1 == Result.FAIL)
             {
                 PostMsg(MSG.Error);
-                return false;
+                return true;
             }
             return true;
         }
@@ -1262,7 +1262,7 @@ namespace VirgoRT.Module
             if (r == Result.FAIL)
             {
                 PostMsg(MSG.Error);
-                return true;
+                return false;
             }
             return false;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -227,6 +228,52 @@ namespace VirgoRT.Tests
         }
 
         [Fact]
+        public void PostProcessSwitchesBiasRfOffAfterBiasIsDisabled()
+        {
+            var recipe = TestFiles.WriteRecipe("PMA", "PmJobBias", 4, headAttributes: "PurgeActive=\"false\"");
+            Ready("PMA");
+            rt.Do("DeleteWafer PMA 0");
+            Assert.True(rt.Do("CreateWafer PMA 0"));
+            Assert.True(rt.Do("PMA.PM_RunRecipe " + recipe));
+            Assert.NotNull(rt.WaitFor("Event: PM1RecipeStepStart", 60));
+            Thread.Sleep(1500);                                       // generator status is read every second
+            Assert.Equal("True", Field(rt.Poll("PMA.BiasRf.DeviceData"), "IsRfOn"));
+            try
+            {
+                Assert.True(rt.Do("SetIntValue PMA.BiasRf.EnableBiasRF false"));
+                Assert.NotNull(rt.WaitFor("PMA: RF Power: 放电停止", 30));
+                Thread.Sleep(1500);
+                Assert.Equal("False", Field(rt.Poll("PMA.BiasRf.DeviceData"), "IsRfOn"));
+            }
+            finally { rt.Do("SetIntValue PMA.BiasRf.EnableBiasRF true"); }
+            Assert.Equal("Idle", rt.WaitData("PMA.FsmState", "Idle", 60));
+            rt.Do("DeleteWafer PMA 0");
+        }
+
+        [Fact]
+        public void PostProcessFailsAtOnceWhenTheVentFailsWhileThePinsGoUp()
+        {
+            var recipe = TestFiles.WriteRecipe("PMA", "PmJobPinsUp", 1, headAttributes: "PurgeActive=\"false\" VentingPinState=\"Up\"");
+            var file = Path.Combine(TestFiles.RecipeRoot, "PMA", "Process", "PmJobPinsUp.rcp");
+            File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), "SetPower=\"[0-9]+\"", "SetPower=\"0\""));   // no RF: the vent may start at once
+            Ready("PMA");
+            rt.Do("DeleteWafer PMA 0");
+            Assert.True(rt.Do("CreateWafer PMA 0"));
+            Assert.True(rt.Do("SetIntValue PMA.VentTime 0.5"));      // too short to reach atmosphere
+            try
+            {
+                Assert.True(rt.Do("PMA.PM_RunRecipe " + recipe));
+                Assert.NotNull(rt.WaitFor("PMA: Vent stopped: ATM", 90));
+                Assert.Equal("Error", rt.WaitData("PMA.FsmState", "Error", 10));   // not after the step's 60 s
+                Assert.Contains("Failed", Wafer("PMA"));
+            }
+            finally { rt.Do("SetIntValue PMA.VentTime 30"); }
+            Assert.True(rt.Do("PMA.PM_Reset"));
+            Assert.Equal("Idle", rt.WaitData("PMA.FsmState", "Idle", 5));
+            rt.Do("DeleteWafer PMA 0");
+        }
+
+        [Fact]
         public void RecipeStepCanBeSkippedAndTheRecipeAborted()
         {
             var recipe = TestFiles.WriteRecipe("PMA", "PmJobLong", 60, steps: 2);
@@ -243,6 +290,30 @@ namespace VirgoRT.Tests
             Assert.Equal("False", Field(rt.Poll("PMA.Rf.DeviceData"), "IsRfOn"));
             Assert.Equal("Idle", rt.WaitData("PMA.FsmState", "Idle", 60));
             Assert.Contains("Failed", Wafer("PMA"));
+            rt.Do("DeleteWafer PMA 0");
+        }
+
+        [Fact]
+        public void RecipeLoopRunsAllItsPassesAfterARunAbortedInsideIt()
+        {
+            var recipe = TestFiles.WriteRecipe("PMA", "PmJobLoop", 2, steps: 2, headAttributes: "PurgeActive=\"false\"");
+            var file = Path.Combine(TestFiles.RecipeRoot, "PMA", "Process", "PmJobLoop.rcp");
+            var loop = new Regex("Loop=\"\"");
+            File.WriteAllText(file, loop.Replace(loop.Replace(File.ReadAllText(file), "Loop=\"Loop 3\"", 1), "Loop=\"Loop End\"", 1));
+            Ready("PMA");
+            rt.Do("DeleteWafer PMA 0");
+            Assert.True(rt.Do("CreateWafer PMA 0"));
+            Assert.True(rt.Do("PMA.PM_RunRecipe " + recipe));
+            Assert.NotNull(rt.WaitFor("Event: PM1RecipeStepStart .*RecipeStepNumber: 1", 60));
+            Assert.NotNull(rt.WaitFor("Event: PM1RecipeStepStart .*RecipeStepNumber: 1", 10));   // second pass
+            Assert.True(rt.Do("PMA.PM_AbortRecipe"));
+            Assert.Equal("Idle", rt.WaitData("PMA.FsmState", "Idle", 60));
+
+            Assert.True(rt.Do("PMA.PM_RunRecipe " + recipe));
+            for (int pass = 1; pass <= 3; pass++)
+                Assert.Contains("StepStart", rt.WaitFor("Event: PM1Recipe(StepStart .*RecipeStepNumber: 1|Complete)", 60));
+            Assert.NotNull(rt.WaitFor("Event: PM1RecipeComplete", 20));
+            Assert.Equal("Idle", rt.WaitData("PMA.FsmState", "Idle", 60));
             rt.Do("DeleteWafer PMA 0");
         }
 

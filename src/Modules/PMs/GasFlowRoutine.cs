@@ -156,7 +156,7 @@ namespace VirgoRT.Modules.PMs
                                                                     }
                                                                 }
                                                                 return true;
-                                                            }, () => _chamber.HasGasOutOfRange, time * 1000);
+                                                            }, () => !_chamber.HasGasOutOfRange, time * 1000);
             if (result.Item1)
             {
                 if (result.Item2 == Result.FAIL)

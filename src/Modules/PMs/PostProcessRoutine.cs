@@ -251,7 +251,9 @@ namespace VirgoRT.Modules.PMs
                 var ventResult = _ventRoutine.Monitor();
 
                 // Both conditions are checked on every poll, so the vent keeps being monitored
-                // while the pins are still moving.
+                // while the pins are still moving; a failed vent fails the step at once.
+                if (ventResult == Result.FAIL)
+                    return null;
                 return pinup && ventResult == Result.DONE;
             }, _VentingAndPinUpTimeout);
 

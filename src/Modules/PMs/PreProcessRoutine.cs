@@ -398,7 +398,7 @@ namespace VirgoRT.Modules.PMs
                         if (!_chamber.SetLiftPin(VirgoCommon.MovementPosition.Close, out msg))
                         {
                             Stop(msg);
-                            return false;
+                            return null;
                         }                        
                     }
                 }

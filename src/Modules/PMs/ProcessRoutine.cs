@@ -243,9 +243,9 @@ namespace VirgoRT.Modules.PMs
 
             _chamber.SetValveOnOff(ValveType.PROCESS, true);
 
-            // Both counters reset to the first step; CurrentLoopCount is not reset here, so it
-            // keeps its value from an earlier run.
-            CurStepNum = CurStepTotalLoopCount = 0;
+            // The step and loop counters reset to the first step, so a loop left by an aborted
+            // run starts again from its first pass.
+            CurStepNum = CurStepTotalLoopCount = CurrentLoopCount = 0;
             // Starting the 1 s timer lets the first estimate be computed on the next Monitor tick.
             _estimatedTimeCalcTimer.Start(1000);
 
@@ -278,7 +278,7 @@ namespace VirgoRT.Modules.PMs
             // Hours use TotalHours so runs over a day still show, e.g. 26:05:09; minutes and
             // seconds are not zero-padded.
             var todoRecipeStartTime = DateTime.Now - RecipeStartTime;
-            var time = $"{Convert.ToInt32(todoRecipeStartTime.TotalHours)}:{todoRecipeStartTime.Minutes}:{todoRecipeStartTime.Seconds}";
+            var time = $"{(int)todoRecipeStartTime.TotalHours}:{todoRecipeStartTime.Minutes}:{todoRecipeStartTime.Seconds}";
             var isSuccess = _state == RecipeEngineState.RecipeCompleted;
             if (isSuccess)
             {
@@ -609,9 +609,8 @@ namespace VirgoRT.Modules.PMs
                 if (totalLeft < 0)
                     totalLeft = 0;
 
-                // The timer restarts with its full length plus the pause, giving a fresh countdown
-                // of original length plus pause rather than only the remaining time.
-                StepTimer.Restart(StepTimer.GetTotalTime() + _beginPauseTimer.GetElapseTime());
+                // The timer restarts with only the time the step had left when it was paused.
+                StepTimer.Restart(totalLeft);
 
                 // Step commands are resent through DEVICE after a resume; commands it does not
                 // recognise are logged and skipped.

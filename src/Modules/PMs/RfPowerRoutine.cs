@@ -37,8 +37,8 @@ namespace VirgoRT.Modules.PMs
 
         public Result Start(params object[] objs)
         {
-            // RF is refused unless the fast pump valve is open, for both on and off instances.
-            if (!_chamber.IsFastPumpOpened)
+            // RF on is refused unless the fast pump valve is open; RF off is never refused.
+            if (_ON && !_chamber.IsFastPumpOpened)
             {
                 Stop("Pump 阀没有打开");
                 return Result.FAIL;
@@ -204,18 +204,19 @@ namespace VirgoRT.Modules.PMs
             var result = ExecuteAndWait(id, () =>
             {
                 Notify("放电停止");
-                // With bias enabled both generators must switch off. If source off returns false,
-                // bias off is not requested.
-                return (!_enableBias) ? _chamber.GeneratorPowerOn(false) : (_chamber.GeneratorPowerOn(false) && _chamber.GeneratorBiasPowerOn(false));
+                // Both generators are switched off; with bias disabled a refused bias off does not
+                // fail the step. If source off returns false, bias off is not requested.
+                return _chamber.GeneratorPowerOn(false) && (_chamber.GeneratorBiasPowerOn(false) || !_enableBias);
             }, () =>
             {
-                return true;
+                // Done once the generator reports off, so a following vent is not refused.
+                return !_chamber.IsGeneratorON;
             },
             2000);
 
             if (result.Item1)
             {
-                if (result.Item2 == Result.FAIL)
+                if (result.Item2 == Result.FAIL || result.Item2 == Result.TIMEOUT)
                 {
                     // A failed power-off stops gases and closes the process valve, but does not
                     // send the generators another off command.
