@@ -874,9 +874,9 @@ namespace VirgoRT.Devices
         #endregion
 
         /// <summary>
-        /// This sends one request and blocks for 100 ms under _locker, so the polling thread and
-        /// operations send one at a time. A reply arriving after the next send is still
-        /// attributed to the newer command or dropped by the transaction check.
+        /// This sends one request and blocks for 100 ms. _currentCommandNumber is overwritten on
+        /// every call, so a reply arriving after the next send is attributed to the newer command
+        /// or dropped by the transaction check.
         /// </summary>
         private bool SendCmd(Mode mode, int command, int argument)
         {
@@ -894,18 +894,12 @@ namespace VirgoRT.Devices
                 EV.PostInfoLog(Module, string.Format("Bias Generator send [{0}W]", argument / 1000));
             }
 
-            lock (_locker)
-            {
-                // This must be set before the write so that OnDataChanged can match the read reply
-                // to this command.
-                _currentCommandNumber = command;
-                _sendData = BuildMessage(mode, command, argument);
-                _socket?.Write(_sendData);
-                Thread.Sleep(100);
-            }
-            // The polling thread would take the lock again at once; this lets a waiting operation
-            // send first.
-            Thread.Sleep(1);
+            // This must be set before the write so that OnDataChanged can match the read reply to
+            // this command.
+            _currentCommandNumber = command;
+            _sendData = BuildMessage(mode, command, argument);
+            _socket?.Write(_sendData);
+            Thread.Sleep(100);
 
             return true;
         }
