@@ -55,7 +55,7 @@ namespace VirgoRT.Device
         {
         }
 
-        public virtual void SendTo(IEfemMessage yas_msg)
+        public virtual void SendTo(IEfemMessage msg)
         {
         }
 

@@ -72,9 +72,9 @@ namespace VirgoRT.Device.YASKAWA
                         int at = msg.RawString.IndexOf("INF", StringComparison.OrdinalIgnoreCase);
                         string reply = msg.RawString.Remove(at, 3).Insert(at, "ACK");
                         _efem.Comm.SendTo(reply);
-                        var mm = reply.ToMessage();
-                        mm.Direct = MsgDirection.To;
-                        _msgQueue.Add(mm);
+                        var ack = reply.ToMessage();
+                        ack.Direct = MsgDirection.To;
+                        _msgQueue.Add(ack);
                         _msgQueue.Add(msg);
                         // Completed follows RecINF, so subscribers see both. Data holds the first
                         // item only, or empty if there is none.

@@ -206,7 +206,7 @@ namespace VirgoRT.Devices.EFEM
 
         }
 
-        public virtual void SetBusy(ModuleName mod, bool online)
+        public virtual void SetBusy(ModuleName mod, bool busy)
         {
 
         }
