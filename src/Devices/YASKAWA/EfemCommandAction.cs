@@ -65,10 +65,10 @@ namespace VirgoRT.Devices.YASKAWA
             base.OnPostWork(data);
 
             // The signal tower is optional; its data is reset only when the device exists.
-            var trigTP = DEVICE.GetDevice<VirgoSignalTower>("System.SignalTower");
-            if (trigTP != null)
+            var signalTower = DEVICE.GetDevice<VirgoSignalTower>("System.SignalTower");
+            if (signalTower != null)
             {
-                trigTP.ResetData();
+                signalTower.ResetData();
             }
         }
     }

@@ -240,14 +240,14 @@ namespace VirgoRT.Devices.YASKAWA
     /// </summary>
     internal class WriteTagDataModuleAction : EfemAction
     {
-        private string _id;
+        private string _tag;
 
-        public WriteTagDataModuleAction(EfemBase efem, ModuleName mod, string id) : base(efem, mod)
+        public WriteTagDataModuleAction(EfemBase efem, ModuleName mod, string tag) : base(efem, mod)
         {
             Type = EfemOperation.Read;
             Module = mod;
             IsBackground = true;
-            _id = id;
+            _tag = tag;
         }
 
         public override void Execute()
@@ -256,7 +256,7 @@ namespace VirgoRT.Devices.YASKAWA
             {
                 Operation = this.Type,
                 Head = EfemMessage.MsgHead.SET,
-                Parameters = new List<string>() { Constant.ModuleString[Module], _id }
+                Parameters = new List<string>() { Constant.ModuleString[Module], _tag }
             });
 
             Status = ActionStatus.SendCmd;
@@ -267,13 +267,13 @@ namespace VirgoRT.Devices.YASKAWA
         public override void OnPostWork(string data = null)
         {
             _efem.Status = DeviceState.Idle;
-            _efem[Module].OnTagDataWrite(_id);
+            _efem[Module].OnTagDataWrite(_tag);
             EV.PostInfoLog(Module.ToString(), $"Cmd {ID} {Type} End");
         }
 
         public override void OnError(string data = null)
         {
-            _efem[Module].OnTagDataWriteFailed(_id);
+            _efem[Module].OnTagDataWriteFailed(_tag);
             base.OnError(data);
         }
     }
