@@ -601,10 +601,10 @@ namespace VirgoRT.Devices.EFEM
                         // is stored as 3 and '9' as 7.
                         int nStatus = int.Parse(slotmap.Substring(i, 1));
                         if (nStatus >= 7)
-                            nStatus = 7;   //(int)WaferStatus.CrossSlotted
+                            nStatus = (int)WaferStatus.CrossSlotted;
                         else if (nStatus >= 2)
                         {
-                            nStatus = 3;   //(int)WaferStatus.Double
+                            nStatus = (int)WaferStatus.Double;
                         }
 
                         WaferStatus status = (WaferStatus)nStatus;
@@ -653,20 +653,20 @@ namespace VirgoRT.Devices.EFEM
                         }
                     }
 
-                    var argsfail = new SerializableDictionary<string, string>();
-                    argsfail["SlotMap"] = slotmap;
+                    var mapArgs = new SerializableDictionary<string, string>();
+                    mapArgs["SlotMap"] = slotmap;
                     // Any module that is not LoadPort1 is reported as port "2" and uses the Port2
                     // event names.
-                    argsfail["PortID"] = Module == ModuleName.LoadPort1 ? "1" : "2";
+                    mapArgs["PortID"] = Module == ModuleName.LoadPort1 ? "1" : "2";
                     if (bMapSuccessSlot)
                     {
                         //mapComplete slot 1 to 25
-                        EV.Notify(Module == ModuleName.LoadPort1 ? Port1MappingComplete : Port2MappingComplete, argsfail);
+                        EV.Notify(Module == ModuleName.LoadPort1 ? Port1MappingComplete : Port2MappingComplete, mapArgs);
                     }
                     else
                     {
                         //MapFail badslot
-                        EV.Notify(Module == ModuleName.LoadPort1 ? Port1MappingFailed : Port2MappingFailed, argsfail);
+                        EV.Notify(Module == ModuleName.LoadPort1 ? Port1MappingFailed : Port2MappingFailed, mapArgs);
                     }
 
                     // IsMapped is set even when mapping failed, so it means "a map was received",
