@@ -677,7 +677,7 @@ namespace VirgoRT.Modules
             Hand hand = (Hand)Enum.Parse(typeof(Hand), param[2].ToString());
             // A size string that does not parse, or a value of any other type, leaves the size at
             // 0.
-            WaferSize size = (WaferSize)0;
+            WaferSize size = WaferSize.WS0;
             if (param[3] is string t)
             {
                 if (Enum.TryParse(t, out WaferSize v))
@@ -706,7 +706,7 @@ namespace VirgoRT.Modules
 
             byte slot = (byte)(int)param[1];
             Hand hand = (Hand)Enum.Parse(typeof(Hand), param[2].ToString());
-            WaferSize size = (WaferSize)0;
+            WaferSize size = WaferSize.WS0;
             if (param[3] is string t)
             {
                 if (Enum.TryParse(t, out WaferSize v))
@@ -737,7 +737,7 @@ namespace VirgoRT.Modules
             // nothing, and blade 1 wins when both blades hold a wafer.
             byte slot = (byte)(int)param[1];
             Hand hand = Hand.Blade1;
-            WaferSize size = (WaferSize)3;
+            WaferSize size = WaferSize.WS3;
             if (WaferManager.Instance.CheckHasWafer(ModuleName.Robot, 0))
             {
                 hand = Hand.Blade1;
@@ -771,7 +771,7 @@ namespace VirgoRT.Modules
 
             byte slot = (byte)(int)param[1];
             Hand pickHand =(Hand)Enum.Parse(typeof(Hand),param[2].ToString());
-            WaferSize size = (WaferSize)0;
+            WaferSize size = WaferSize.WS0;
             if (param[5] is string t)
             {
                 if (Enum.TryParse(t, out WaferSize v))
@@ -809,7 +809,7 @@ namespace VirgoRT.Modules
                 Module = target,
                 Arm = hand,
                 Pos = (ExtendPos)Enum.Parse(typeof(ExtendPos), param[1] as string),
-                ws = param.Length > 3 && Enum.TryParse(param[3]?.ToString(), out WaferSize w) ? w : (WaferManager.Instance.GetWafer(ModuleName.Robot, (int)hand)?.Size ?? (WaferSize)0)
+                ws = param.Length > 3 && Enum.TryParse(param[3]?.ToString(), out WaferSize w) ? w : (WaferManager.Instance.GetWafer(ModuleName.Robot, (int)hand)?.Size ?? WaferSize.WS0)
             };
             if (!_efem.Extend(extendPrm))
                 return false;
@@ -917,7 +917,7 @@ namespace VirgoRT.Modules
 
             // InvokeAlign sends a float time in param[1], which is neither string nor WaferSize,
             // so the size stays 0 on that path.
-            WaferSize size = (WaferSize)0;
+            WaferSize size = WaferSize.WS0;
             if (param[1] is string t)
             {
                 if (Enum.TryParse(t, out WaferSize v))
