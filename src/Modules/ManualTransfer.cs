@@ -66,9 +66,9 @@ namespace VirgoRT.Modules
             }
             // The blade defaults to the lower finger if it is empty. When the robot is itself the
             // source or the destination, slot 0 maps to the lower finger and slot 1 to the upper.
-            Hand cj = Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.Robot, (int)Hand.LLFinger) ? Hand.LLFinger : Hand.ULFinger;
-            if (source == ModuleName.Robot) cj = (sourceSlot == 0 ? Hand.LLFinger : Hand.ULFinger);
-            else if (destination == ModuleName.Robot) cj = (destinationSlot == 0 ? Hand.LLFinger : Hand.ULFinger);
+            Hand hand = Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.Robot, (int)Hand.LLFinger) ? Hand.LLFinger : Hand.ULFinger;
+            if (source == ModuleName.Robot) hand = (sourceSlot == 0 ? Hand.LLFinger : Hand.ULFinger);
+            else if (destination == ModuleName.Robot) hand = (destinationSlot == 0 ? Hand.LLFinger : Hand.ULFinger);
 
             // Aligning takes priority over cooling, so when both are asked for, only the align
             // detour is queued.
@@ -82,9 +82,9 @@ namespace VirgoRT.Modules
                 // Aligner1 is used unless it already holds a wafer, in which case Aligner2 is used
                 // instead. The same rule picks between Cooling1 and Cooling2 below.
                 ModuleName aligner = Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Aligner1, 0) ? ModuleName.Aligner2 : ModuleName.Aligner1;
-                _moveTaskQueue.Enqueue(new EfemRobotMover(new MoveItemEx(source, sourceSlot, aligner, 0, 1, cj)));
+                _moveTaskQueue.Enqueue(new EfemRobotMover(new MoveItemEx(source, sourceSlot, aligner, 0, 1, hand)));
                 _moveTaskQueue.Enqueue(new AlignRoutine(aligner.ToString()));
-                _moveTaskQueue.Enqueue(new EfemRobotMover(new MoveItemEx(aligner, 0, destination, destinationSlot, 0, cj)));
+                _moveTaskQueue.Enqueue(new EfemRobotMover(new MoveItemEx(aligner, 0, destination, destinationSlot, 0, hand)));
             }
             else if(needCooling && !ModuleHelper.IsCooling(source) && !ModuleHelper.IsCooling(destination))
             {
@@ -94,15 +94,15 @@ namespace VirgoRT.Modules
                     return Result.FAIL;
                 }
                 ModuleName cooling = Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Cooling1, 0) ? ModuleName.Cooling2 : ModuleName.Cooling1;
-                _moveTaskQueue.Enqueue(new EfemRobotMover(new MoveItemEx(source, sourceSlot, cooling, 0, 0, cj)));
+                _moveTaskQueue.Enqueue(new EfemRobotMover(new MoveItemEx(source, sourceSlot, cooling, 0, 0, hand)));
                 _moveTaskQueue.Enqueue(new CoolingRoutine(cooling.ToString(), coolingTimeS));
-                _moveTaskQueue.Enqueue(new EfemRobotMover(new MoveItemEx(cooling, 0, destination, destinationSlot, 0, cj)));
+                _moveTaskQueue.Enqueue(new EfemRobotMover(new MoveItemEx(cooling, 0, destination, destinationSlot, 0, hand)));
             }
             else
             {
                 // A direct move carries the cooling time, and if the destination is an aligner or
                 // cooling station, an align step is queued after it.
-                _moveTaskQueue.Enqueue(new EfemRobotMover(new MoveItemEx(source, sourceSlot, destination, destinationSlot, coolingTimeS, cj)));
+                _moveTaskQueue.Enqueue(new EfemRobotMover(new MoveItemEx(source, sourceSlot, destination, destinationSlot, coolingTimeS, hand)));
                 if (ModuleHelper.IsAligner(destination) || ModuleHelper.IsCooling(destination))
                 {
                     _moveTaskQueue.Enqueue(new AlignRoutine(destination.ToString()));
