@@ -31,7 +31,7 @@ namespace VirgoRT.Modules
 
             try
             {
-                HashSet<string> hashSet = new HashSet<string>();
+                HashSet<string> controlNames = new HashSet<string>();
                 XmlDocument doc = new XmlDocument();
 
                 // Only attributes whose names appear as a ControlName in RecipeFormat.xml are
@@ -40,7 +40,7 @@ namespace VirgoRT.Modules
                 doc.Load(path);
                 XmlNodeList stepList = doc.SelectNodes("/Torrozo/TableRecipeFormat/Catalog/Group/Step");
                 foreach (XmlElement item in stepList)
-                    hashSet.Add(item.Attributes["ControlName"].Value);
+                    controlNames.Add(item.Attributes["ControlName"].Value);
 
                 XmlDocument recipeDoc = new XmlDocument();
                 recipeDoc.LoadXml(recipe);
@@ -72,14 +72,14 @@ namespace VirgoRT.Modules
                     recipeData.Add(step);
 
                     XmlElement xe = list[i] as XmlElement;
-                    Dictionary<string, string> paramaters = new Dictionary<string, string>();
+                    Dictionary<string, string> parameters = new Dictionary<string, string>();
                     foreach (XmlAttribute att in xe.Attributes)
                     {
-                        if (hashSet.Contains(att.Name))
+                        if (controlNames.Contains(att.Name))
                         {
                             // A name that appears twice in one step, at any of the three levels,
                             // makes Add throw, and Parse then returns false.
-                            paramaters.Add(att.Name, att.Value);
+                            parameters.Add(att.Name, att.Value);
                         }
                     }
 
@@ -87,9 +87,9 @@ namespace VirgoRT.Modules
                     {
                         foreach (XmlAttribute att in node.Attributes)
                         {
-                            if (hashSet.Contains(att.Name))
+                            if (controlNames.Contains(att.Name))
                             {
-                                paramaters.Add(att.Name, att.Value);
+                                parameters.Add(att.Name, att.Value);
                             }
                         }
 
@@ -97,9 +97,9 @@ namespace VirgoRT.Modules
                         {
                             foreach (XmlAttribute att in node1.Attributes)
                             {
-                                if (hashSet.Contains(att.Name))
+                                if (controlNames.Contains(att.Name))
                                 {
-                                    paramaters.Add(att.Name, att.Value);
+                                    parameters.Add(att.Name, att.Value);
                                 }
                             }
                         }
@@ -108,10 +108,10 @@ namespace VirgoRT.Modules
                     step.IsJumpStep = true;
                     // Name, Time, Loop, EndBy and Rf.SetPower are required. A missing key throws
                     // and fails the whole parse.
-                    step.StepName = paramaters["Name"];
-                    step.StepTime = double.Parse(paramaters["Time"]);
+                    step.StepName = parameters["Name"];
+                    step.StepTime = double.Parse(parameters["Time"]);
 
-                    var s = paramaters["Loop"];
+                    var s = parameters["Loop"];
                     // "Loop 5" starts a loop and "Loop End" closes one. For "Loop 5", removing
                     // "Loop" leaves " 5", which converts to a LoopCount of 5.
                     step.IsLoopStartStep = System.Text.RegularExpressions.Regex.Match(s, @"Loop\x20\d+\s*$").Success;
@@ -123,12 +123,12 @@ namespace VirgoRT.Modules
                         step.LoopCount = 0;
 
 
-                    step.EndBy = paramaters["EndBy"];
+                    step.EndBy = parameters["EndBy"];
                     // For EndByRfTime the step time becomes the RF power-on time, which must be
                     // positive. Time is still read and parsed first.
                     if (step.EndBy == "EndByRfTime")
                     {
-                        step.StepTime = double.Parse(paramaters["Rf.SetPowerOnTime"]);
+                        step.StepTime = double.Parse(parameters["Rf.SetPowerOnTime"]);
                         if (step.StepTime <= 0)
                         {
                             LOG.Error("recipe 没有定义RF Power on的时间");
@@ -138,35 +138,35 @@ namespace VirgoRT.Modules
 
                     // Power is truncated before the on/off test. "150.7" becomes 150, which is on,
                     // and "0.5" becomes 0, which is off.
-                    var setRFPower = (int)Convert.ToDouble(paramaters["Rf.SetPower"]);
-                    paramaters.Add("Rf.SetPowerOnOff", setRFPower > 0 ? "true" : "false");
+                    var setRFPower = (int)Convert.ToDouble(parameters["Rf.SetPower"]);
+                    parameters.Add("Rf.SetPowerOnOff", setRFPower > 0 ? "true" : "false");
 
                     // BIAS RF
                     if (SC.GetValue<bool>(chamberId + ".BiasRf.EnableBiasRF"))
                     {
-                        int biassetRFPower = (int)Convert.ToDouble(paramaters["BiasRf.SetPower"]);
-                        paramaters.Add("BiasRf.SetPowerOnOff", biassetRFPower > 0 ? "true" : "false");
+                        int setBiasRFPower = (int)Convert.ToDouble(parameters["BiasRf.SetPower"]);
+                        parameters.Add("BiasRf.SetPowerOnOff", setBiasRFPower > 0 ? "true" : "false");
                         // With this match configuration, the three bias match values are moved to
                         // match.* keys so that they are sent to the match rather than the bias RF.
                         // Each of the three source keys must exist.
                         if (SC.GetValue<int>(chamberId + ".match.CommunicationType") == 1 && SC.GetValue<int>(chamberId + ".match.MFG") == 1)
                         {
-                            paramaters["match.SetMatchProcessMode"] = paramaters["BiasRf.SetMatchProcessMode"];
-                            paramaters.Remove("BiasRf.SetMatchProcessMode");
-                            paramaters["match.SetMatchPositionC1"] = paramaters["BiasRf.SetMatchPositionC1"];
-                            paramaters.Remove("BiasRf.SetMatchPositionC1");
-                            paramaters["match.SetMatchPositionC2"] = paramaters["BiasRf.SetMatchPositionC2"];
-                            paramaters.Remove("BiasRf.SetMatchPositionC2");
+                            parameters["match.SetMatchProcessMode"] = parameters["BiasRf.SetMatchProcessMode"];
+                            parameters.Remove("BiasRf.SetMatchProcessMode");
+                            parameters["match.SetMatchPositionC1"] = parameters["BiasRf.SetMatchPositionC1"];
+                            parameters.Remove("BiasRf.SetMatchPositionC1");
+                            parameters["match.SetMatchPositionC2"] = parameters["BiasRf.SetMatchPositionC2"];
+                            parameters.Remove("BiasRf.SetMatchPositionC2");
                         }
                     }
                     else
                     {
                         // When bias RF is disabled its values are removed, so no bias commands are
                         // issued.
-                        paramaters.Remove("BiasRf.SetPower");
-                        paramaters.Remove("BiasRf.SetMatchProcessMode");
-                        paramaters.Remove("BiasRf.SetMatchPositionC1");
-                        paramaters.Remove("BiasRf.SetMatchPositionC2");
+                        parameters.Remove("BiasRf.SetPower");
+                        parameters.Remove("BiasRf.SetMatchProcessMode");
+                        parameters.Remove("BiasRf.SetMatchPositionC1");
+                        parameters.Remove("BiasRf.SetMatchPositionC2");
                     }
 
                     //EPD config
@@ -174,12 +174,12 @@ namespace VirgoRT.Modules
                     // Without an EPD the config is discarded and EndPointConfig keeps its default.
                     if (!hasEPDInstalled)
                     {
-                        if (paramaters.ContainsKey("EPD.SetConfig"))
-                            paramaters.Remove("EPD.SetConfig");
+                        if (parameters.ContainsKey("EPD.SetConfig"))
+                            parameters.Remove("EPD.SetConfig");
                     }
                     else
                     {
-                        step.EndPointConfig = paramaters.ContainsKey("EPD.SetConfig") ? paramaters["EPD.SetConfig"] : null;
+                        step.EndPointConfig = parameters.ContainsKey("EPD.SetConfig") ? parameters["EPD.SetConfig"] : null;
                         // An empty config is an error only for EndByEndPoint steps. Otherwise the
                         // system default string is used without running it through ParseEPD, and
                         // FaultIfNoEPDTrigger is left unchanged.
@@ -212,41 +212,41 @@ namespace VirgoRT.Modules
                     // soft "5", hard "10" and ignore 3 give Rf.SetRecipeTolerance = [3, "5",
                     // "10"].
                     var tolerances = new List<string> { "MfcGas1", "MfcGas2", "MfcGas3", "MfcGas4", "MfcGas5", "PressureControl", "Rf", "BiasRf" };
-                    Dictionary<string, object[]> SetRecipeSpecCommands = new Dictionary<string, object[]>();
+                    Dictionary<string, object[]> toleranceCommands = new Dictionary<string, object[]>();
                     foreach (string s1 in tolerances)
                     {
                         // With bias RF disabled, no bias tolerance command is built and its values
                         // are dropped.
                         if (s1 == "BiasRf" && !SC.GetValue<bool>(chamberId + ".BiasRf.EnableBiasRF"))
                         {
-                            paramaters.Remove(s1 + ".SoftTolerance");
-                            paramaters.Remove(s1 + ".HardTolerance");
+                            parameters.Remove(s1 + ".SoftTolerance");
+                            parameters.Remove(s1 + ".HardTolerance");
                             continue;
                         }
 
                         int ignoreTime = SC.GetValue<int>(chamberId + ".RecipeToleranceIgnoreTime");
-                        var softTimeOut = paramaters.ContainsKey(s1 + ".SoftTolerance") ? paramaters[s1 + ".SoftTolerance"] : "0";
-                        var hardTimeOut = paramaters.ContainsKey(s1 + ".HardTolerance") ? paramaters[s1 + ".HardTolerance"] : "0";
-                        SetRecipeSpecCommands[s1 + ".SetRecipeTolerance"] = new object[] { ignoreTime, softTimeOut.ToString(), hardTimeOut.ToString() };
+                        var softTolerance = parameters.ContainsKey(s1 + ".SoftTolerance") ? parameters[s1 + ".SoftTolerance"] : "0";
+                        var hardTolerance = parameters.ContainsKey(s1 + ".HardTolerance") ? parameters[s1 + ".HardTolerance"] : "0";
+                        toleranceCommands[s1 + ".SetRecipeTolerance"] = new object[] { ignoreTime, softTolerance, hardTolerance };
                         // Tolerance keys are removed here so they are not sent a second time as
                         // plain recipe commands.
-                        paramaters.Remove(s1 + ".SoftTolerance");
-                        paramaters.Remove(s1 + ".HardTolerance");
+                        parameters.Remove(s1 + ".SoftTolerance");
+                        parameters.Remove(s1 + ".HardTolerance");
                     }
 
-                    step.ToleranceCommands = SetRecipeSpecCommands;
+                    step.ToleranceCommands = toleranceCommands;
 
                     // Step metadata is removed, so every key that remains is passed on as a device
                     // command.
-                    paramaters.Remove("StepNo");
-                    paramaters.Remove("Name");
-                    paramaters.Remove("Loop");
-                    paramaters.Remove("Time");
-                    paramaters.Remove("EndBy");
-                    paramaters.Remove("Rf.SetPowerOnTime");
+                    parameters.Remove("StepNo");
+                    parameters.Remove("Name");
+                    parameters.Remove("Loop");
+                    parameters.Remove("Time");
+                    parameters.Remove("EndBy");
+                    parameters.Remove("Rf.SetPowerOnTime");
 
-                    foreach (string key in paramaters.Keys)
-                        step.RecipeCommands.Add(key, paramaters[key]);
+                    foreach (string key in parameters.Keys)
+                        step.RecipeCommands.Add(key, parameters[key]);
                 }
             }
             catch (Exception ex)
