@@ -260,7 +260,7 @@ namespace VirgoRT.Modules.PMs
         /// <returns></returns>
         /// <exception cref="RoutineFaildException"></exception>
         /// <exception cref="RoutineBreakException"></exception>
-        protected void CheckATM2(int id, bool on, int time)
+        protected void CheckATM(int id, bool on, int time)
         {
             var result = this.ExecuteAndWait<int>(id,
                 () => //Action<1>

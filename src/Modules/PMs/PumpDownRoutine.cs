@@ -87,7 +87,7 @@ namespace VirgoRT.Modules.PMs
                 TimeDelay((int)PumpSequence.kDelay, _pumpValveDelay);
                 SetValve((int)PumpSequence.kFastPumpValve, ValveType.FAST_PUMP, true);
                 SetValve((int)PumpSequence.kCloseFastPumpValve, ValveType.SOFT_PUMP, false);
-                CheckATM2((int)PumpSequence.kCheckATM, false, 30);
+                CheckATM((int)PumpSequence.kCheckATM, false, 30);
                 CheckVAC((int)PumpSequence.kCheckVACSignal, 90);
                 CheckPressure((int)PumpSequence.kCheckVAC, _basePressure, false, (int)_pumpTimeLimit);
                 End((int)PumpSequence.kEnd);

@@ -67,7 +67,7 @@ namespace VirgoRT.Modules.PMs
                 SetValve((int)VentSequence.kCloseSoftPumpValve, ValveType.SOFT_PUMP, false);
                 SetValve((int)VentSequence.kOpenFastVentValve, ValveType.FAST_VENT, true);
                 SetValve((int)VentSequence.kOpenPurgeValve, ValveType.PURGE, true);
-                CheckATM2((int)VentSequence.kCheckATM, true, _ventTimeLimit);
+                CheckATM((int)VentSequence.kCheckATM, true, _ventTimeLimit);
                 End((int)VentSequence.kEnd);
             }
             catch (RoutineBreakException)
