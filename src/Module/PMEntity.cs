@@ -573,7 +573,7 @@ namespace VirgoRT.Module
 
         private bool FnStopGasFlow(object[] objs)
         {
-            _gasFlowRoutine.StopFlow2();
+            _gasFlowRoutine.StopFlow();
             return true;
         }
 

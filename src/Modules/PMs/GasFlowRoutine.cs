@@ -50,7 +50,7 @@ namespace VirgoRT.Modules.PMs
             // flowing.
             if (!_chamber.IsFastPumpOpened)
             {
-                StopFlow2();
+                StopFlow();
                 Stop("Pump 阀没有打开");
                 return Result.FAIL;
             }
@@ -115,7 +115,6 @@ namespace VirgoRT.Modules.PMs
         /// <param name="mfcValues">MFC set points</param>
         public void FlowMfc2(int id, double[] mfcValues)
         {
-            string sLog = string.Empty;
             for (int i = 0; i < mfcValues.Length; i++)
             {
                 _chamber.FlowGas(i, mfcValues[i]);
@@ -125,7 +124,7 @@ namespace VirgoRT.Modules.PMs
         /// <summary>
         /// Closes the process valve first, then stops every gas.
         /// </summary>
-        public void StopFlow2()
+        public void StopFlow()
         {
             Notify("Close valve and stop to flow MFC");
             _chamber.SetValveOnOff(ValveType.PROCESS, false);
@@ -146,7 +145,6 @@ namespace VirgoRT.Modules.PMs
             Tuple<bool, Result> result = ExecuteAndWait(id, () =>
                                                             {
                                                                 Notify("Open valve and flow mfc");
-                                                                string sLog = string.Empty;
                                                                 _chamber.SetValveOnOff(ValveType.PROCESS, true);
                                                                 for (int i = 0; i < mfcValues.Length; i++)
                                                                 {
@@ -182,7 +180,6 @@ namespace VirgoRT.Modules.PMs
             var result = Execute(id, () =>
             {
                 Notify("Close valve and stop to flow MFC");
-                string sLog = string.Empty;
                 _chamber.SetValveOnOff(ValveType.PROCESS, false);
                 _chamber.StopAllGases();
                 return true;
@@ -231,7 +228,7 @@ namespace VirgoRT.Modules.PMs
         /// </summary>
         public override void Abort()
         {
-            StopFlow2();
+            StopFlow();
             _gasStatus = false;
         }
     }
