@@ -669,7 +669,7 @@ namespace VirgoRT.Module
 
         private bool FnDeleteLeakCheck(object[] param)
         {
-            _leakCheckRoutine.DeleteLeadCheck(param);
+            _leakCheckRoutine.DeleteLeakCheck(param);
             return true;
         }
 

@@ -134,7 +134,7 @@ namespace VirgoRT.Modules.PMs
         /// <summary>
         /// Deletes stored results: each argument is the id of a leak_check_data row.
         /// </summary>
-        public void DeleteLeadCheck(object[] param)
+        public void DeleteLeakCheck(object[] param)
         {
             if (param == null)
                 return;
