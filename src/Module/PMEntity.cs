@@ -122,7 +122,7 @@ namespace VirgoRT.Module
 
         private MovementPosition _goalLiftPin = MovementPosition.MVDown;
         private ushort _ActivatedActionID = 0;
-        private Stopwatch _LifpinSleepTimer;
+        private Stopwatch _liftpinSleepTimer;
         private int _liftpinDelayTime = 0;
         private RecipeRunningInfo _recipeRunningInfo = new RecipeRunningInfo();
         public RecipeRunningInfo RecipeRunningInfo
@@ -149,7 +149,7 @@ namespace VirgoRT.Module
 
             _chamber = DEVICE.GetDevice<JetPM>(Module.ToString());
             _isAlarm = false;
-            _LifpinSleepTimer = new Stopwatch();
+            _liftpinSleepTimer = new Stopwatch();
             // Loads saved leak check results for this chamber.
             Singleton<LeakCheckResultManager>.Instance.Initialize(Module.ToString());//加载泄露检测结果数据
 
@@ -927,7 +927,7 @@ namespace VirgoRT.Module
             if (_liftpinDelayTime > 0 & CtrlDelay)
             {
                 EV.PostInfoLog(Module.ToString(), string.Format("执行 lift pin {0} Delayrecorder", pos));
-                _LifpinSleepTimer.Restart();
+                _liftpinSleepTimer.Restart();
                 CheckToPostMessage((int)MSG.WaitLiftpin);
                 // Returning false keeps Idle, so the posted WaitLiftpin message can take the
                 // machine into WaitingForPinDown.
@@ -947,12 +947,12 @@ namespace VirgoRT.Module
         {
             // The pin command is sent once the delay has passed; the state then becomes
             // WaitLiftpin, which waits for the pin to arrive.
-            if (_LifpinSleepTimer.ElapsedMilliseconds > _liftpinDelayTime)
+            if (_liftpinSleepTimer.ElapsedMilliseconds > _liftpinDelayTime)
             {
                 string reason;
                 _chamber.SetLiftPin(_goalLiftPin, out reason);
                 EV.PostInfoLog(Module.ToString(), string.Format("执行 lift pin {0}", _goalLiftPin));
-                _LifpinSleepTimer.Reset();
+                _liftpinSleepTimer.Reset();
                 return true;
             }
             return false;
