@@ -365,7 +365,7 @@ namespace VirgoRT.Module
             DATA.Subscribe($"{Module}.RecipeTotalElapsedSeconds", () => RecipeTotalElapsedSeconds, SubscriptionAttribute.FLAG.IgnoreSaveDB);
             // Step times come from the routine in milliseconds and are shown in whole seconds; for
             // example 12500 ms shows as "13" with "F0" rounding.
-            DATA.Subscribe($"{Module}.RecipeStepTimeElapsed", () => (_processRoutine.CurStepElpasedTime / 1000d).ToString("F0"), SubscriptionAttribute.FLAG.IgnoreSaveDB);
+            DATA.Subscribe($"{Module}.RecipeStepTimeElapsed", () => (_processRoutine.CurStepElapsedTime / 1000d).ToString("F0"), SubscriptionAttribute.FLAG.IgnoreSaveDB);
             DATA.Subscribe($"{Module}.RecipeStepTimeSetPoint", () => (_processRoutine.CurStepTotalTime / 1000d).ToString("F0"), SubscriptionAttribute.FLAG.IgnoreSaveDB);
 
             //Operation Center

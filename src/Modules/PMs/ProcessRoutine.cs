@@ -90,7 +90,7 @@ namespace VirgoRT.Modules.PMs
             }
         }
 
-        public double CurStepElpasedTime
+        public double CurStepElapsedTime
         {
             get
             {
@@ -258,13 +258,13 @@ namespace VirgoRT.Modules.PMs
 
             // Planned total in seconds is the plain sum of step times; loop repetitions are not
             // multiplied in.
-            var recipeRuningTotalSec = 0.0;
+            var recipeRunningTotalSec = 0.0;
             foreach (var recipe in CurrentRecipeStepList)
             {
-                recipeRuningTotalSec += recipe.StepTime;
+                recipeRunningTotalSec += recipe.StepTime;
             }
             _dbCallback.RecipeStart(_chamber.Module.ToString(), 0, _chamberEntity.RecipeRunningInfo.InnerId.ToString(), _chamberEntity.RecipeRunningInfo.RecipeName);
-            _dbCallback.RecipeUpdateStatus(_chamberEntity.RecipeRunningInfo.InnerId.ToString(), "InProcess", (float)recipeRuningTotalSec);
+            _dbCallback.RecipeUpdateStatus(_chamberEntity.RecipeRunningInfo.InnerId.ToString(), "InProcess", (float)recipeRunningTotalSec);
             _faCallback.RecipeStart(_chamber.Module.ToString(), CurrentRecipeBaseName);
 
             _fdc.Reset();
@@ -277,8 +277,8 @@ namespace VirgoRT.Modules.PMs
             _chamber.IsPressureToleranceEnabled = false;
             // Hours use TotalHours so runs over a day still show, e.g. 26:05:09; minutes and
             // seconds are not zero-padded.
-            var todoRecipeStartTime = DateTime.Now - RecipeStartTime;
-            var time = $"{(int)todoRecipeStartTime.TotalHours}:{todoRecipeStartTime.Minutes}:{todoRecipeStartTime.Seconds}";
+            var recipeRunTime = DateTime.Now - RecipeStartTime;
+            var time = $"{(int)recipeRunTime.TotalHours}:{recipeRunTime.Minutes}:{recipeRunTime.Seconds}";
             var isSuccess = _state == RecipeEngineState.RecipeCompleted;
             if (isSuccess)
             {
@@ -304,8 +304,8 @@ namespace VirgoRT.Modules.PMs
             CurrentLotName = string.Empty;
             // Always reads step 0's tolerance keys, so an empty step list throws here; each
             // tolerance is reset with the fixed arguments "5", "0", "0".
-            var recipeCommands = _chamberEntity.RecipeRunningInfo.RecipeStepList[0].ToleranceCommands;
-            foreach (var command in recipeCommands)
+            var toleranceCommands = _chamberEntity.RecipeRunningInfo.RecipeStepList[0].ToleranceCommands;
+            foreach (var command in toleranceCommands)
             {
                 OP.DoOperation(Module + "." + command.Key, out _, 0, "5", "0", "0");
             }
@@ -357,20 +357,19 @@ namespace VirgoRT.Modules.PMs
                             // run recipe commands
                             foreach (string command in _recipeStepList[CurStepNum].RecipeCommands.Keys)
                             {
-                                var subCommand = command;
-                                string parameter = _recipeStepList[CurStepNum].RecipeCommands[subCommand];
+                                string parameter = _recipeStepList[CurStepNum].RecipeCommands[command];
                                 if (string.IsNullOrWhiteSpace(parameter))
                                     continue;
                                 // The EPD config command is dropped entirely when EPD is disabled
                                 // in system config.
-                                if (subCommand == "EPD.SetConfig" && !SC.GetValue<bool>(Module + ".EPD.IsEnabled"))
+                                if (command == "EPD.SetConfig" && !SC.GetValue<bool>(Module + ".EPD.IsEnabled"))
                                     continue; // 如果EPD不可用，则跳过该命令
 
                                 // One rejected command fails the whole recipe; commands already
                                 // sent in this step stay applied.
-                                if (!OP.CanDoOperation(Module + "." + subCommand, out reason, parameter))
+                                if (!OP.CanDoOperation(Module + "." + command, out reason, parameter))
                                 {
-                                    EV.PostAlarmLog(Module, "不能执行 " + subCommand + ", " + reason);
+                                    EV.PostAlarmLog(Module, "不能执行 " + command + ", " + reason);
                                     return Result.FAIL;
                                 }
                                 // The step duration is passed as a ramp or delay to each command;
@@ -379,16 +378,16 @@ namespace VirgoRT.Modules.PMs
                                 if (_recipeStepList[CurStepNum].IsJumpStep)
                                     delayMS = 0;
 
-                                if (subCommand == "EPD.SetConfig")
+                                if (command == "EPD.SetConfig")
                                 {
                                     if (SC.GetValue<bool>(Module + ".EPD.IsEnabled"))
                                     {
-                                        OP.DoOperation(Module + "." + subCommand, out _, delayMS, CurStepNum, _recipeStepList[CurStepNum].RecipeCommands[subCommand]);
+                                        OP.DoOperation(Module + "." + command, out _, delayMS, CurStepNum, _recipeStepList[CurStepNum].RecipeCommands[command]);
                                     }
                                 }
                                 else
                                 {
-                                    OP.DoOperation(Module + "." + subCommand, out _, delayMS, parameter);
+                                    OP.DoOperation(Module + "." + command, out _, delayMS, parameter);
                                 }
                             }
 
@@ -555,7 +554,6 @@ namespace VirgoRT.Modules.PMs
 
             if (!IsPaused)
             {
-                string reason = string.Empty;
                 IsPaused = true;
                 // The wait state is saved so resume returns to the same kind of wait.
                 _pausedState = _state;
