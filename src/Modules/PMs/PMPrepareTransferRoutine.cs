@@ -41,11 +41,11 @@ namespace VirgoRT.Modules.PMs
         private double _tolerance;
         private double _OffsetTemp = 0;
 
-        public PMPrepareTransferRoutine(JetPM chamber, VentRoutine _vRoutine)
+        public PMPrepareTransferRoutine(JetPM chamber, VentRoutine ventRoutine)
             : base(chamber)
         {
             Name = "PrepareTransfer";
-            _ventRoutine = _vRoutine;
+            _ventRoutine = ventRoutine;
         }
 
         /// <summary>
@@ -204,8 +204,8 @@ namespace VirgoRT.Modules.PMs
                 () =>
                 {
                     bool liftPinIsReady = isUp ? _chamber.CheckLiftUp() : _chamber.CheckLiftDown();
-                    bool GPisReady = _chamber.CheckGuidePinIsReadyForTransfer(ws);
-                    return (liftPinIsReady && GPisReady);
+                    bool guidePinIsReady = _chamber.CheckGuidePinIsReadyForTransfer(ws);
+                    return (liftPinIsReady && guidePinIsReady);
                 }, timeout * 1000);
 
             // When Item1 is true, the step has not finished cleanly. FAIL and TIMEOUT end the
