@@ -30,7 +30,7 @@ namespace VirgoRT.Modules.PMs
         private int _ventTime;
 
         public string RecipeName { get; private set; }
-        public string RecipeContext { get; private set; }
+        public string RecipeContent { get; private set; }
         private bool PurgeActive
         {
             get
@@ -75,12 +75,12 @@ namespace VirgoRT.Modules.PMs
         /// in the timeout message.
         /// </summary>
         private readonly int _VentingAndPinUpTimeout = 60000;
-        public PostProcessRoutine(Devices.JetPM chamber, VentRoutine _vRoutine)
+        public PostProcessRoutine(Devices.JetPM chamber, VentRoutine ventRoutine)
             : base(chamber)
         {
             base.Name = "PostProcess";
             _rfPowerRoutine = new RfPowerRoutine(_chamber, false);
-            _ventRoutine = _vRoutine;
+            _ventRoutine = ventRoutine;
         }
 
         public void Terminate()
@@ -98,13 +98,13 @@ namespace VirgoRT.Modules.PMs
                 // not taken as already done.
                 base.Reset();
                 RecipeName = (string)objs[0];
-                RecipeContext = (string)objs[1];
+                RecipeContent = (string)objs[1];
 
                 // 修改为强类型参数接受和存储recipe信息
                 List<RecipeStep> stepList;
                 // Only the header is kept; the step list is parsed for validation and then
                 // dropped.
-                if (!Recipe.Parse(Module, RecipeContext, out head, out stepList))
+                if (!Recipe.Parse(Module, RecipeContent, out head, out stepList))
                 {
                     return Result.FAIL;
                 }
