@@ -100,10 +100,10 @@ namespace VirgoRT.Modules.PMs
                 {
                     if (!string.IsNullOrEmpty(CurrentRecipeHead.BasePressure)) 
                     {
-                        double pp = Convert.ToDouble(CurrentRecipeHead.BasePressure);
+                        double basePressure = Convert.ToDouble(CurrentRecipeHead.BasePressure);
                         // Recipe values outside (0, 750e3) fall back to the system setting, yet
                         // Start accepts values up to 760e3.
-                        if (pp > 0 && pp < 750e3) return pp;
+                        if (basePressure > 0 && basePressure < 750e3) return basePressure;
                     }
                 }
                 // The setting is read as an int, so a fractional base pressure in settings is
