@@ -216,7 +216,6 @@ namespace VirgoRT.Modules.PMs
 
 		private void CheckNeedPumpDown(int id)
         {
-            string result = string.Empty;
             var res = Execute(id, delegate ()
             {
                 Notify("Check " + Module + " need pump down");
