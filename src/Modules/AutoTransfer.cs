@@ -833,7 +833,7 @@ namespace VirgoRT.Modules
                                 {
                                     // Records each chamber's preheat temperature, later used to
                                     // choose which port gets which chamber.
-                                    mapLpPm[lp.Module][module] = (float)((Dictionary<string, object>)seq.Steps[i].StepParameter)[module == ModuleName.PMA ? "PMATemp" : "PMBTemp"];
+                                    mapLpPm[lp.Module][module] = (float)seq.Steps[i].StepParameter[module == ModuleName.PMA ? "PMATemp" : "PMBTemp"];
                                 }
                             }
                         }
@@ -2078,8 +2078,8 @@ namespace VirgoRT.Modules
                         WaferInfo wafer = WaferManager.Instance.GetWafer(newSlot.Module, newSlot.Slot);
                         WaferInfo wafer2 = WaferManager.Instance.GetWafer(nextSlot.Module, nextSlot.Slot);
                         if(wafer!=null && wafer.ProcessJob !=null&& wafer.ProcessJob.Sequence!=null && wafer.ProcessJob.Sequence.Steps!=null&&wafer.ProcessJob.Sequence.Steps.Count>0 && wafer.ProcessJob.Sequence.Steps[0].StepModules!=null && wafer.ProcessJob.Sequence.Steps[0].StepModules.Contains(ModuleName.Robot) && wafer.ProcessJob.Sequence.Steps[0].StepParameter !=null)
-                            if (((Dictionary<string,object>)wafer.ProcessJob.Sequence.Steps[0].StepParameter).ContainsValue("0,1")||((Dictionary<string, object>)wafer.ProcessJob.Sequence.Steps[0].StepParameter).ContainsValue("1,0"))
-                                if (wafer2 != null && wafer2.ProcessJob != null && wafer2.ProcessJob.Sequence != null && wafer2.ProcessJob.Sequence.Steps != null && wafer2.ProcessJob.Sequence.Steps.Count > 0 && wafer2.ProcessJob.Sequence.Steps[0].StepModules != null && wafer2.ProcessJob.Sequence.Steps[0].StepModules.Contains(ModuleName.Robot) && wafer2.ProcessJob.Sequence.Steps[0].StepParameter != null && (((Dictionary<string, object>)wafer2.ProcessJob.Sequence.Steps[0].StepParameter).ContainsValue("0,1") || ((Dictionary<string, object>)wafer2.ProcessJob.Sequence.Steps[0].StepParameter).ContainsValue("1,0")))
+                            if (wafer.ProcessJob.Sequence.Steps[0].StepParameter.ContainsValue("0,1")||wafer.ProcessJob.Sequence.Steps[0].StepParameter.ContainsValue("1,0"))
+                                if (wafer2 != null && wafer2.ProcessJob != null && wafer2.ProcessJob.Sequence != null && wafer2.ProcessJob.Sequence.Steps != null && wafer2.ProcessJob.Sequence.Steps.Count > 0 && wafer2.ProcessJob.Sequence.Steps[0].StepModules != null && wafer2.ProcessJob.Sequence.Steps[0].StepModules.Contains(ModuleName.Robot) && wafer2.ProcessJob.Sequence.Steps[0].StepParameter != null && (wafer2.ProcessJob.Sequence.Steps[0].StepParameter.ContainsValue("0,1") || wafer2.ProcessJob.Sequence.Steps[0].StepParameter.ContainsValue("1,0")))
                 { 
                             bool aviableRun = false;
                             foreach(var item in wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepModules)
@@ -2706,7 +2706,7 @@ namespace VirgoRT.Modules
                     if (CheckWaferNeedProcess(pm.Module, 0,pm.Module))
                     {
                         WaferInfo wafer = WaferManager.Instance.GetWafer(pm.Module, 0);
-                        object recipename = pm.Module == ModuleName.PMA ? ((Dictionary<string, object>)wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepParameter)["PMARecipe"] : ((Dictionary<string, object>)wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepParameter)["PMBRecipe"];
+                        object recipename = pm.Module == ModuleName.PMA ? wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepParameter["PMARecipe"] : wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepParameter["PMBRecipe"];
 
                         // The sequence step advances only when the slit door is down and the
                         // process start is accepted.
@@ -3061,7 +3061,7 @@ namespace VirgoRT.Modules
                 {
                     if (module == pmModule)
                     {
-                        temp = (float)((Dictionary<string, object>)seq.Steps[i].StepParameter)[module == ModuleName.PMA ? "PMATemp" : "PMBTemp"];
+                        temp = (float)seq.Steps[i].StepParameter[module == ModuleName.PMA ? "PMATemp" : "PMBTemp"];
                         return true;
                     }
                 }
@@ -3091,7 +3091,7 @@ namespace VirgoRT.Modules
                 {
                     if (ModuleHelper.IsPm(module))
                     {
-                        float temp = (float)((Dictionary<string, object>)seq.Steps[i].StepParameter)[module == ModuleName.PMA ? "PMATemp" : "PMBTemp"];
+                        float temp = (float)seq.Steps[i].StepParameter[module == ModuleName.PMA ? "PMATemp" : "PMBTemp"];
                         if ((GetModule(module.ToString()) as SchedulerPM).IsTemperatureReady(temp))
                         {
                             hasReadyModule = true;
@@ -3280,7 +3280,7 @@ namespace VirgoRT.Modules
                 {
                     for (int i = wafer.NextSequenceStep; i < wafer.ProcessJob.Sequence.Steps.Count; i++)
                     {
-                        Dictionary<string, object> stepParameter = (Dictionary<string, object>)wafer.ProcessJob.Sequence.Steps[i].StepParameter;
+                        Dictionary<string, object> stepParameter = wafer.ProcessJob.Sequence.Steps[i].StepParameter;
                         if (stepParameter.ContainsKey("SlotSelection") && !stepParameter["SlotSelection"].ToString().Contains("0,1"))
                             canPick = false;
                     }
@@ -3295,7 +3295,7 @@ namespace VirgoRT.Modules
                 {
                     for (int i = wafer.NextSequenceStep; i < wafer.ProcessJob.Sequence.Steps.Count; i++)
                     {
-                        Dictionary<string, object> stepParameter = (Dictionary<string, object>)wafer.ProcessJob.Sequence.Steps[i].StepParameter;
+                        Dictionary<string, object> stepParameter = wafer.ProcessJob.Sequence.Steps[i].StepParameter;
                         if (stepParameter.ContainsKey("SlotSelection") && !stepParameter["SlotSelection"].ToString().Contains("0,1"))
                             canPick = false;
                     }
@@ -3307,7 +3307,7 @@ namespace VirgoRT.Modules
             {
                 for (int i = robotWafer.NextSequenceStep; i < robotWafer.ProcessJob.Sequence.Steps.Count; i++)
                 {
-                    Dictionary<string, object> stepParameter = (Dictionary<string, object>)robotWafer.ProcessJob.Sequence.Steps[i].StepParameter;
+                    Dictionary<string, object> stepParameter = robotWafer.ProcessJob.Sequence.Steps[i].StepParameter;
                     if (stepParameter.ContainsKey("SlotSelection") && !stepParameter["SlotSelection"].ToString().Contains("0,1"))
                         canPick = false;
                 }
@@ -3364,7 +3364,7 @@ namespace VirgoRT.Modules
                     if (ModuleHelper.IsPm(module))
                     {
                         string recipeKey = module == ModuleName.PMA ? "PMARecipe" : "PMBRecipe";
-                        Dictionary<string, object> stepParameter = (Dictionary<string, object>)stepInfo.StepParameter;
+                        Dictionary<string, object> stepParameter = stepInfo.StepParameter;
                         if (stepParameter.ContainsKey(recipeKey) && !string.IsNullOrEmpty((string)stepParameter[recipeKey]))
                         {
                             string recipeName = (string)stepParameter[recipeKey];
@@ -3387,7 +3387,7 @@ namespace VirgoRT.Modules
                                         reason = "Invalid substrate temperature in recipe head " + recipeName;
                                         return false;
                                     }
-                                    ((Dictionary<string, object>)seq.Steps[i].StepParameter)[module == ModuleName.PMA ? "PMATemp" : "PMBTemp"] = temp;
+                                    seq.Steps[i].StepParameter[module == ModuleName.PMA ? "PMATemp" : "PMBTemp"] = temp;
                                 }
                                 catch (Exception ex)
                                 {
@@ -3414,7 +3414,7 @@ namespace VirgoRT.Modules
                     if (ModuleHelper.IsPm(module))
                     {
                         string recipeKey = module == ModuleName.PMA ? "PMARecipe" : "PMBRecipe";
-                        Dictionary<string, object> stepParameter = (Dictionary<string, object>)stepInfo.StepParameter;
+                        Dictionary<string, object> stepParameter = stepInfo.StepParameter;
                         if (stepParameter.ContainsKey(recipeKey) && !string.IsNullOrEmpty((string)stepParameter[recipeKey]))
                         {
                             string recipeName = (string)stepParameter[recipeKey];
@@ -3453,7 +3453,7 @@ namespace VirgoRT.Modules
             if (!stepInfo.StepModules.Contains(ModuleName.Aligner1) && !stepInfo.StepModules.Contains(ModuleName.Aligner2)
                 && !stepInfo.StepModules.Contains(ModuleName.Cooling1) && !stepInfo.StepModules.Contains(ModuleName.Cooling2))
                 return false;
-            Dictionary<string, object> stepParameter = (Dictionary<string, object>)stepInfo.StepParameter;
+            Dictionary<string, object> stepParameter = stepInfo.StepParameter;
             if (!stepParameter.ContainsKey("CoolingTime"))
                 return false;
             if (!float.TryParse((string)stepParameter["CoolingTime"], out time))
@@ -3763,7 +3763,7 @@ namespace VirgoRT.Modules
                         if (ModuleHelper.IsPm(module))
                         {
                             string recipeKey = module == ModuleName.PMA ? "PMARecipe" : "PMBRecipe";
-                            Dictionary<string, object> stepParameter = (Dictionary<string, object>)stepInfo.StepParameter;
+                            Dictionary<string, object> stepParameter = stepInfo.StepParameter;
                             if (stepParameter.ContainsKey(recipeKey) && !string.IsNullOrEmpty((string)stepParameter[recipeKey]))
                             {
                                 string recipeName = (string)stepParameter[recipeKey];
