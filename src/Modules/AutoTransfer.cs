@@ -954,19 +954,19 @@ namespace VirgoRT.Modules
         {
             if (_lstControlJobs.Count == 0)
                 return;
-            // Per-port "all jobs finished" flags: allLPEmpty is for LoadPort1 and allLpEmpty for
+            // Per-port "all jobs finished" flags: allLp1Empty is for LoadPort1 and allLp2Empty for
             // every other port. Either is cleared when that port's module is unavailable.
-            bool allLPEmpty = true;
-            bool allLpEmpty = true;
+            bool allLp1Empty = true;
+            bool allLp2Empty = true;
             List<ControlJobInfo> unMap = new List<ControlJobInfo>();
             for (int i = 0; i < _lstControlJobs.Count; i++)
             {
                 ControlJobInfo cj = _lstControlJobs[i];
                 if (!GetModule(cj.Module).IsAvailable)
                 {
-                    if (cj.Module == ModuleName.LoadPort1.ToString()) allLPEmpty = false;
+                    if (cj.Module == ModuleName.LoadPort1.ToString()) allLp1Empty = false;
                     else
-                        allLpEmpty = false;
+                        allLp2Empty = false;
                     continue;
                 }
 
@@ -975,15 +975,15 @@ namespace VirgoRT.Modules
                     bool bCompleteProcessAllWafer = true;
                     foreach (string pjName in cj.ProcessJobNameList)//all job complete
                     {
-                        ProcessJobInfo cjInfo = _lstProcessJobs.Find(x => x.Name == pjName);
-                        if (cjInfo==null)
+                        ProcessJobInfo pjInfo = _lstProcessJobs.Find(x => x.Name == pjName);
+                        if (pjInfo==null)
                         {
                             LOG.Error("Not find pj named " + pjName +" in "+ cj.Name);
                             continue;
                         }
                         // Aborted and completed process jobs both count as done. A process job
                         // missing from the list is skipped and so counts as done.
-                        if (cjInfo.State != EnumProcessJobState.PROCESS_ABORTED && cjInfo.State != EnumProcessJobState.PROCESS_COMPLETE)
+                        if (pjInfo.State != EnumProcessJobState.PROCESS_ABORTED && pjInfo.State != EnumProcessJobState.PROCESS_COMPLETE)
                         {
                             bCompleteProcessAllWafer = false;
                             break;
@@ -1021,11 +1021,11 @@ namespace VirgoRT.Modules
 
                 if (cj.Module == ModuleName.LoadPort1.ToString())
                 {
-                    allLPEmpty = allLPEmpty && (cj.State == EnumControlJobState.FINISHED);
+                    allLp1Empty = allLp1Empty && (cj.State == EnumControlJobState.FINISHED);
                 }
                 else
                 {
-                    allLpEmpty = allLpEmpty && (cj.State == EnumControlJobState.FINISHED);
+                    allLp2Empty = allLp2Empty && (cj.State == EnumControlJobState.FINISHED);
                 }
             }
             //cycle mode
@@ -1085,7 +1085,7 @@ namespace VirgoRT.Modules
 
                 // When every LoadPort1 job is finished, the pass count goes up. If more passes
                 // remain, the same jobs and wafers are reset to run again under new inner ids.
-                if (allLPEmpty && _lp1cycledCount < _lp1cycleSetPoint)
+                if (allLp1Empty && _lp1cycledCount < _lp1cycleSetPoint)
                 {
                     _lp1cycledCount++;
                     if (_lp1cycledCount < _lp1cycleSetPoint)
@@ -1115,7 +1115,7 @@ namespace VirgoRT.Modules
                     }
                 }
 
-                if (allLpEmpty && _lp2cycledCount < _lp2cycleSetPoint)
+                if (allLp2Empty && _lp2cycledCount < _lp2cycleSetPoint)
                 {
                     _lp2cycledCount++;
                     if (_lp2cycledCount < _lp2cycleSetPoint)
@@ -1216,19 +1216,19 @@ namespace VirgoRT.Modules
                 cjStarted = cj;
                 foreach (string pjName in cjStarted.ProcessJobNameList)
                 {
-                    ProcessJobInfo cjInfo = _lstProcessJobs.Find(x => x.Name == pjName);
-                    if (cjInfo == null)
+                    ProcessJobInfo pjInfo = _lstProcessJobs.Find(x => x.Name == pjName);
+                    if (pjInfo == null)
                     {
                         LOG.Error("Not find pj named " + pjName + " in " + cjStarted.Name);
                         continue;
                     }
-                    if (cjInfo.State == EnumProcessJobState.WAIT_PROCESS)
+                    if (pjInfo.State == EnumProcessJobState.WAIT_PROCESS)
                     {
                         string reason;
                         List<ModuleName> pmUsedInPj;
-                        if (CheckSequencePmReady(cjInfo.Sequence, pmInUsed, out pmUsedInPj, out reason))
+                        if (CheckSequencePmReady(pjInfo.Sequence, pmInUsed, out pmUsedInPj, out reason))
                         {
-                            this.ActiveProcessJob(cjInfo);
+                            this.ActiveProcessJob(pjInfo);
 
                             foreach (ModuleName module in pmUsedInPj)
                             {
@@ -1269,8 +1269,7 @@ namespace VirgoRT.Modules
             // The pre-job clean is triggered when the first process job activates; later ones are
             // skipped by the flag.
             PreJobClean(cj);
-            bool ret = true;
-            return ret;
+            return true;
         }
         #endregion
 
@@ -1833,7 +1832,7 @@ namespace VirgoRT.Modules
             if (GetWaferCountInJobQueue(ModuleName.NONE) > 0 && (A | B) && GetNextWaferInJobQueue(ModuleName.NONE) != null)
             {
                 SlotItem queueSlot = GetNextWaferInJobQueue(ModuleName.NONE);
-                bool isParalelMakeByPmTemperature = false;
+                bool pickAllowed = false;
                 // A wafer is taken only when every chamber step in its sequence has at least one
                 // chamber at temperature, and its next module is empty.
                 if (queueSlot != null && CheckWaferPmTemperatureIsOk(queueSlot.Module, queueSlot.Slot))
@@ -1845,25 +1844,25 @@ namespace VirgoRT.Modules
                         if (A && _efemRobot.CheckWaferNextStepIsThisModuleSlot(queueSlot.Module, queueSlot.Slot, 0) && CheckWaferCanPick(queueSlot.Module, queueSlot.Slot, Hand.PRIMARY))
                         {
                             armPick = Hand.PRIMARY;
-                            isParalelMakeByPmTemperature = true;
+                            pickAllowed = true;
                         }
                         else if (B && _efemRobot.CheckWaferNextStepIsThisModuleSlot(queueSlot.Module, queueSlot.Slot, 1) && CheckWaferCanPick(queueSlot.Module, queueSlot.Slot, Hand.SECONDARY))
                         {
                             armPick = Hand.SECONDARY;
-                            isParalelMakeByPmTemperature = true;
+                            pickAllowed = true;
                         }
                         else if (A && !_efemRobot.CheckWaferNextStepIsThisModuleSlot(queueSlot.Module, queueSlot.Slot, 1) && CheckWaferCanPick(queueSlot.Module, queueSlot.Slot, Hand.PRIMARY))
                         {
                             armPick = Hand.PRIMARY;
-                            isParalelMakeByPmTemperature = true;
+                            pickAllowed = true;
                         }
                         else if (B && !_efemRobot.CheckWaferNextStepIsThisModuleSlot(queueSlot.Module, queueSlot.Slot, 0) && CheckWaferCanPick(queueSlot.Module, queueSlot.Slot, Hand.SECONDARY))
                         {
                             armPick = Hand.SECONDARY;
-                            isParalelMakeByPmTemperature = true;
+                            pickAllowed = true;
                         }
                         int slot = queueSlot.Slot;
-                        if (lp.IsReadyForPick(ModuleName.Robot, slot, armPick) && isParalelMakeByPmTemperature)
+                        if (lp.IsReadyForPick(ModuleName.Robot, slot, armPick) && pickAllowed)
                         {
                             // Swaps when the blade not picking carries a finished wafer: one robot
                             // move takes the new wafer and puts the old one back.
@@ -1893,7 +1892,7 @@ namespace VirgoRT.Modules
                             if (_cooling1.HasWafer(0) )
                             {
                                 if (!_efemRobot.Blade1Enable || !_efemRobot.Blade2Enable)
-                                    isParalelMakeByPmTemperature = false;
+                                    pickAllowed = false;
                             }
                             // Here every robot wafer counts, along with a cooling wafer, unlike
                             // the chamber pick count.
@@ -1906,15 +1905,15 @@ namespace VirgoRT.Modules
                                 robotCount++;
                             if (robotCount>=2)
                             {
-                                isParalelMakeByPmTemperature = false;
+                                pickAllowed = false;
                             }
                             if (!_efemRobot.Blade1Enable || !_efemRobot.Blade2Enable)
                                 if (_cooling1.HasWafer(0) || _pma.HasWafer(0))
                                 {
-                                    isParalelMakeByPmTemperature = false;
+                                    pickAllowed = false;
                                 }
 
-                            if (isParalelMakeByPmTemperature && WaferManager.Instance.CheckNoWafer(ModuleName.Robot, (int)armPick))
+                            if (pickAllowed && WaferManager.Instance.CheckNoWafer(ModuleName.Robot, (int)armPick))
                             {
                                 if (_efemRobot.Pick(queueSlot.Module, queueSlot.Slot, armPick))
                                 {
@@ -2081,20 +2080,20 @@ namespace VirgoRT.Modules
                             if (wafer.ProcessJob.Sequence.Steps[0].StepParameter.ContainsValue("0,1")||wafer.ProcessJob.Sequence.Steps[0].StepParameter.ContainsValue("1,0"))
                                 if (wafer2 != null && wafer2.ProcessJob != null && wafer2.ProcessJob.Sequence != null && wafer2.ProcessJob.Sequence.Steps != null && wafer2.ProcessJob.Sequence.Steps.Count > 0 && wafer2.ProcessJob.Sequence.Steps[0].StepModules != null && wafer2.ProcessJob.Sequence.Steps[0].StepModules.Contains(ModuleName.Robot) && wafer2.ProcessJob.Sequence.Steps[0].StepParameter != null && (wafer2.ProcessJob.Sequence.Steps[0].StepParameter.ContainsValue("0,1") || wafer2.ProcessJob.Sequence.Steps[0].StepParameter.ContainsValue("1,0")))
                 { 
-                            bool aviableRun = false;
+                            bool availableRun = false;
                             foreach(var item in wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepModules)
                             {
                                 if (WaferManager.Instance.CheckNoWafer(item, 0))
-                                    aviableRun = true;
+                                    availableRun = true;
                             }
                             // wafer's step index is used for wafer2 too, so both wafers are
                             // assumed to be at the same step.
                             foreach(var item in wafer2.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepModules)
                             {
                                 if (WaferManager.Instance.CheckNoWafer(item, 0))
-                                    aviableRun = true;
+                                    availableRun = true;
                             }
-                            if(aviableRun)
+                            if(availableRun)
                             {
                                 // The lower of the two slots is checked for readiness.
                                 slot = newSlot.Slot < nextSlot.Slot ? newSlot.Slot : nextSlot.Slot;
