@@ -1,6 +1,7 @@
 using System;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.Event;
+using Torrozo.Core.RT.Fsm;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
@@ -17,7 +18,7 @@ namespace VirgoRT.Scheduler
     public class SchedulerEfemRobot : SchedulerModule
     {
         EfemEntity _entity = null;
-        private int _entityTaskToken = 268435441;
+        private int _entityTaskToken = (int)FSM_MSG.NONE;
 
         private Hand _hand;
         

@@ -4,6 +4,7 @@ using Torrozo.Core.Common;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.Device;
 using Torrozo.Core.RT.Event;
+using Torrozo.Core.RT.Fsm;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
@@ -31,7 +32,7 @@ namespace VirgoRT.Scheduler
         /// Every Invoke call is compared against this value; a match means the entity refused the
         /// request, and the start methods then return false.
         /// </summary>
-        private const int InvalidToken = 268435441;
+        private const int InvalidToken = (int)FSM_MSG.NONE;
 
         /// <summary>
         /// Token set only by the ATM-mode Process path; CheckTaskDone uses it to also require the
