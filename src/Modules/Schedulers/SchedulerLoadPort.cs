@@ -159,7 +159,7 @@ namespace VirgoRT.Modules.Schedulers
         /// The first sequence to run on a pod with no thickness sets it. Only "Thick" and "Thin"
         /// are applied.
         /// </summary>
-        public bool CheckOrSetThickness(string thickness, out string s)
+        public bool CheckOrSetThickness(string thickness, out string reason)
         {
             if (string.IsNullOrEmpty(_entity.LPDevice.ThicknessType))
             {
@@ -173,11 +173,11 @@ namespace VirgoRT.Modules.Schedulers
             // asking for Thick fails with the message below.
             if (_entity.LPDevice.ThicknessType != thickness)
             {
-                s = "Thickness not match, Sequence Set=" + thickness + ", Pod Set=" + _entity.LPDevice.ThicknessType;
+                reason = "Thickness not match, Sequence Set=" + thickness + ", Pod Set=" + _entity.LPDevice.ThicknessType;
                 return false;
             }
             
-            s = "";
+            reason = "";
             return true;
         }
     }
