@@ -237,9 +237,9 @@ namespace VirgoRT.Modules
         }
 
         /// <summary>
-        /// module1 is not used here; the slot is given in port terms only.
+        /// module is not used here; the slot is given in port terms only.
         /// </summary>
-        public void JobWaferStart(ControlJobInfo cj, ProcessJobInfo pj, string module1, int slotID)
+        public void JobWaferStart(ControlJobInfo cj, ProcessJobInfo pj, string module, int slotID)
         {
             ModuleName port = ModuleHelper.Converter(cj.Module);
             string id = PortJobWaferStart[port];
@@ -253,13 +253,13 @@ namespace VirgoRT.Modules
             EV.Notify(id, args);
         }
 
-        public void JobWaferEnd(ControlJobInfo cj, ProcessJobInfo pj, string module1, int slotID)
+        public void JobWaferEnd(ControlJobInfo cj, ProcessJobInfo pj, string module, int slotID)
         {
             ModuleName port = ModuleHelper.Converter(cj.Module);
-            // The wafer is read from module1 at the zero-based slotID, the same index reported to
+            // The wafer is read from module at the zero-based slotID, the same index reported to
             // the host plus one. A null wafer from an empty slot throws when its state is read
             // below.
-            WaferInfo wafer = WaferManager.Instance.GetWafer(ModuleHelper.Converter(module1), slotID);
+            WaferInfo wafer = WaferManager.Instance.GetWafer(ModuleHelper.Converter(module), slotID);
             string id = PortJobWaferEnd[port];
             SerializableDictionary<string, string> args = new SerializableDictionary<string, string>();
             args.Add("LotID", pj.LotName);
