@@ -51,12 +51,12 @@ namespace VirgoRT
         /// The casts are unchecked. A slot of 256 becomes 0, and out-of-range module, hand or size
         /// numbers become enum values with no name.
         /// </summary>
-        public MoveParam(int p0, int p1, int p2, int p3, int arm, int ws)
+        public MoveParam(int srcModule, int srcSlot, int destModule, int destSlot, int arm, int ws)
         {
-            SrcPos.Module = (ModuleName)p0;
-            SrcPos.Slot =  (byte)p1;
-            DestPos.Module = (ModuleName)p2;            
-            DestPos.Slot = (byte)p3;            
+            SrcPos.Module = (ModuleName)srcModule;
+            SrcPos.Slot =  (byte)srcSlot;
+            DestPos.Module = (ModuleName)destModule;            
+            DestPos.Slot = (byte)destSlot;            
             Arm = (Hand)arm;            
             WaferSize = (Torrozo.Core.Common.WaferSize)ws;
         }
