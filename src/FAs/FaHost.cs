@@ -1135,12 +1135,12 @@ namespace VirgoRT.FAs
             // Sending is refused while the link is not up, disabled, waiting for delay, or not
             // communicating. The actual send runs on a separate task, so a failure there is not
             // reported back to the caller.
-            bool warnning = !(_gem.IsConnected
+            bool notConnected = !(_gem.IsConnected
                               && _gem.CommunicationState != CommunicationState.Disabled
                               && _gem.CommunicationState != CommunicationState.WaitDelay)
                             || _gem.CommunicationState == CommunicationState.NotCommunicating;
 
-            if(warnning)
+            if(notConnected)
             {
                 EV.PostWarningLog("FA", "Host not connected, send terminal message failed.");
                 return;
