@@ -833,7 +833,7 @@ namespace VirgoRT.Modules
                                 {
                                     // Records each chamber's preheat temperature, later used to
                                     // choose which port gets which chamber.
-                                    mapLpPm[lp.Module][module] = (float)((Dictionary<string, object>)seq.Steps[i].StepParameter)[module == ModuleName.PMA ? "PMATemp" : "PMBTemp"];
+                                    mapLpPm[lp.Module][module] = (float)seq.Steps[i].StepParameter[module == ModuleName.PMA ? "PMATemp" : "PMBTemp"];
                                 }
                             }
                         }
@@ -954,19 +954,19 @@ namespace VirgoRT.Modules
         {
             if (_lstControlJobs.Count == 0)
                 return;
-            // Per-port "all jobs finished" flags: allLPEmpty is for LoadPort1 and allLpEmpty for
+            // Per-port "all jobs finished" flags: allLp1Empty is for LoadPort1 and allLp2Empty for
             // every other port. Either is cleared when that port's module is unavailable.
-            bool allLPEmpty = true;
-            bool allLpEmpty = true;
+            bool allLp1Empty = true;
+            bool allLp2Empty = true;
             List<ControlJobInfo> unMap = new List<ControlJobInfo>();
             for (int i = 0; i < _lstControlJobs.Count; i++)
             {
                 ControlJobInfo cj = _lstControlJobs[i];
                 if (!GetModule(cj.Module).IsAvailable)
                 {
-                    if (cj.Module == ModuleName.LoadPort1.ToString()) allLPEmpty = false;
+                    if (cj.Module == ModuleName.LoadPort1.ToString()) allLp1Empty = false;
                     else
-                        allLpEmpty = false;
+                        allLp2Empty = false;
                     continue;
                 }
 
@@ -975,15 +975,15 @@ namespace VirgoRT.Modules
                     bool bCompleteProcessAllWafer = true;
                     foreach (string pjName in cj.ProcessJobNameList)//all job complete
                     {
-                        ProcessJobInfo cjInfo = _lstProcessJobs.Find(x => x.Name == pjName);
-                        if (cjInfo==null)
+                        ProcessJobInfo pjInfo = _lstProcessJobs.Find(x => x.Name == pjName);
+                        if (pjInfo==null)
                         {
                             LOG.Error("Not find pj named " + pjName +" in "+ cj.Name);
                             continue;
                         }
                         // Aborted and completed process jobs both count as done. A process job
                         // missing from the list is skipped and so counts as done.
-                        if (cjInfo.State != EnumProcessJobState.PROCESS_ABORTED && cjInfo.State != EnumProcessJobState.PROCESS_COMPLETE)
+                        if (pjInfo.State != EnumProcessJobState.PROCESS_ABORTED && pjInfo.State != EnumProcessJobState.PROCESS_COMPLETE)
                         {
                             bCompleteProcessAllWafer = false;
                             break;
@@ -1021,11 +1021,11 @@ namespace VirgoRT.Modules
 
                 if (cj.Module == ModuleName.LoadPort1.ToString())
                 {
-                    allLPEmpty = allLPEmpty && (cj.State == EnumControlJobState.FINISHED);
+                    allLp1Empty = allLp1Empty && (cj.State == EnumControlJobState.FINISHED);
                 }
                 else
                 {
-                    allLpEmpty = allLpEmpty && (cj.State == EnumControlJobState.FINISHED);
+                    allLp2Empty = allLp2Empty && (cj.State == EnumControlJobState.FINISHED);
                 }
             }
             //cycle mode
@@ -1085,7 +1085,7 @@ namespace VirgoRT.Modules
 
                 // When every LoadPort1 job is finished, the pass count goes up. If more passes
                 // remain, the same jobs and wafers are reset to run again under new inner ids.
-                if (allLPEmpty && _lp1cycledCount < _lp1cycleSetPoint)
+                if (allLp1Empty && _lp1cycledCount < _lp1cycleSetPoint)
                 {
                     _lp1cycledCount++;
                     if (_lp1cycledCount < _lp1cycleSetPoint)
@@ -1115,7 +1115,7 @@ namespace VirgoRT.Modules
                     }
                 }
 
-                if (allLpEmpty && _lp2cycledCount < _lp2cycleSetPoint)
+                if (allLp2Empty && _lp2cycledCount < _lp2cycleSetPoint)
                 {
                     _lp2cycledCount++;
                     if (_lp2cycledCount < _lp2cycleSetPoint)
@@ -1216,19 +1216,19 @@ namespace VirgoRT.Modules
                 cjStarted = cj;
                 foreach (string pjName in cjStarted.ProcessJobNameList)
                 {
-                    ProcessJobInfo cjInfo = _lstProcessJobs.Find(x => x.Name == pjName);
-                    if (cjInfo == null)
+                    ProcessJobInfo pjInfo = _lstProcessJobs.Find(x => x.Name == pjName);
+                    if (pjInfo == null)
                     {
                         LOG.Error("Not find pj named " + pjName + " in " + cjStarted.Name);
                         continue;
                     }
-                    if (cjInfo.State == EnumProcessJobState.WAIT_PROCESS)
+                    if (pjInfo.State == EnumProcessJobState.WAIT_PROCESS)
                     {
                         string reason;
                         List<ModuleName> pmUsedInPj;
-                        if (CheckSequencePmReady(cjInfo.Sequence, pmInUsed, out pmUsedInPj, out reason))
+                        if (CheckSequencePmReady(pjInfo.Sequence, pmInUsed, out pmUsedInPj, out reason))
                         {
-                            this.ActiveProcessJob(cjInfo);
+                            this.ActiveProcessJob(pjInfo);
 
                             foreach (ModuleName module in pmUsedInPj)
                             {
@@ -1269,8 +1269,7 @@ namespace VirgoRT.Modules
             // The pre-job clean is triggered when the first process job activates; later ones are
             // skipped by the flag.
             PreJobClean(cj);
-            bool ret = true;
-            return ret;
+            return true;
         }
         #endregion
 
@@ -1833,7 +1832,7 @@ namespace VirgoRT.Modules
             if (GetWaferCountInJobQueue(ModuleName.NONE) > 0 && (A | B) && GetNextWaferInJobQueue(ModuleName.NONE) != null)
             {
                 SlotItem queueSlot = GetNextWaferInJobQueue(ModuleName.NONE);
-                bool isParalelMakeByPmTemperature = false;
+                bool pickAllowed = false;
                 // A wafer is taken only when every chamber step in its sequence has at least one
                 // chamber at temperature, and its next module is empty.
                 if (queueSlot != null && CheckWaferPmTemperatureIsOk(queueSlot.Module, queueSlot.Slot))
@@ -1845,25 +1844,25 @@ namespace VirgoRT.Modules
                         if (A && _efemRobot.CheckWaferNextStepIsThisModuleSlot(queueSlot.Module, queueSlot.Slot, 0) && CheckWaferCanPick(queueSlot.Module, queueSlot.Slot, Hand.PRIMARY))
                         {
                             armPick = Hand.PRIMARY;
-                            isParalelMakeByPmTemperature = true;
+                            pickAllowed = true;
                         }
                         else if (B && _efemRobot.CheckWaferNextStepIsThisModuleSlot(queueSlot.Module, queueSlot.Slot, 1) && CheckWaferCanPick(queueSlot.Module, queueSlot.Slot, Hand.SECONDARY))
                         {
                             armPick = Hand.SECONDARY;
-                            isParalelMakeByPmTemperature = true;
+                            pickAllowed = true;
                         }
                         else if (A && !_efemRobot.CheckWaferNextStepIsThisModuleSlot(queueSlot.Module, queueSlot.Slot, 1) && CheckWaferCanPick(queueSlot.Module, queueSlot.Slot, Hand.PRIMARY))
                         {
                             armPick = Hand.PRIMARY;
-                            isParalelMakeByPmTemperature = true;
+                            pickAllowed = true;
                         }
                         else if (B && !_efemRobot.CheckWaferNextStepIsThisModuleSlot(queueSlot.Module, queueSlot.Slot, 0) && CheckWaferCanPick(queueSlot.Module, queueSlot.Slot, Hand.SECONDARY))
                         {
                             armPick = Hand.SECONDARY;
-                            isParalelMakeByPmTemperature = true;
+                            pickAllowed = true;
                         }
                         int slot = queueSlot.Slot;
-                        if (lp.IsReadyForPick(ModuleName.Robot, slot, armPick) && isParalelMakeByPmTemperature)
+                        if (lp.IsReadyForPick(ModuleName.Robot, slot, armPick) && pickAllowed)
                         {
                             // Swaps when the blade not picking carries a finished wafer: one robot
                             // move takes the new wafer and puts the old one back.
@@ -1893,7 +1892,7 @@ namespace VirgoRT.Modules
                             if (_cooling1.HasWafer(0) )
                             {
                                 if (!_efemRobot.Blade1Enable || !_efemRobot.Blade2Enable)
-                                    isParalelMakeByPmTemperature = false;
+                                    pickAllowed = false;
                             }
                             // Here every robot wafer counts, along with a cooling wafer, unlike
                             // the chamber pick count.
@@ -1906,15 +1905,15 @@ namespace VirgoRT.Modules
                                 robotCount++;
                             if (robotCount>=2)
                             {
-                                isParalelMakeByPmTemperature = false;
+                                pickAllowed = false;
                             }
                             if (!_efemRobot.Blade1Enable || !_efemRobot.Blade2Enable)
                                 if (_cooling1.HasWafer(0) || _pma.HasWafer(0))
                                 {
-                                    isParalelMakeByPmTemperature = false;
+                                    pickAllowed = false;
                                 }
 
-                            if (isParalelMakeByPmTemperature && WaferManager.Instance.CheckNoWafer(ModuleName.Robot, (int)armPick))
+                            if (pickAllowed && WaferManager.Instance.CheckNoWafer(ModuleName.Robot, (int)armPick))
                             {
                                 if (_efemRobot.Pick(queueSlot.Module, queueSlot.Slot, armPick))
                                 {
@@ -2078,23 +2077,23 @@ namespace VirgoRT.Modules
                         WaferInfo wafer = WaferManager.Instance.GetWafer(newSlot.Module, newSlot.Slot);
                         WaferInfo wafer2 = WaferManager.Instance.GetWafer(nextSlot.Module, nextSlot.Slot);
                         if(wafer!=null && wafer.ProcessJob !=null&& wafer.ProcessJob.Sequence!=null && wafer.ProcessJob.Sequence.Steps!=null&&wafer.ProcessJob.Sequence.Steps.Count>0 && wafer.ProcessJob.Sequence.Steps[0].StepModules!=null && wafer.ProcessJob.Sequence.Steps[0].StepModules.Contains(ModuleName.Robot) && wafer.ProcessJob.Sequence.Steps[0].StepParameter !=null)
-                            if (((Dictionary<string,object>)wafer.ProcessJob.Sequence.Steps[0].StepParameter).ContainsValue("0,1")||((Dictionary<string, object>)wafer.ProcessJob.Sequence.Steps[0].StepParameter).ContainsValue("1,0"))
-                                if (wafer2 != null && wafer2.ProcessJob != null && wafer2.ProcessJob.Sequence != null && wafer2.ProcessJob.Sequence.Steps != null && wafer2.ProcessJob.Sequence.Steps.Count > 0 && wafer2.ProcessJob.Sequence.Steps[0].StepModules != null && wafer2.ProcessJob.Sequence.Steps[0].StepModules.Contains(ModuleName.Robot) && wafer2.ProcessJob.Sequence.Steps[0].StepParameter != null && (((Dictionary<string, object>)wafer2.ProcessJob.Sequence.Steps[0].StepParameter).ContainsValue("0,1") || ((Dictionary<string, object>)wafer2.ProcessJob.Sequence.Steps[0].StepParameter).ContainsValue("1,0")))
+                            if (wafer.ProcessJob.Sequence.Steps[0].StepParameter.ContainsValue("0,1")||wafer.ProcessJob.Sequence.Steps[0].StepParameter.ContainsValue("1,0"))
+                                if (wafer2 != null && wafer2.ProcessJob != null && wafer2.ProcessJob.Sequence != null && wafer2.ProcessJob.Sequence.Steps != null && wafer2.ProcessJob.Sequence.Steps.Count > 0 && wafer2.ProcessJob.Sequence.Steps[0].StepModules != null && wafer2.ProcessJob.Sequence.Steps[0].StepModules.Contains(ModuleName.Robot) && wafer2.ProcessJob.Sequence.Steps[0].StepParameter != null && (wafer2.ProcessJob.Sequence.Steps[0].StepParameter.ContainsValue("0,1") || wafer2.ProcessJob.Sequence.Steps[0].StepParameter.ContainsValue("1,0")))
                 { 
-                            bool aviableRun = false;
+                            bool availableRun = false;
                             foreach(var item in wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepModules)
                             {
                                 if (WaferManager.Instance.CheckNoWafer(item, 0))
-                                    aviableRun = true;
+                                    availableRun = true;
                             }
                             // wafer's step index is used for wafer2 too, so both wafers are
                             // assumed to be at the same step.
                             foreach(var item in wafer2.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepModules)
                             {
                                 if (WaferManager.Instance.CheckNoWafer(item, 0))
-                                    aviableRun = true;
+                                    availableRun = true;
                             }
-                            if(aviableRun)
+                            if(availableRun)
                             {
                                 // The lower of the two slots is checked for readiness.
                                 slot = newSlot.Slot < nextSlot.Slot ? newSlot.Slot : nextSlot.Slot;
@@ -2706,7 +2705,7 @@ namespace VirgoRT.Modules
                     if (CheckWaferNeedProcess(pm.Module, 0,pm.Module))
                     {
                         WaferInfo wafer = WaferManager.Instance.GetWafer(pm.Module, 0);
-                        object recipename = pm.Module == ModuleName.PMA ? ((Dictionary<string, object>)wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepParameter)["PMARecipe"] : ((Dictionary<string, object>)wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepParameter)["PMBRecipe"];
+                        object recipename = pm.Module == ModuleName.PMA ? wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepParameter["PMARecipe"] : wafer.ProcessJob.Sequence.Steps[wafer.NextSequenceStep].StepParameter["PMBRecipe"];
 
                         // The sequence step advances only when the slit door is down and the
                         // process start is accepted.
@@ -3061,7 +3060,7 @@ namespace VirgoRT.Modules
                 {
                     if (module == pmModule)
                     {
-                        temp = (float)((Dictionary<string, object>)seq.Steps[i].StepParameter)[module == ModuleName.PMA ? "PMATemp" : "PMBTemp"];
+                        temp = (float)seq.Steps[i].StepParameter[module == ModuleName.PMA ? "PMATemp" : "PMBTemp"];
                         return true;
                     }
                 }
@@ -3091,7 +3090,7 @@ namespace VirgoRT.Modules
                 {
                     if (ModuleHelper.IsPm(module))
                     {
-                        float temp = (float)((Dictionary<string, object>)seq.Steps[i].StepParameter)[module == ModuleName.PMA ? "PMATemp" : "PMBTemp"];
+                        float temp = (float)seq.Steps[i].StepParameter[module == ModuleName.PMA ? "PMATemp" : "PMBTemp"];
                         if ((GetModule(module.ToString()) as SchedulerPM).IsTemperatureReady(temp))
                         {
                             hasReadyModule = true;
@@ -3280,7 +3279,7 @@ namespace VirgoRT.Modules
                 {
                     for (int i = wafer.NextSequenceStep; i < wafer.ProcessJob.Sequence.Steps.Count; i++)
                     {
-                        Dictionary<string, object> stepParameter = (Dictionary<string, object>)wafer.ProcessJob.Sequence.Steps[i].StepParameter;
+                        Dictionary<string, object> stepParameter = wafer.ProcessJob.Sequence.Steps[i].StepParameter;
                         if (stepParameter.ContainsKey("SlotSelection") && !stepParameter["SlotSelection"].ToString().Contains("0,1"))
                             canPick = false;
                     }
@@ -3295,7 +3294,7 @@ namespace VirgoRT.Modules
                 {
                     for (int i = wafer.NextSequenceStep; i < wafer.ProcessJob.Sequence.Steps.Count; i++)
                     {
-                        Dictionary<string, object> stepParameter = (Dictionary<string, object>)wafer.ProcessJob.Sequence.Steps[i].StepParameter;
+                        Dictionary<string, object> stepParameter = wafer.ProcessJob.Sequence.Steps[i].StepParameter;
                         if (stepParameter.ContainsKey("SlotSelection") && !stepParameter["SlotSelection"].ToString().Contains("0,1"))
                             canPick = false;
                     }
@@ -3307,7 +3306,7 @@ namespace VirgoRT.Modules
             {
                 for (int i = robotWafer.NextSequenceStep; i < robotWafer.ProcessJob.Sequence.Steps.Count; i++)
                 {
-                    Dictionary<string, object> stepParameter = (Dictionary<string, object>)robotWafer.ProcessJob.Sequence.Steps[i].StepParameter;
+                    Dictionary<string, object> stepParameter = robotWafer.ProcessJob.Sequence.Steps[i].StepParameter;
                     if (stepParameter.ContainsKey("SlotSelection") && !stepParameter["SlotSelection"].ToString().Contains("0,1"))
                         canPick = false;
                 }
@@ -3364,7 +3363,7 @@ namespace VirgoRT.Modules
                     if (ModuleHelper.IsPm(module))
                     {
                         string recipeKey = module == ModuleName.PMA ? "PMARecipe" : "PMBRecipe";
-                        Dictionary<string, object> stepParameter = (Dictionary<string, object>)stepInfo.StepParameter;
+                        Dictionary<string, object> stepParameter = stepInfo.StepParameter;
                         if (stepParameter.ContainsKey(recipeKey) && !string.IsNullOrEmpty((string)stepParameter[recipeKey]))
                         {
                             string recipeName = (string)stepParameter[recipeKey];
@@ -3387,7 +3386,7 @@ namespace VirgoRT.Modules
                                         reason = "Invalid substrate temperature in recipe head " + recipeName;
                                         return false;
                                     }
-                                    ((Dictionary<string, object>)seq.Steps[i].StepParameter)[module == ModuleName.PMA ? "PMATemp" : "PMBTemp"] = temp;
+                                    seq.Steps[i].StepParameter[module == ModuleName.PMA ? "PMATemp" : "PMBTemp"] = temp;
                                 }
                                 catch (Exception ex)
                                 {
@@ -3414,7 +3413,7 @@ namespace VirgoRT.Modules
                     if (ModuleHelper.IsPm(module))
                     {
                         string recipeKey = module == ModuleName.PMA ? "PMARecipe" : "PMBRecipe";
-                        Dictionary<string, object> stepParameter = (Dictionary<string, object>)stepInfo.StepParameter;
+                        Dictionary<string, object> stepParameter = stepInfo.StepParameter;
                         if (stepParameter.ContainsKey(recipeKey) && !string.IsNullOrEmpty((string)stepParameter[recipeKey]))
                         {
                             string recipeName = (string)stepParameter[recipeKey];
@@ -3453,7 +3452,7 @@ namespace VirgoRT.Modules
             if (!stepInfo.StepModules.Contains(ModuleName.Aligner1) && !stepInfo.StepModules.Contains(ModuleName.Aligner2)
                 && !stepInfo.StepModules.Contains(ModuleName.Cooling1) && !stepInfo.StepModules.Contains(ModuleName.Cooling2))
                 return false;
-            Dictionary<string, object> stepParameter = (Dictionary<string, object>)stepInfo.StepParameter;
+            Dictionary<string, object> stepParameter = stepInfo.StepParameter;
             if (!stepParameter.ContainsKey("CoolingTime"))
                 return false;
             if (!float.TryParse((string)stepParameter["CoolingTime"], out time))
@@ -3763,7 +3762,7 @@ namespace VirgoRT.Modules
                         if (ModuleHelper.IsPm(module))
                         {
                             string recipeKey = module == ModuleName.PMA ? "PMARecipe" : "PMBRecipe";
-                            Dictionary<string, object> stepParameter = (Dictionary<string, object>)stepInfo.StepParameter;
+                            Dictionary<string, object> stepParameter = stepInfo.StepParameter;
                             if (stepParameter.ContainsKey(recipeKey) && !string.IsNullOrEmpty((string)stepParameter[recipeKey]))
                             {
                                 string recipeName = (string)stepParameter[recipeKey];
