@@ -15,7 +15,7 @@ namespace VirgoRT.Devices
     class IoGasStick : BaseDevice, IDevice
     {
         readonly IoValve _DownValve;
-        readonly IODevices.MfcBase1 _mfc;
+        readonly IODevices.MfcBase _mfc;
 
         public double FlowSP => _mfc.SetPoint;
         public bool IsOutOfRange => _mfc.IsOutOfTolerance;
@@ -28,7 +28,7 @@ namespace VirgoRT.Devices
             DeviceID = node.GetAttribute("schematicId");
 
             _DownValve = BaseDevice.ParseDeviceNode<IoValve>(Module, "downvalve", node);
-            _mfc = BaseDevice.ParseDeviceNode<IODevices.MfcBase1>(Module, "mfc", node);
+            _mfc = BaseDevice.ParseDeviceNode<IODevices.MfcBase>(Module, "mfc", node);
         }
         public bool Initialize()
         {

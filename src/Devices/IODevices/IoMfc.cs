@@ -24,7 +24,7 @@ namespace VirgoRT.Devices.IODevices
     /// Analog-IO mass flow controller: ramps the setpoint toward a target each Monitor cycle and
     /// checks feedback against configured or recipe tolerance bands.
     /// </summary>
-    public class IoMfc : MfcBase1
+    public class IoMfc : MfcBase
     {
         private double rampTarget;
         private DeviceTimer rampTimer = new DeviceTimer();

@@ -144,7 +144,7 @@ namespace VirgoRT.Modules.PMs
 
             if (device.StartsWith("MfcGas"))
             {
-                var mfc = DEVICE.GetDevice<MfcBase1>($"{_module}.{device}");
+                var mfc = DEVICE.GetDevice<MfcBase>($"{_module}.{device}");
                 if (mfc != null)
                     return () => mfc.FeedBack;
                 return null;

@@ -57,7 +57,7 @@ namespace VirgoRT.Modules.PMs
         private double _mfcActualFlow;
         private double _getBeginPressureDelayTime;
         private double _maxPressure;
-        private MfcBase1 _mfcDevice;
+        private MfcBase _mfcDevice;
         private VerifyMode _paramMode;
         private bool _isPumpDownNeed;
         private DeviceTimer _verificationDeviceTimer = new DeviceTimer();
@@ -80,7 +80,7 @@ namespace VirgoRT.Modules.PMs
             // Expects names like "MFC3". The device lookup uses the 1-based number, then the index
             // drops to 0-based for FlowGas.
             int.TryParse(mfc.Replace("MFC", ""), out _mfcIndex);
-            _mfcDevice = DEVICE.GetDevice<MfcBase1>(string.Format("{0}.MfcGas{1}", Module, _mfcIndex));
+            _mfcDevice = DEVICE.GetDevice<MfcBase>(string.Format("{0}.MfcGas{1}", Module, _mfcIndex));
             _mfcIndex--;
             _mfcFlow = (float)flow;
             // Any count other than 10 falls back to a single point at the given flow.
@@ -342,7 +342,7 @@ namespace VirgoRT.Modules.PMs
 				return true;
 			});
 		}
-		private void CheckFlowStable(int id, MfcBase1 mfc, float flowStable, float pressureStable, int time)
+		private void CheckFlowStable(int id, MfcBase mfc, float flowStable, float pressureStable, int time)
 		{
 			var ret = ExecuteAndWait(id, delegate()
 			{

@@ -12,7 +12,7 @@ namespace VirgoRT.Devices.IODevices
     /// verification use, and the store of verification results (one entry per checked flow),
     /// published as "{Module}.{Name}.VerificationResult".
     /// </summary>
-    public abstract class MfcBase1 : BaseDevice, IDevice
+    public abstract class MfcBase : BaseDevice, IDevice
     {
         /// <summary>
         /// One verified point: set flow, calculated flow, time of the pressure rise (s),
