@@ -22,7 +22,7 @@ namespace Torrozo.RT.Device.Custom
         /// <summary>
         /// EPD 心跳监视线程
         /// </summary>
-        private PeriodicJob _monitorThead;
+        private PeriodicJob _monitorThread;
 
         /// <summary>
         /// 本EP对象对应的EPD通道号
@@ -95,7 +95,7 @@ namespace Torrozo.RT.Device.Custom
 
             // 100 ms period. The job starts before the callbacks below are hooked, so a Notify or
             // Trigger raised in between reaches no handler here.
-            _monitorThead = new PeriodicJob(100, OnTimer, "EPDMonitor", true, true);
+            _monitorThread = new PeriodicJob(100, OnTimer, "EPDMonitor", true, true);
 
             // 注册回调
             EPDCallbackClient.Instance.Notify += Instance_Notify;
@@ -439,7 +439,7 @@ namespace Torrozo.RT.Device.Custom
         /// </summary>
         public void Terminate()
         {
-            _monitorThead?.Stop();
+            _monitorThread?.Stop();
             EPDCallbackClient.Instance.Notify -= Instance_Notify;
             EPDCallbackClient.Instance.Trigger -= Instance_Trigger;
         }
