@@ -141,7 +141,7 @@ namespace VirgoRT.Devices
             }
             set
             {
-                _forwardPower = (float)CalibrationData(value, false);
+                _forwardPower = CalibrationData(value, false);
             }
         }
 
@@ -163,9 +163,9 @@ namespace VirgoRT.Devices
         public AdTecGenerator(ModuleName mod, string name)
             : base(mod.ToString(), name)
         {
-            string ip = SC.GetStringValue($"{mod}.{name}.Port");
+            string serialPort = SC.GetStringValue($"{mod}.{name}.Port");
             Status = GeneratorStatus.Unknown;
-            _serial = new AsyncSerialPort(ip, 9600, 8, Parity.None, StopBits.One, "\r\r", true);
+            _serial = new AsyncSerialPort(serialPort, 9600, 8, Parity.None, StopBits.One, "\r\r", true);
             _scPowerAlarmTime = SC.GetValue<double>($"{Module}.{Name}.PowerAlarmTime");
             _scPowerAlarmRange = SC.GetValue<double>($"{Module}.{Name}.PowerAlarmRange");
             _scPowerWarningTime = SC.GetValue<double>($"{Module}.{Name}.PowerWarningTime");
@@ -229,7 +229,7 @@ namespace VirgoRT.Devices
         {
             if (_timerQueryStatus.IsTimeout())
             {
-                SendCmd("Q");
+                SendCmd(AdTecRfMessage.QUERY);
                 _timerQueryStatus.Start(QUERY_INTERVAL);
             }
 
@@ -374,7 +374,7 @@ namespace VirgoRT.Devices
             _ErrTrigger.RST = true;
             _trigPMNeeded.RST = true;
 
-            SendCmd("RESET");
+            SendCmd(AdTecRfMessage.RESET);
             Status = GeneratorStatus.OFF;
             _cmdRFPowerOn = false;
             base.Reset();
@@ -389,7 +389,7 @@ namespace VirgoRT.Devices
                     SendCmd(AdTecRfMessage.ANALOG);
                     break;
                 case CommunicationType.RS232:
-                    SendCmd("***");
+                    SendCmd(AdTecRfMessage.RS232);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("Communication mode error");
@@ -407,7 +407,7 @@ namespace VirgoRT.Devices
             // becomes "0500 W". The ushort cast truncates fractions, and PowerSetPoint keeps the
             // uncalibrated value.
             ushort pw = _scEnableCalibration.BoolValue ? (ushort)CalibrationData(val, true) : (ushort)val;
-            string msg = $"{pw:D4}{" W"}";
+            string msg = $"{pw:D4}{AdTecRfMessage.SET_POWER}";
             if (SendCmd(msg))
             {
                 // The setpoint is only recorded if the serial write succeeded.
@@ -428,7 +428,7 @@ namespace VirgoRT.Devices
                     _cmdRFPowerOn = true;
                     _timerRFTurnOn.Start(SC.GetValue<int>($"{Module}.Rf.RFTurnOnTimeout") * 1000);
                 }
-                SendCmd("G");
+                SendCmd(AdTecRfMessage.RF_ON);
                 // Switching on or off shortens polling to 500 ms so the state change is seen
                 // quickly. The interval is not restored to 5000 ms anywhere here.
                 QUERY_INTERVAL = 500;
@@ -440,7 +440,7 @@ namespace VirgoRT.Devices
                     _cmdRFPowerOn = false;
                     _timerRFTurnOn.Stop();
                 }
-                SendCmd("S");
+                SendCmd(AdTecRfMessage.RF_OFF);
                 ForwardPower = ReflectPower = 0;
                 QUERY_INTERVAL = 500;
                 // Re-arms the error edge so a fault that is still present after switching off is
@@ -468,7 +468,7 @@ namespace VirgoRT.Devices
 
             // "N" is treated as the generator rejecting a command; it is logged as a warning and
             // not parsed.
-            if (msg == "N")
+            if (msg == AdTecRfMessage.ERR_RES)
             {
                 EV.PostWarningLog(Module, $"AdTEC 收到 [{msg}]");
                 return;
@@ -587,11 +587,11 @@ namespace VirgoRT.Devices
         private bool SendCmd(string str)
         {
             // Status polls are not logged, to keep the event log free of the periodic "Q".
-            if (str != "Q")
+            if (str != AdTecRfMessage.QUERY)
             {
                 EV.PostInfoLog(Module, $"Generator send [{str}]");
             }
-            return _serial.Write(str + "\r");
+            return _serial.Write(str + AdTecRfMessage.EOF);
         }
 
         #endregion

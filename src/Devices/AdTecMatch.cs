@@ -73,7 +73,6 @@ namespace VirgoRT.Devices
 
         public AdTecMatch(ModuleName mod, string name) : base(mod.ToString(), name)
         {
-            string dev = VirgoDevice.RFMATCH.ToString();
             string serialPort = SC.GetStringValue($"{mod}.{name}.Port");
             // The 9600 baud 8N1 settings and the carriage-return terminator must match the
             // matcher; SendCmd appends the same terminator.
@@ -209,12 +208,12 @@ namespace VirgoRT.Devices
                     // The status byte sits at offsets 4–5 as two hex digits; a reply shorter than
                     // 6 characters or with non-hex text there throws, and no catch is in this path.
                     string status = str.Substring(4, 2);
-                    ushort out1 = Convert.ToUInt16(status, 16);
-                    byte[] aaa = BitConverter.GetBytes(out1);
-                    System.Collections.BitArray a = new System.Collections.BitArray(aaa);
+                    ushort statusValue = Convert.ToUInt16(status, 16);
+                    byte[] statusBytes = BitConverter.GetBytes(statusValue);
+                    System.Collections.BitArray statusBits = new System.Collections.BitArray(statusBytes);
                     // Bit 7 of the status byte selects the mode: set means manual, clear means
                     // auto. Example: "S3" status "80" is 0x80, bit 7 set, so manual.
-                    WorkMode = a[7] ? EnumRfMatchTuneMode.Man : EnumRfMatchTuneMode.Auto;
+                    WorkMode = statusBits[7] ? EnumRfMatchTuneMode.Man : EnumRfMatchTuneMode.Auto;
                     TuneMode1 = WorkMode;
                     TuneMode2 = WorkMode;
                                        
