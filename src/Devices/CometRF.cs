@@ -51,7 +51,7 @@ namespace VirgoRT.Devices
         public MatchingAutoMode MatchMode { get; set; }
 
         public int ErrorCode { get; set; }
-        public bool Initalized { get; set; }
+        public bool Initialized { get; set; }
         public override float ScalePower
         {
             get { return (float)_scPowerRange.DoubleValue; }
@@ -76,7 +76,7 @@ namespace VirgoRT.Devices
         }
         public bool Communication
         {
-            get { return !(_commErr || _exceuteErr); }
+            get { return !(_commErr || _executeErr); }
         }
         public bool Error
         {
@@ -187,7 +187,7 @@ namespace VirgoRT.Devices
         }
 
         protected bool _commErr = false;
-        protected bool _exceuteErr = false;
+        protected bool _executeErr = false;
         private volatile bool _terminated = false;
 
         private readonly DeviceTimer _timerQueryStatus = new DeviceTimer();
@@ -232,7 +232,7 @@ namespace VirgoRT.Devices
 
             _diIntlk = IO.DI[base.Module + ".DI_Generator_Hardware_Interlock"];
 
-            Initalized = false;
+            Initialized = false;
         }
 
         /// <summary>
@@ -339,8 +339,8 @@ namespace VirgoRT.Devices
                 // The first two bytes echo the transaction number, high byte first. A reply whose
                 // number differs from the last sent request is dropped, so only the answer to the
                 // most recent SendCmd is parsed.
-                int tansNumber = BitConverter.ToInt32(new byte[] { rawMessage[1], rawMessage[0], 0, 0 }, 0);
-                if (tansNumber != TransactionNumber)
+                int replyNumber = BitConverter.ToInt32(new byte[] { rawMessage[1], rawMessage[0], 0, 0 }, 0);
+                if (replyNumber != TransactionNumber)
                 {
                     if(!SC.GetValue<bool>("System.IsSimulatorMode")) LOG.Error("RF transaction number is different");
                     return;
@@ -776,14 +776,14 @@ namespace VirgoRT.Devices
                 if (_checkerPower.Trig)
                 {
                     EV.PostAlarmLog(string.Format("{0}", Module), string.Format("{0} Forward power {1:0} out of range[{2:0},{3:0}] in {4:0} seconds", Display, ForwardPower, PowerSetPoint - _scPowerAlarmRange.DoubleValue, PowerSetPoint + _scPowerAlarmRange.DoubleValue, _scPowerAlarmTime.DoubleValue));
-                    SetPowerOnOff(false, out var preason);
+                    SetPowerOnOff(false, out _);
                 }
                 // Reflected power has no lower limit, only the upper ReflectPowerAlarmRange.
                 _checkerReflectPower.Monitor(ReflectPower, Double.MinValue, _scReflectPowerAlarmRange.DoubleValue, _scReflectPowerAlarmTime.DoubleValue);
                 if (_checkerReflectPower.Trig)
                 {
                     EV.PostAlarmLog(string.Format("{0}", Module), string.Format("{0} Reflect power {1:0} out of range[0,{2:0}] in {3:0} seconds", Display, ReflectPower, _scReflectPowerAlarmRange.DoubleValue, _scReflectPowerAlarmTime.DoubleValue));
-                    SetPowerOnOff(false, out var preason);
+                    SetPowerOnOff(false, out _);
                 }
             }
 
@@ -855,16 +855,14 @@ namespace VirgoRT.Devices
             // skipped silently, and the method still returns true.
             if (c1 <= 100 && c1 >= 0)
             {
-                var v0 = c1;
                 // The value is sent in tenths and truncated. For example, 45.67 is sent as 456.
                 SendCmd(Mode.Write, 8203, (int)(c1 * 10));
-                reason = $"Match position C1 set to {v0} ";
+                reason = $"Match position C1 set to {c1} ";
             }
             if (c2 <= 100 && c2 >= 0)
             {
-                var v1 = c2;
                 SendCmd(Mode.Write, 8204, (int)(c2 * 10));
-                reason += $"Match position C2 set to {v1}";
+                reason += $"Match position C2 set to {c2}";
             }
 
             return true;
@@ -983,11 +981,10 @@ namespace VirgoRT.Devices
         /// </summary>
         public int BytesToInt(byte[] src, int offset)
         {
-            int value = (int)((src[offset + 3] & 0xFF)
+            return (src[offset + 3] & 0xFF)
                     | ((src[offset + 2] & 0xFF) << 8)
                     | ((src[offset + 1] & 0xFF) << 16)
-                    | ((src[offset] & 0xFF) << 24));
-            return value;
+                    | ((src[offset] & 0xFF) << 24);
         }
 
         /// <summary>
@@ -1016,7 +1013,7 @@ namespace VirgoRT.Devices
             SendCmd(Mode.Write, 1001, 9);
             Status = GeneratorStatus.OFF;
             StatusMatch = GeneratorStatus.OFF;
-            _exceuteErr = false;
+            _executeErr = false;
 
             // A reconnect is attempted only after a parse failure has set _commErr.
             if(_commErr)
