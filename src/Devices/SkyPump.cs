@@ -31,7 +31,7 @@ namespace VirgoRT.Devices
         /// pump state.
         /// </summary>
         public SkyPumpState StatusDry { get; set; }
-        public SkyPumpState StatusRoose { get; set; }
+        public SkyPumpState StatusRoots { get; set; }
 
         private readonly string _PortNum = "COM91";
 
@@ -219,7 +219,7 @@ namespace VirgoRT.Devices
                     else if (obj.Length == 15)
                         msg = Encoding.ASCII.GetString(obj, 0, 12);
 
-                    if (msg == "@00FDP_ONOK")
+                    if (msg == SkyPumpMessage.GET_ON)
                     {
                         // Records the acknowledgement edge; RunStaFalse warns if the run bit is
                         // still off after CHK_PUMP_REC_INTERVAL.
@@ -228,14 +228,14 @@ namespace VirgoRT.Devices
                         LOG.Info("[" + Module + "] @00FDP_ONOK");
                         return;
                     }
-                    if (msg == "@00FDP_OFFOK")
+                    if (msg == SkyPumpMessage.GET_OFF)
                     {
                         _trigPumpOff.CLK = true;
                         _timerPumpOff.Start(CHK_PUMP_REC_INTERVAL);
                         LOG.Info("[" + Module + "] @00FDP_OFFOK");
                         return;
                     }
-                    if (msg == "@00RUN_PARA")
+                    if (msg == SkyPumpMessage.GET_DATA)
                     {
                         // Fixed-width ASCII fields follow the 11-byte tag, for example offset 23
                         // gives 4 pressure characters; a frame shorter than 37 bytes throws and is
@@ -275,39 +275,39 @@ namespace VirgoRT.Devices
         /// <summary>
         /// 串口出错处理
         /// </summary>
-        private void OnErrorOccurred(string obj)
+        private void OnErrorOccurred(string message)
         {
             // ERROR stops Monitor from querying and from the no-reply warning until Reset clears it.
             StatusDry = SkyPumpState.ERROR;
-            LOG.Error("[" + Module + "] sky pump error: [" + obj + "]");
+            LOG.Error("[" + Module + "] sky pump error: [" + message + "]");
         }
 
         /// <summary>
         /// 接受发自干泵的数据
         /// </summary>
-        private void OnPortDataChanged(string obj)
+        private void OnPortDataChanged(string message)
         {
             // Empty input is only logged; the Split call below then throws on null and the catch
             // logs it.
-            if (string.IsNullOrEmpty(obj))
+            if (string.IsNullOrEmpty(message))
                 LOG.Error("[" + Module + "] sky pump message IsNullOrEmpty");
             try
             {
                 // Only the text before the first LF and then before the first CR is parsed.
-                string para = obj.ToString().Split(('\n'))[0].Split(('\r'))[0];
+                string para = message.Split('\n')[0].Split('\r')[0];
 
-                if (para == "@00FDP_ONOK")
+                if (para == SkyPumpMessage.GET_ON)
                 {
                     LOG.Info("[" + Module + "] @00FDP_ONOK");
                     return;
                 }
-                if (para == "@00FDP_OFFOK")
+                if (para == SkyPumpMessage.GET_OFF)
                 {
                     LOG.Info("[" + Module + "] @00FDP_OFFOK");
                     return;
                 }
                 // Text shorter than 11 characters throws here and is logged by the catch.
-                if (para.Substring(0, 11) == "@00RUN_PARA")
+                if (para.Substring(0, 11) == SkyPumpMessage.GET_DATA)
                 {
                     _fdp_Current = para.Substring(11, 2);
                     _roots_Current = para.Substring(13, 2);
@@ -369,7 +369,7 @@ namespace VirgoRT.Devices
             for (int index = 0; index < bits.Count; index++)
             {
                 if (bits[index] == true)
-                    msg += RunStaTure(index);
+                    msg += RunStaTrue(index);
                 else
                     msg += RunStaFalse(index);
             }
@@ -381,7 +381,7 @@ namespace VirgoRT.Devices
             }
         }
 
-        public string RunStaTure(int code)
+        public string RunStaTrue(int code)
         {
             switch (code)
             {
@@ -406,7 +406,7 @@ namespace VirgoRT.Devices
                     _trigPumpOn.RST = true;
                     return "干泵开, ";      //主功能 常开
                 case (5):
-                    StatusRoose = SkyPumpState.ON;
+                    StatusRoots = SkyPumpState.ON;
                     return "罗茨泵开, ";
                 case (4):
                     return "泵冷阀开, ";          // 常开
@@ -447,7 +447,7 @@ namespace VirgoRT.Devices
                     _trigPumpOff.RST = true;
                     return "干泵关, ";
                 case (5):
-                    StatusRoose = SkyPumpState.OFF;
+                    StatusRoots = SkyPumpState.OFF;
                     return "罗茨泵关, ";
                 case (4):
                     return "泵冷阀关, ";
@@ -563,7 +563,7 @@ namespace VirgoRT.Devices
                 // Queries stop while in ERROR.
                 if (_timerQueryStatus.IsTimeout() && StatusDry != SkyPumpState.ERROR)
                 {
-                    SendCmd("@00READ_RUN_PARA");
+                    SendCmd(SkyPumpMessage.READ_DATA);
                     _timerQueryStatus.Start(CHK_ST_INTERVAL);
                 }
 
@@ -651,7 +651,7 @@ namespace VirgoRT.Devices
         {
             // Only the command is sent; the state changes when the acknowledgement and the next
             // status frame arrive.
-            SendCmd(on ? "@00CON_FDP_ON" : "@00CON_FDP_OFF");
+            SendCmd(on ? SkyPumpMessage.SET_ON : SkyPumpMessage.SET_OFF);
         }
     }
     #endregion
