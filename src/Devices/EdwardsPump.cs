@@ -205,15 +205,15 @@ namespace VirgoRT.Devices
             return true;
         }
 
-        private void OnErrorOccurred(string obj)
+        private void OnErrorOccurred(string message)
         {
             StatusDry = EdwardsPumpState.ERROR;
-            LOG.Error("[" + Module + "] edwards pump error: [" + obj + "]");
+            LOG.Error("[" + Module + "] edwards pump error: [" + message + "]");
         }
 
-        private void OnPortDataChanged(string obj)
+        private void OnPortDataChanged(string message)
         {
-            if (string.IsNullOrEmpty(obj))
+            if (string.IsNullOrEmpty(message))
                 LOG.Error("[" + Module + "] edwards pump message IsNullOrEmpty");
 
             try
@@ -224,26 +224,26 @@ namespace VirgoRT.Devices
 
                 // Keeps only the text before the first line break. For example, "4\r\n" becomes
                 // "4".
-                string temp = obj.ToString().Split('\n')[0].Split('\r')[0];
+                string reply = message.Split('\n')[0].Split('\r')[0];
                 switch (SendData)
                 {
                     case "/": break;
                     case "!C1":
-                        EV.PostInfoLog(Module, "Take Control Edwards Pump " + QueryCmdReply(temp));
+                        EV.PostInfoLog(Module, "Take Control Edwards Pump " + QueryCmdReply(reply));
                         break;
                     case "!C0":
-                        EV.PostInfoLog(Module, "Release Control Edwards Pump " + QueryCmdReply(temp));
+                        EV.PostInfoLog(Module, "Release Control Edwards Pump " + QueryCmdReply(reply));
                         break;
                     case "!P1":
-                        EV.PostInfoLog(Module, "Switch on Edwards Pump " + QueryCmdReply(temp));
+                        EV.PostInfoLog(Module, "Switch on Edwards Pump " + QueryCmdReply(reply));
                         break;
                     case "!P2":
-                        EV.PostInfoLog(Module, "Switch off Edwards Pump " + QueryCmdReply(temp));
+                        EV.PostInfoLog(Module, "Switch off Edwards Pump " + QueryCmdReply(reply));
                         break;
                     // Only "0" (off) and "4" (running) change StatusDry. Any other status code
                     // leaves the previous state in place.
                     case "?P":
-                        if (temp == "0")
+                        if (reply == "0")
                         {
                             StatusDry = EdwardsPumpState.OFF;
 
@@ -264,7 +264,7 @@ namespace VirgoRT.Devices
                             _trigPumpOff.RST = true;   
                         }
 
-                        if (temp == "4")//Running
+                        if (reply == "4")//Running
                         {
                             StatusDry = EdwardsPumpState.ON;
 
