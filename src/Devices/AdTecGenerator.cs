@@ -578,10 +578,10 @@ namespace VirgoRT.Devices
             ReflectPower = Convert.ToUInt64(strInfo[3]);
         }
 
-        private void SerialPortErrorOccurred(string obj)
+        private void SerialPortErrorOccurred(string message)
         {
             Status = GeneratorStatus.ERROR;
-            EV.PostAlarmLog(Module, "AdTec RFG 串口出错, [" + obj + "]");
+            EV.PostAlarmLog(Module, "AdTec RFG 串口出错, [" + message + "]");
         }
 
         private bool SendCmd(string str)

@@ -120,7 +120,7 @@ namespace VirgoRT.Devices
         /// Parses one Modbus ASCII reply. A bad frame is logged and dropped, so the previous
         /// feedback and flags stay in effect.
         /// </summary>
-        private void OnPortDataChanged(string obj)
+        private void OnPortDataChanged(string message)
         {
             try
             {
@@ -135,13 +135,13 @@ namespace VirgoRT.Devices
                     return;
                 }
 
-                if (string.IsNullOrEmpty(obj))
+                if (string.IsNullOrEmpty(message))
                 {
                     LOG.Error("[" + Module + "] smc chiller message IsNullOrEmpty");
                     return;
                 }
                 // Only the first line of the received text is parsed.
-                string str = obj.Split('\r', '\n')[0];
+                string str = message.Split('\r', '\n')[0];
                 // The LRC is computed over the hex between the leading ':' and the last two
                 // characters, then compared as uppercase hex with those two characters.
                 if (ModbusUtility.CalculateLrc(ModbusUtility.HexToBytes(str.Substring(1, str.Length - 3))).ToString("X2") != str.Substring(str.Length - 2))
@@ -222,11 +222,11 @@ namespace VirgoRT.Devices
             }
         }
 
-        private void OnErrorOccurred(string obj)
+        private void OnErrorOccurred(string message)
         {
             _serialError = true;
             StatusSMC = SMCChillerState.ERROR;
-            LOG.Error("[" + Module + "] smc chiller error: [" + obj + "]");
+            LOG.Error("[" + Module + "] smc chiller error: [" + message + "]");
         }
         public override void Monitor()
         {
