@@ -356,7 +356,7 @@ namespace VirgoRT.Devices
 
             // Pump selection runs in two places; a DryPump.MFG of 3 is applied here regardless of
             // communication type, while MFG 1 and 2 below apply only when CommunicationType is 1.
-            if (SC.GetValue<int>($"{Module}.DryPump.MFG") == 3)
+            if (SC.GetValue<int>($"{Module}.DryPump.MFG") == (int)PumpModels.MFG.KASHIYAMA)
             {
                 _MainPump = DEVICE.GetDevice<KashiyamaPump>($"{Module}.{VirgoDevice.D_MainPump}");
             }
@@ -644,12 +644,12 @@ namespace VirgoRT.Devices
             }
         }
 
-        public bool SetLiftPin(MovementPosition dirt, out string reason)
+        public bool SetLiftPin(MovementPosition direction, out string reason)
         {
             reason = string.Empty;
             // Only Up and Down move the cylinder; the limit and rotation values throw, and any
             // other value, such as Undefined, does nothing and reports success.
-            switch (dirt)
+            switch (direction)
             {
                 case MovementPosition.Down:
                     return _LiftPin.SetCylinder(false, out reason);
@@ -664,13 +664,13 @@ namespace VirgoRT.Devices
             }
         }
 
-        public void SetGuidePin(WaferSize ws, MovementPosition dirt)
+        public void SetGuidePin(WaferSize ws, MovementPosition direction)
         {
             ws = PinSize(ws);
             if (ws == WaferSize.Small)
-                SetGuidePinSmall(dirt);
+                SetGuidePinSmall(direction);
             else if (ws == WaferSize.Medium)
-                SetGuidePinMedium(dirt);
+                SetGuidePinMedium(direction);
         }
 
         public void PrepareGuidePinForPlace(WaferSize ws)
@@ -729,12 +729,12 @@ namespace VirgoRT.Devices
             return ws == dm.SmallPinWaferSize ? WaferSize.Small : ws == dm.MediumPinWaferSize ? WaferSize.Medium : WaferSize.Large;
         }
 
-        private void SetGuidePinSmall(MovementPosition dirt)
+        private void SetGuidePinSmall(MovementPosition direction)
         {
             if (_smallGuidePinEnable)
             {
-                EV.PostInfoLog(Module.ToString(), $"set small pin {dirt}, smallWafer={_smallWafer}");
-                switch (dirt)
+                EV.PostInfoLog(Module.ToString(), $"set small pin {direction}, smallWafer={_smallWafer}");
+                switch (direction)
                 {
                     // Up and Down are the only accepted directions while the pin is enabled; with
                     // _smallWafer at 0 the command is logged but no cylinder moves.
@@ -754,16 +754,16 @@ namespace VirgoRT.Devices
             {
                 // While disabled, any direction, even one that would throw above, is stored and
                 // reported back by SmallPosition.
-                _smallGuidePinDummyPos = dirt;
+                _smallGuidePinDummyPos = direction;
             }
         }
 
-        private void SetGuidePinMedium(MovementPosition dirt)
+        private void SetGuidePinMedium(MovementPosition direction)
         {
             if (_mediumGuidePinEnable)
             {
-                EV.PostInfoLog(Module.ToString(), $"set medium pin {dirt}, midWafer={_midWafer}");
-                switch (dirt)
+                EV.PostInfoLog(Module.ToString(), $"set medium pin {direction}, midWafer={_midWafer}");
+                switch (direction)
                 {
                     case MovementPosition.Down:
                         // This behaves the same as the small pin, but is gated by _midWafer and
@@ -781,7 +781,7 @@ namespace VirgoRT.Devices
             }
             else
             {
-                _mediumGuidePinDummyPos = dirt;
+                _mediumGuidePinDummyPos = direction;
             }
         }
 
