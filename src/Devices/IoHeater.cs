@@ -168,7 +168,7 @@ namespace VirgoRT.Devices
                     // offset, so the display follows the requested setpoint. Example: setpoint 100
                     // and offset 5 give an output of 105; a raw reading of 105 looks up
                     // offset(100) = 5 and shows 100.
-                    return temFeedback - GetHeaterOffsetSetting((double)(temFeedback - _offset)) + (float)_scControlTcFeedbackOffset.DoubleValue;
+                    return temFeedback - GetHeaterOffsetSetting(temFeedback - _offset) + (float)_scControlTcFeedbackOffset.DoubleValue;
                 }
             }
         }
@@ -367,7 +367,7 @@ namespace VirgoRT.Devices
 
             // The offset is kept in _offset so ControlTcFeedback can remove the same correction
             // from the reading.
-            _offset = GetHeaterOffsetSetting((double)setpoint);
+            _offset = GetHeaterOffsetSetting(setpoint);
             _controlTcSetPointView = setpoint;
             if (Name == "ForelineHeater")
                 ControlTcSetPoint = setpoint;

@@ -337,8 +337,8 @@ namespace VirgoRT.Devices
         {
             // Same write as SetChillerTemp, but the offset is read from configuration on every
             // call.
-            double _offset = SC.GetValue<double>(Module + "." + Name + ".ChillerTemperatureOffset");
-            Int16 Temp = Convert.ToInt16((temp - _offset) * 10);
+            double offset = SC.GetValue<double>(Module + "." + Name + ".ChillerTemperatureOffset");
+            Int16 Temp = Convert.ToInt16((temp - offset) * 10);
             SendCmd("0106000B" + Temp.ToString("X4"));
 
             _controlTcSetPoint = temp;
