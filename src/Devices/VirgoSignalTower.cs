@@ -16,7 +16,7 @@ namespace VirgoRT.Devices
     /// Maps one tower light onto a lamp on the EFEM controller. Lamp writes are sent only when the
     /// requested state changes.
     /// </summary>
-    internal class VirgoSingalLight : SignalLightBase
+    internal class VirgoSignalLight : SignalLightBase
     {
         #region Fields
         private bool _isInit;               // init
@@ -30,7 +30,7 @@ namespace VirgoRT.Devices
         #endregion
 
         #region Constructor
-        public VirgoSingalLight(string module, string name)
+        public VirgoSignalLight(string module, string name)
             : base(module, name)
         {
             _isInit = true;
@@ -60,51 +60,51 @@ namespace VirgoRT.Devices
         #region Methods
         private bool SetSignalLight(LightType type, TowerLightStatus setpoint)
         {
-            VirgoRT.Devices.EFEM.LightType _type;
+            VirgoRT.Devices.EFEM.LightType lampType;
             switch (type)
             {
                 case LightType.RED:
-                    _type = VirgoRT.Devices.EFEM.LightType.RED;
+                    lampType = VirgoRT.Devices.EFEM.LightType.RED;
                     break;
                 case LightType.YELLOW:
-                    _type = VirgoRT.Devices.EFEM.LightType.YELLOW;
+                    lampType = VirgoRT.Devices.EFEM.LightType.YELLOW;
                     break;
                 case LightType.GREEN:
-                    _type = VirgoRT.Devices.EFEM.LightType.GREEN;
+                    lampType = VirgoRT.Devices.EFEM.LightType.GREEN;
                     break;
                 case LightType.WHITE:
-                    _type = VirgoRT.Devices.EFEM.LightType.WHITE;
+                    lampType = VirgoRT.Devices.EFEM.LightType.WHITE;
                     break;
                 case LightType.BLUE:
-                    _type = VirgoRT.Devices.EFEM.LightType.BLUE;
+                    lampType = VirgoRT.Devices.EFEM.LightType.BLUE;
                     break;
                 // Blinking colours and any unmapped type are all sent to BUZZER1.
                 case LightType.YELLOW_BLINKING:
                 case LightType.RED_BLINKING:
-                    _type = VirgoRT.Devices.EFEM.LightType.BUZZER1;
+                    lampType = VirgoRT.Devices.EFEM.LightType.BUZZER1;
                     break;
                 default:
-                    _type = VirgoRT.Devices.EFEM.LightType.BUZZER1;
+                    lampType = VirgoRT.Devices.EFEM.LightType.BUZZER1;
                     break;
             }
 
-            LightStatus _setpoint;
+            LightStatus lampStatus;
             switch (setpoint)
             {
                 case TowerLightStatus.BLINKING:
-                    _setpoint = LightStatus.BLINK;
+                    lampStatus = LightStatus.BLINK;
                     break;
                 case TowerLightStatus.ON:
-                    _setpoint = LightStatus.ON;
+                    lampStatus = LightStatus.ON;
                     break;
                 case TowerLightStatus.OFF:
-                    _setpoint = LightStatus.OFF;
+                    lampStatus = LightStatus.OFF;
                     break;
                 default:
-                    _setpoint = LightStatus.OFF;
+                    lampStatus = LightStatus.OFF;
                     break;
             }
-            EfemController.SetLamp(_type, _setpoint);
+            EfemController.SetLamp(lampType, lampStatus);
 
             return true;
         }
@@ -155,7 +155,7 @@ namespace VirgoRT.Devices
     public class VirgoSignalTower : SignalTowerBase
     {
         Efem _efem;
-        private List<VirgoSingalLight> _lights = new List<VirgoSingalLight>();
+        private List<VirgoSignalLight> _lights = new List<VirgoSignalLight>();
         public VirgoSignalTower(string module, string name)
             :base("","")
         {
@@ -192,7 +192,7 @@ namespace VirgoRT.Devices
         {
             // All lights are registered under the System module, whatever module the tower belongs
             // to.
-            var light = new VirgoSingalLight(ModuleName.System.ToString(), string.Format("SignalLight{0}", type))
+            var light = new VirgoSignalLight(ModuleName.System.ToString(), string.Format("SignalLight{0}", type))
             {
                 Type = type,
                 EfemController = _efem
