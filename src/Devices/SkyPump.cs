@@ -195,7 +195,7 @@ namespace VirgoRT.Devices
         /// <summary>
         /// 干泵返回的数据
         /// </summary>
-        private void OnPortBinaryDataChanged(byte[] obj)
+        private void OnPortBinaryDataChanged(byte[] data)
         {
             try
             {
@@ -205,19 +205,19 @@ namespace VirgoRT.Devices
                 _timerReceiveStatus.Start(CHK_REC_INTERVAL);
                 _trigReceiveStatus.RST = true;
 
-                string ss = Encoding.ASCII.GetString(obj);
+                string text = Encoding.ASCII.GetString(data);
 
-                if (ss.Contains("\r\n"))
+                if (text.Contains("\r\n"))
                 {
                     string msg = "";
 
                     // The reply type is taken from the frame length: 14 bytes or at least 40 bytes
                     // gives an 11-character tag, 15 bytes gives 12 (for "@00FDP_OFFOK"); any other
                     // length leaves msg empty and nothing matches.
-                    if (obj.Length == 14 || obj.Length >= 40)
-                        msg = Encoding.ASCII.GetString(obj, 0, 11);
-                    else if (obj.Length == 15)
-                        msg = Encoding.ASCII.GetString(obj, 0, 12);
+                    if (data.Length == 14 || data.Length >= 40)
+                        msg = Encoding.ASCII.GetString(data, 0, 11);
+                    else if (data.Length == 15)
+                        msg = Encoding.ASCII.GetString(data, 0, 12);
 
                     if (msg == SkyPumpMessage.GET_ON)
                     {
@@ -240,18 +240,18 @@ namespace VirgoRT.Devices
                         // Fixed-width ASCII fields follow the 11-byte tag, for example offset 23
                         // gives 4 pressure characters; a frame shorter than 37 bytes throws and is
                         // logged by the catch below.
-                        _fdp_Current = Encoding.ASCII.GetString(obj, 11, 2);
-                        _roots_Current = Encoding.ASCII.GetString(obj, 13, 2);
-                        _fdp_Temp = Encoding.ASCII.GetString(obj, 15, 3);
-                        _roots_Temp = Encoding.ASCII.GetString(obj, 18, 3);
-                        _n2Flow = Encoding.ASCII.GetString(obj, 21, 2);
-                        _pressure = Encoding.ASCII.GetString(obj, 23, 4);
-                        _runTime = Encoding.ASCII.GetString(obj, 27, 5);
+                        _fdp_Current = Encoding.ASCII.GetString(data, 11, 2);
+                        _roots_Current = Encoding.ASCII.GetString(data, 13, 2);
+                        _fdp_Temp = Encoding.ASCII.GetString(data, 15, 3);
+                        _roots_Temp = Encoding.ASCII.GetString(data, 18, 3);
+                        _n2Flow = Encoding.ASCII.GetString(data, 21, 2);
+                        _pressure = Encoding.ASCII.GetString(data, 23, 4);
+                        _runTime = Encoding.ASCII.GetString(data, 27, 5);
                         // Bytes 32, 33, 34 and 36 are status bit fields; byte 35 is not read.
-                        ParaErrSta1(new BitArray(new[] { obj[32] }));
-                        ParaErrSta2(new BitArray(new[] { obj[33] }));
-                        ParaRunSta(new BitArray(new[] { obj[34] }));
-                        ParaErrSta3(new BitArray(new[] { obj[36] }));
+                        ParaErrSta1(new BitArray(new[] { data[32] }));
+                        ParaErrSta2(new BitArray(new[] { data[33] }));
+                        ParaRunSta(new BitArray(new[] { data[34] }));
+                        ParaErrSta3(new BitArray(new[] { data[36] }));
                     }
                 }
                 else
@@ -259,7 +259,7 @@ namespace VirgoRT.Devices
                     // Data without CR LF is ignored, and the log is suppressed in simulator mode.
                     if (!SC.GetValue<bool>("System.IsSimulatorMode"))
                     {
-                        LOG.Info("[" + Module + "] Sky Pump 数据无效:[" + ss + "]");
+                        LOG.Info("[" + Module + "] Sky Pump 数据无效:[" + text + "]");
                     }
                 }
             }
